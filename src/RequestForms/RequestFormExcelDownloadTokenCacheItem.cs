@@ -1,0 +1,12 @@
+using System;
+
+namespace Jalrinix.SparePartManagement.RequestForms;
+
+/// <summary>
+/// Serializable so the item can be stored in a distributed cache.
+/// </summary>
+[Serializable]
+public class RequestFormExcelDownloadTokenCacheItem
+{
+    public string Token { get; set; }
+}

@@ -1,0 +1,171 @@
+using AutoMapper;
+using AutoMapper.QueryableExtensions;
+using DataPipeline.Application.Contracts.RawHtmlDatas;
+using Jalrinix.AbpExtensions.Users.Abstractions;
+using Jalrinix.HdTargetWork.Application.Contracts.Forms;
+using Jalrinix.Models.AppService;
+using Jalrinix.Models.Core.Files;
+using Jalrinix.SparePartManagement.Application.Contracts;
+using Jalrinix.SparePartManagement.Brandses;
+using Jalrinix.SparePartManagement.Categorys;
+using Jalrinix.SparePartManagement.Factorys;
+using Jalrinix.SparePartManagement.ProductSkus;
+using Jalrinix.SparePartManagement.Products;
+using Jalrinix.SparePartManagement.ProductStoreFroms;
+using Jalrinix.SparePartManagement.SpareParts;
+using Jalrinix.SparePartManagement.StoreForms;
+using Jalrinix.SparePartManagement.StoreStatistic;
+using Jalrinix.SparePartManagement.StoreStatistics;
+using Jalrinix.SparePartManagement.Storehouses;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using NPOI.Util;
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using Volo.Abp.Threading;
+using Volo.Abp.Timing;
+using Volo.Abp.Uow;
+
+namespace Jalrinix.SparePartManagement.StoreStatistic;
+
+public partial class StoreStatisticAppService : SparePartManagementAppService, IStoreStatisticAppService
+{
+
+
+    [UnitOfWork]
+    public async Task<FactoryData> StatisticFactory(StoreStatisticInputDto input)
+    {
+        FactoryData model = new FactoryData();
+
+        // Each part id filter narrows the same query with AND. If two of them are set with
+        // different ids, no SKU matches and every total stays zero.
+        var skus = await newBaseHelper.GetEfCoreQueryableAsync<ProductSku>();
+
+        if (!input.spare1Id.IsNullOrEmpty())
+        {
+            skus = skus.Where(x => x.productId == input.spare1Id);
+        }
+        if (!input.spare2Id.IsNullOrEmpty())
+        {
+            skus = skus.Where(x => x.productId == input.spare2Id);
+        }
+        if (!input.spare3Id.IsNullOrEmpty())
+        {
+            skus = skus.Where(x => x.productId == input.spare3Id);
+        }
+
+        var q = (await _storeFormProductSkuSnapshootRepository.GetQueryableAsync())
+                    .Where(x => x.DiffValue != 0);
+
+        if (input.StartTime != null)
+        {
+            DateTime _start = input.StartTime!.Value;
+
+            // The SKUs are filtered by their own creation time as well as the movements. A SKU
+            // created before the start date drops out of both the per-model totals and the plant
+            // totals, even if it has movements inside the period.
+            skus = skus.Where(x => x.CreationTime >= _start);
+            q = q.Where(x => x.CreationTime >= _start);
+        }
+
+        if (input.EndTime != null)
+        {
+            // One day is added so the whole end date counts when the caller passes a date with no
+            // time. For example, an end of 2 March becomes 3 March 00:00. A row stamped exactly at
+            // that midnight is also included, because the test is <=.
+            DateTime _end = input.EndTime!.Value.AddDays(1);
+
+            skus = skus.Where(x => x.CreationTime <= _end);
+            q = q.Where(x => x.CreationTime <= _end);
+        }
+
+        if (!input.brandId.IsNullOrEmpty())
+        {
+            skus = skus.Where(x => x.brandId == input.brandId);
+            q = q.Where(x => x.brandId == input.brandId);
+        }
+
+
+
+        // 按型号统计
+        foreach (var itemsku in skus)
+        {
+            // Each loop pass runs separate database queries against q for one SKU, so the cost
+            // grows with the number of matching SKUs.
+            var query = q.Where(x => x.productSkuId == itemsku.Id);
+
+            if (input.StartTime != null)
+            {
+                DateTime _start = input.StartTime!.Value;
+                model.statisticTotal.DepartTotal += query.Where(x => x.DiffValue < 0 && x.CreationTime >= _start)
+                                                    .Sum(x => x.DiffValue);
+                model.statisticTotal.ReceivedTotal += query.Where(x => x.DiffValue > 0 && x.CreationTime >= _start)
+                                                    .Sum(x => (decimal?)x.DiffValue) ?? 0;
+            }
+
+            if (input.EndTime != null)
+            {
+                DateTime _end = input.EndTime!.Value.AddDays(1);
+                // When only an end date is given, the closing balance sums every movement up to
+                // that date, so it includes stock from before any period. With a start date it is
+                // bounded by the earlier start filter on q.
+                model.statisticTotal.TotalClosing += input.StartTime == null
+                                                            ? query.Where(x => x.CreationTime <= _end)
+                                                                   .Sum(x => x.DiffValue)
+                                                            : query.Where(x => x.CreationTime <= _end)
+                                                                   .Sum(x => (decimal?)x.DiffValue) ?? 0;
+            }
+
+        }
+
+        // The join reuses the already filtered skus and q, so the date check after it repeats
+        // filters that are already applied.
+        var qq = (from sku in skus
+                  from skusnap in q
+                  where skusnap.productSkuId == sku.Id
+                  select new { sku, skusnap }).ToList();
+
+        if (input.StartTime != null && input.EndTime != null)
+        {
+            DateTime _start = input.StartTime!.Value;
+            DateTime _end = input.EndTime!.Value.AddDays(1);
+            qq = qq.Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end).ToList();
+        }
+
+        qq = qq.OrderBy(x => x.skusnap.CreationTime).ToList();
+
+        var skudata = qq.GroupBy(x => x.sku.Id)
+                    .ToDictionary(x => x.Key, x => x.ToList());
+
+        // 汇总仓库数据
+        var factoryIds = qq.Select(x => x.skusnap.FactoryId).Distinct().ToArray();
+
+        foreach (var item in factoryIds)
+        {
+            FactoryStaticData _data = new FactoryStaticData();
+            _data.FactoryId = item;
+            _data.TotalOpening = 0;
+            var datas = skudata.Values
+                               .SelectMany(x => x)
+                               .Where(x => x.skusnap.FactoryId == item)
+                               .ToList();
+            if(datas.Count==0)
+                continue;
+            _data.DepartTotal = datas.Where(x => x.skusnap.DiffValue < 0)
+                                                .Sum(x => x.skusnap.DiffValue);
+            // Zero movements are already excluded by q, so the >= 0 test only ever sees receipts.
+            _data.ReceivedTotal = datas.Where(x => x.skusnap.DiffValue >= 0)
+                                                .Sum(x => x.skusnap.DiffValue);
+            // The closing figure for a plant is only the net of movements in the window, because
+            // the opening balance is always 0.
+            _data.TotalClosing = datas.Sum(x => x.skusnap.DiffValue);
+
+            model.ModuleTops.Add(_data);
+        }
+
+
+        return model;
+    }
+}
