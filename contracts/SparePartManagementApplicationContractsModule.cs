@@ -1,0 +1,8 @@
+using Volo.Abp.Modularity;
+
+namespace Jalrinix.SparePartManagement;
+
+[DependsOn(typeof(SparePartManagementDomainModule))]
+public class SparePartManagementApplicationContractsModule : AbpModule
+{
+}

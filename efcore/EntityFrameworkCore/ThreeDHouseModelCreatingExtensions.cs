@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace Jalrinix.SparePartManagement.EntityFrameworkCore;
+
+public static class ThreeDHouseModelCreatingExtensions
+{
+    public static void ConfigureThreeDHouse(this ModelBuilder builder)
+    {
+    }
+}
