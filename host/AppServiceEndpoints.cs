@@ -67,7 +67,7 @@ public static class AppServiceEndpoints
                 }
 
                 using var scope = http.RequestServices.CreateScope();
-                using var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWorkManager>().Begin();
+                using var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWorkManager>().Begin(isTransactional: true);
                 var result = await InvokeAsync(target, scope.ServiceProvider.GetRequiredService(type), arguments);
                 await uow.CompleteAsync();
                 return result is IRemoteStreamContent content

@@ -6,6 +6,7 @@ using Jalrinix.AuditLog.Core;
 using Jalrinix.Basals.Workflows;
 using Jalrinix.Statistic.EventBus;
 using Jalrinix.WorkOrder;
+using Jalrinix.SparePartManagement.ThreeDHouse.Initial;
 using Jalrizo.Shared.Identity;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Application;
@@ -42,6 +43,8 @@ public class SparePartManagementApplicationModule : AbpModule
         // validate: true makes AutoMapper check every profile in this assembly at startup, so an
         // unmapped destination member fails startup, not the first request.
         Configure<AbpAutoMapperOptions>(options => { options.AddMaps<SparePartManagementApplicationModule>(validate: true); });
+        // The 3D template of new areas (ThreeDHouseAreaAppService.InitialOptions).
+        context.Services.Configure<ThreeDHouseInitialOptions>(context.Services.GetConfiguration().GetSection("ThreeDHouseInitialOptions"));
     }
 
     public override void PostConfigureServices(ServiceConfigurationContext context)

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.EntityFrameworkCore;
 using Volo.Abp.Modularity;
@@ -8,6 +9,12 @@ namespace Jalrinix.SparePartManagement.EntityFrameworkCore;
 [DependsOn(typeof(SparePartManagementDomainModule), typeof(AbpEntityFrameworkCoreModule))]
 public class SparePartManagementEntityFrameworkCoreModule : AbpModule
 {
+    static SparePartManagementEntityFrameworkCoreModule()
+    {
+        // The code writes local and unspecified times (Clock.Now, DTO dates) into timestamp columns.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+    }
+
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
         var connectionString = context.Services.GetConfiguration().GetConnectionString("Default");

@@ -4,11 +4,6 @@ using DataPipeline.Application.Contracts.Users;
 using Jalrinix.Basals.BaseDatas;
 using Jalrinix.Basals.Workflows.Workflows;
 using Jalrinix.Entities.Extensions.QueryableExtensions;
-using Jalrinix.SparePartManagement.Attachments.Helpers;
-using Jalrinix.SparePartManagement.Authorization;
-using Jalrinix.SparePartManagement.Dtos.SignInForms;
-using Jalrinix.SparePartManagement.Enums;
-using Jalrinix.SparePartManagement.LaboratoryReports;
 using Jalrinix.SparePartManagement.ProductCategories;
 using Jalrinix.SparePartManagement.ProductSkus;
 using Jalrinix.SparePartManagement.Products;
@@ -18,11 +13,6 @@ using Jalrinix.SparePartManagement.StoreForms;
 using Jalrinix.SparePartManagement.StoreRooms;
 using Jalrinix.SparePartManagement.Units;
 using Jalrinix.Utility;
-using Jalrizo.Shared.Identity.OrganizationUnits;
-using Jalrizo.Shared.Identity.OrganizationUnits.SpecificationPatterns;
-using Jalrizo.Shared.SpecificationPatterns;
-using Jalrizo.Shared.SpecificationPatterns.Extensions;
-using Jalrizo.Shared.SpecificationPatterns.ParamConvertors;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 using MiniExcelLibs.OpenXml;
@@ -112,10 +102,10 @@ namespace Jalrinix.SparePartManagement.Exports
             // per unit, and only that user's Position decides the room's lab flag below.
             var users = (await _hdUserAppService.GetUsersByOrganizationUnitIdsAsync(_rooms.Select(x => x.OrganizationUnitId.Value).ToList()))
                 .DistinctBy(x => x.OrganizationUnitId).ToList();
-            // Keyed by FactoryId, so two rooms sharing a factory make ToDictionary throw; a room
-            // counts as lab only if the first distinct user of its unit has a Position containing
-            // the "化验" type name.
-            var roomProps = _rooms.ToDictionary(x => x.FactoryId, x => new { Name = x.Name + "-" + x.Code, IsChemistryJsr = x.OrganizationUnitId.HasValue ? users.Where(a => a.OrganizationUnitId == x.OrganizationUnitId.Value).FirstOrDefault()?.Position?.Contains(hyjsrs) ?? false : false });
+            // Keyed by FactoryId, the first room of a factory standing for it (as the unit choice
+            // below); a room counts as lab only if the first distinct user of its unit has a
+            // Position containing the "化验" type name.
+            var roomProps = _rooms.DistinctBy(x => x.FactoryId).ToDictionary(x => x.FactoryId, x => new { Name = x.Name + "-" + x.Code, IsChemistryJsr = x.OrganizationUnitId.HasValue && hyjsrs != null ? users.Where(a => a.OrganizationUnitId == x.OrganizationUnitId.Value).FirstOrDefault()?.Position?.Contains(hyjsrs) ?? false : false });
 
             var Organizations = await _hdOrganizationUnitLookupAppService.GetListAsync();
             // Relative path resolves against the process working directory; the template must
@@ -182,9 +172,9 @@ namespace Jalrinix.SparePartManagement.Exports
             var _storeForms = (await _storeFormRepository.GetQueryableAsync())
             .Where(x => x.Status == StoreFormStatus.SendOut || x.Status == StoreFormStatus.Received || x.Status == StoreFormStatus.Return);
             var _storeFormItems = await _storeFormItemRepository.GetQueryableAsync();
-            // Materialized so the later Join runs against a list of rooms whose unit was chosen
-            // for a requested factory.
-            var _storeRooms = (await _storeRoomRepository.GetQueryableAsync()).Where(x => unitIds.Values.Contains(x.OrganizationUnitId.Value)).ToList();
+            // The rooms whose unit was chosen for a requested factory; kept a query so that the
+            // later Join runs in the database.
+            var _storeRooms = (await _storeRoomRepository.GetQueryableAsync()).Where(x => unitIds.Values.Contains(x.OrganizationUnitId.Value));
 
 
             //出库出去的化学品
@@ -201,7 +191,7 @@ namespace Jalrinix.SparePartManagement.Exports
                     productSkuSnapShoot = a,
                     storeFormItem = b
                 }).Join(_storeForms,
-                t => t.productSkuSnapShoot.FormId,
+                t => t.productSkuSnapShoot.StoreFormId,
                 storeForm => storeForm.Id,
                 (t, b) => new
                 {
@@ -324,7 +314,7 @@ namespace Jalrinix.SparePartManagement.Exports
             {
                 factoryId = x.FactoryId,
                 name = x.Name + "-" + x.Code,
-                type = x.OrganizationUnitId.HasValue ?
+                type = x.OrganizationUnitId.HasValue && hyjsrs != null ?
                 (users.Where(a => a.OrganizationUnitId == x.OrganizationUnitId.Value).FirstOrDefault()?.Position?.Contains(hyjsrs) == true ? "化验" : "") : "",
             });
             // Lab rooms are split out here; only the non-lab rooms get their own rows in the loop
@@ -379,7 +369,7 @@ namespace Jalrinix.SparePartManagement.Exports
             var _storeForms = (await _storeFormRepository.GetQueryableAsync())
             .Where(x => x.Status == StoreFormStatus.SendOut || x.Status == StoreFormStatus.Received || x.Status == StoreFormStatus.Return);
             var _storeFormItems = await _storeFormItemRepository.GetQueryableAsync();
-            var _storeRooms = (await _storeRoomRepository.GetQueryableAsync()).Where(x => _roomIds == null || _roomIds.Count == 0 ? true : _roomIds.Contains(x.Id)).ToList();
+            var _storeRooms = (await _storeRoomRepository.GetQueryableAsync()).Where(x => _roomIds == null || _roomIds.Count == 0 ? true : _roomIds.Contains(x.Id));
 
 
             //出库出去的化学品
@@ -393,7 +383,7 @@ namespace Jalrinix.SparePartManagement.Exports
                     productSkuSnapShoot = a,
                     storeFormItem = b
                 }).Join(_storeForms,
-                t => t.productSkuSnapShoot.FormId,
+                t => t.productSkuSnapShoot.StoreFormId,
                 storeForm => storeForm.Id,
                 (t, b) => new
                 {
@@ -410,7 +400,7 @@ namespace Jalrinix.SparePartManagement.Exports
                     productSkuSnapshot = t.productSkuSnapShoot,
                     productSku = sku
                 })
-                .Where(x => _factoryIds.Contains(_roomProps[x.storeFormItem.StoreRoomId].factoryId))
+                .Where(x => _roomProps.Where(r => _factoryIds.Contains(r.Value.factoryId)).Select(r => r.Key).Contains(x.storeFormItem.StoreRoomId))
                    .Join(_storeRooms, a => a.storeFormItem.StoreRoomId, storerooms => storerooms.Id, (t, storeRoom) => new
                    {
                        t.storeFom,
@@ -485,6 +475,19 @@ namespace Jalrinix.SparePartManagement.Exports
 
 
 
+        }
+
+        /// <summary>
+        /// Writes the values into the row's cells from the first column on, keeping the cells the
+        /// template already has.
+        /// </summary>
+        private static void AppendCells(IRow row, string[] cols)
+        {
+            for (var j = 0; j < cols.Length; j++)
+            {
+                var cell = row.GetCell(j) ?? row.CreateCell(j);
+                cell.SetCellValue(cols[j]);
+            }
         }
 
     }

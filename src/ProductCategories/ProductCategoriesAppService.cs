@@ -143,9 +143,8 @@ namespace Jalrinix.SparePartManagement.ProductCategories
                 _ = AddAuditLogInfoAsync("修改产品分类", AuditLogBusinessType,
                    productCategory.Id.ToString(), _jsonSerializer.Serialize(dto)).ConfigureAwait(false);
 
-                // Started without awaiting, like the audit call above; the snapshot refresh may
-                // still be running after the response is sent.
-                _ = SnapShotFromProductHelper.UpdateSnapShotAsync(productCategory.Id).ConfigureAwait(false);
+                // Awaited: the snapshot refresh shares this unit of work and its database context.
+                await SnapShotFromProductHelper.UpdateSnapShotAsync(productCategory.Id).ConfigureAwait(false);
 
                 return dto;
             }

@@ -110,7 +110,7 @@ public class ProductSkusAppService : SparePartManagementAppService, IProductSkus
             null,
             int.MaxValue,
             0,
-            false
+            true
         ).ConfigureAwait(false);
 
         var memoryStream = new MemoryStream();

@@ -104,7 +104,7 @@ namespace Jalrinix.SparePartManagement.ProductSkus
         {
             using (_dataFilter.Disable<IMultiTenant>())
             {
-                var skus = (await _productSkuRRepository.GetQueryableAsync()).Where(X => X.ExpiredTime == null && X.ProductionDate != null).ToList();
+                var skus = (await _productSkuRRepository.WithDetailsAsync(x => x.Product)).Where(X => X.ExpiredTime == null && X.ProductionDate != null).ToList();
                 foreach (var item in skus)
                 {
                     item.SetExpired();

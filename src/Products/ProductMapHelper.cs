@@ -1,11 +1,16 @@
 using Jalrinix.SparePartManagement.ProductFactories;
 using Jalrinix.SparePartManagement.Products.Dtos;
+using Jalrinix.SparePartManagement.ProductSkus;
 using Jalrinix.SparePartManagement.Suppliers;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Caching.Distributed;
 using Volo.Abp.Caching;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Repositories;
+using Volo.Abp.ObjectMapping;
 
 namespace Jalrinix.SparePartManagement.Products
 {
@@ -18,14 +23,23 @@ namespace Jalrinix.SparePartManagement.Products
         private readonly ISupplierRepository _supplierRepository;
         private readonly IProductFactoryRepository _productFactoryRepository;
 
+        private readonly IProductSkuRepository _productSkuRepository;
+        private readonly IObjectMapper<SparePartManagementApplicationModule> _objectMapper;
+        private readonly Dictionary<Guid, Product> _products = new();
+        private readonly Dictionary<Guid, List<ProductSku>> _skus = new();
+
         protected IDistributedCache<NameValueCacheItem> NameValueCache { get; }
 
         public ProductMapHelper(
             IProductRepository productRepository,
             ISupplierRepository supplierRepository, 
             IProductFactoryRepository productFactoryRepository,
-            IDistributedCache<NameValueCacheItem> nameValueCache)
+            IDistributedCache<NameValueCacheItem> nameValueCache,
+            IProductSkuRepository productSkuRepository,
+            IObjectMapper<SparePartManagementApplicationModule> objectMapper)
         {
+            _productSkuRepository = productSkuRepository;
+            _objectMapper = objectMapper;
             this._productRepository = productRepository;
             _supplierRepository = supplierRepository;
             NameValueCache = nameValueCache;
@@ -46,6 +60,51 @@ namespace Jalrinix.SparePartManagement.Products
             if (dto.ProductFactoryId.HasValue)
             {
                 dto.ProductFactoryName = await GetFactoryNameAsync(dto.ProductFactoryId.Value).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Products loaded in advance for a page.
+        /// </summary>
+        public void PreSetProducts(List<Product> products)
+        {
+            foreach (var product in products)
+            {
+                _products[product.Id] = product;
+            }
+        }
+
+        /// <summary>
+        /// SKUs loaded in advance for a page, by product.
+        /// </summary>
+        public void PreSetProductSkus(List<ProductSku> skus)
+        {
+            foreach (var group in skus.GroupBy(x => x.ProductId))
+            {
+                _skus[group.Key] = group.ToList();
+            }
+        }
+
+        /// <summary>
+        /// Loads the product's SKUs unless they were set in advance.
+        /// </summary>
+        public async Task MapSkusAsync(Product product)
+        {
+            if (!_skus.ContainsKey(product.Id))
+            {
+                _skus[product.Id] = await _productSkuRepository.GetListAsync(x => x.ProductId == product.Id).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Fills the names and, when asked, the SKUs loaded through <see cref="MapSkusAsync"/> or <see cref="PreSetProductSkus"/>.
+        /// </summary>
+        public async Task MapAsync(ProductDto dto, bool includeSkus)
+        {
+            await MapAsync(dto).ConfigureAwait(false);
+            if (includeSkus && _skus.TryGetValue(dto.Id, out var skus))
+            {
+                dto.Skus = _objectMapper.Map<List<ProductSku>, List<ProductSkuDto>>(skus);
             }
         }
 

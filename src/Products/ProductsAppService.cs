@@ -467,8 +467,6 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
         DirectoryHelper.CreateIfNotExists(tempFolder);
         var fileName = Path.Combine(tempFolder, Clock.Now.ToString("yyyy-MM-dd HH:mm:ss").Replace("-", "").Replace(":", "").Replace(" ", ""));
         FileHelper.DeleteIfExists(fileName);
-        // Set EPPlus Noncommercial
-        ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
         using (ExcelPackage package = new ExcelPackage())
         {
             // 添加一个工作表
@@ -525,7 +523,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
                 worksheet.Cells[i + 1 + 1, 10].Value = (productsWithForm.Stock?.TotalQuantity ?? 0.00M) + " " + productsWithForm.Product.Unit;
                 worksheet.Cells[i + 1 + 1, 10].Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
             }
-            await package.SaveAsAsync(new FileInfo(fileName)).ConfigureAwait(false);
+            package.SaveAs(new FileInfo(fileName));
         }
 
         var content = await File.ReadAllBytesAsync(fileName).ConfigureAwait(false);
@@ -664,12 +662,10 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
         try
         {
             File.Copy(templeteFilePath, tempPath);
-            // Set EPPlus Noncommercial
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
             using (var package = new ExcelPackage(new FileInfo(templeteFilePath)))
             {
                 await SetSparepartsToExcel(package, query);
-                await package.SaveAsAsync(new FileInfo(tempPath)).ConfigureAwait(false);
+                package.SaveAs(new FileInfo(tempPath));
             }
         }
         catch (Exception ex)
@@ -693,7 +689,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
     /// <returns></returns>
     private async Task SetSparepartsToExcel(ExcelPackage package, List<Product> items, int start = 3)
     {
-        var worksheet = package.Workbook.Worksheets[0];
+        var worksheet = package.Workbook.Worksheets[1];
         // 修改Sheet名称
         worksheet.Name = "产品数据";
         List<NameValue> categories = new List<NameValue>();

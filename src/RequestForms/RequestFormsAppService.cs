@@ -5,21 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using AutoMapper.Internal;
-using Jalrinix.Abp.Trees.Extensions;
-using Jalrinix.AbpFlowable.Core;
 using Jalrinix.AbpFlowable.ProcessInstances;
 using Jalrinix.AbpFlowable.ProcessInstances.Dtos;
 using Jalrinix.AbpFlowable.ProcessTasks.Dtos;
-using Jalrinix.Basals.AppConsts.FlowAbles;
 using Jalrinix.Basals.Workflows;
-using Jalrinix.SparePartManagement.Options;
 using Jalrinix.SparePartManagement.Products;
-using Jalrinix.SparePartManagement.RequestFormItems;
-using Jalrinix.SparePartManagement.RequestForms.Items;
-using Jalrinix.SparePartManagement.Rooms;
 using Jalrinix.SparePartManagement.Shared;
-using Jalrinix.SparePartManagement.StatisticEvents;
-using Jalrinix.SparePartManagement.WorkflowUsers;
 using Jalrinix.SparePartManagement.Workflows;
 using Jalrinix.SparePartManagement.Inventories;
 using Microsoft.AspNetCore.Authorization;
@@ -27,6 +18,7 @@ using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Authorization;
 using Volo.Abp.Content;
+using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Threading;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Caching.Distributed;
@@ -34,29 +26,10 @@ using Volo.Abp.Caching;
 using MiniExcelLibs;
 using Volo.Abp.Users;
 using Volo.Abp.Uow;
-using DataPipeline.Application.Contracts.BasicFramework.BasicData;
-using DataPipeline.Application.Contracts.Common.Dtos;
-using DataPipeline.Application.Contracts.IServices.Basics.Helper;
-using Jalrinix.AbpExtensions.Files.Extensions;
 using Jalrinix.AbpExtensions.Users.Extensions;
-using Jalrinix.AbpFlowable.ProcessBusiness;
-using Jalrinix.AbpFlowable.ProcessBusiness.Dtos;
-using Jalrinix.AbpFlowable.Repositories;
-using Jalrinix.SparePartManagement.TransitItems;
-using Jalrinix.SparePartManagement.UserShelfs;
 using Jalrinix.SparePartManagement.Suppliers;
-using Jalrinix.SparePartManagement.TransitConfigs;
 using Jalrizo.Shared.Identity.Users;
-using Jalrinix.SparePartManagement.CentralWarehouse;
-using Jalrinix.SparePartManagement.Departments;
-using Jalrinix.SparePartManagement.ProductUsers;
-using Jalrinix.SparePartManagement.RequestForms.HisQuery;
 using Jalrinix.Utility.Enums;
-using Jalrinix.WorkOrder.Application.Contracts.AbpFlowable.ProcessBusiness;
-using Jalrinix.WorkOrder.Application.Contracts.Consts;
-using Jalrinix.WorkOrder.Application.Contracts.Order;
-using Jalrinix.WorkOrder.Application.Contracts.Order.Detail;
-using Jalrinix.WorkOrder.Application.Contracts.Order.Process;
 using Volo.Abp.Json;
 using Volo.Abp.ObjectMapping;
 using System.Linq.Expressions;
@@ -214,6 +187,7 @@ namespace Jalrinix.SparePartManagement.RequestForms
                 if (CurrentUser.GetId() == entity.CreatorId.Value)
                 {
                     await _requestFormRepository.DeleteAsync(id).ConfigureAwait(false);
+                    return;
                 }
             }
 
@@ -408,6 +382,7 @@ namespace Jalrinix.SparePartManagement.RequestForms
             await CheckPolicyByActionAsync(entity.FormType, 2).ConfigureAwait(false);
             
             await _requestFormRepository.EnsureCollectionLoadedAsync(entity, x => x.Items).ConfigureAwait(false);
+            await _requestFormRepository.EnsureCollectionLoadedAsync(entity, x => x.Attachments).ConfigureAwait(false);
 
             ObjectMapper.Map(input, entity);
 

@@ -2,14 +2,12 @@ using AutoMapper.QueryableExtensions;
 using DataPipeline.Application.Contracts.Users;
 using Jalrinix.AbpExtensions.Core.Extensions;
 using Jalrinix.SparePartManagement;
-using Jalrinix.SparePartManagement.Attachments;
 using Jalrinix.SparePartManagement.DirectScraps;
 using Jalrinix.SparePartManagement.ProductSkus;
 using Jalrinix.SparePartManagement.Products;
 using Jalrinix.SparePartManagement.StoreForms;
 using Jalrinix.SparePartManagement.StoreRoomAreas;
 using Jalrinix.SparePartManagement.StoreRooms;
-using Jalrinix.SparePartManagement.Tasks;
 using Jalrinix.SparePartManagement.Units;
 using Jalrinix.SparePartManagement.Workflows;
 using Jalrizo.Shared.Identity.Users;
@@ -61,12 +59,18 @@ namespace Jalrinix.SparePartManagement.Scrap
                 ReturnInStoreFormId = dto.ReturnInStoreFormId
             };
             // Each item gets its own new id and is tied to the request's id, which already exists
-            // in memory before either row is inserted.
+            // in memory before either row is inserted; product, room and location come from its SKU.
+            var skuIds = dto.Items.Select(x => x.ProductSkuId).ToList();
+            var skus = (await _productSkuRepository.GetListAsync(x => skuIds.Contains(x.Id))).ToDictionary(x => x.Id);
             List<DirectScrapItem> _items = dto.Items.Select(x =>
             {
                 return new DirectScrapItem(GuidGenerator.Create())
                 {
                     ProductSkuId = x.ProductSkuId,
+                    ProductId = skus[x.ProductSkuId].ProductId,
+                    RoomId = skus[x.ProductSkuId].RoomId,
+                    ShelfId = skus[x.ProductSkuId].ShelfId ?? x.ShelfId,
+                    StoreFormId = x.ReturnInStoreFormId ?? dto.ReturnInStoreFormId,
                     Money = x.Money,
                     DirectScrapId = _directScrap.Id,
                     Num = x.Num,
@@ -238,7 +242,8 @@ namespace Jalrinix.SparePartManagement.Scrap
                 isReturnedMaterial,
                 input.CreatorId,
                 input.AssetCodes,
-                input.DeviceId);
+                input.DeviceId,
+                false);
 
             var items = await _storeFormARepository.GetListAsync(
                 input.FilterText,
@@ -259,7 +264,8 @@ namespace Jalrinix.SparePartManagement.Scrap
                 false,
                 input.Sorting,
                 input.MaxResultCount,
-                input.SkipCount);
+                input.SkipCount,
+                loadDetails: true);
 
             var result = new PagedResultDto<ScrapStoreFormDto>()
             {

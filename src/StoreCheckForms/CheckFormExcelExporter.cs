@@ -1,3 +1,4 @@
+using Jalrinix.AbpExtensions.Core.Files;
 using Jalrinix.AbpExtensions.EpPlus;
 using Jalrinix.SparePartManagement.Suppliers;
 using Jalrinix.SparePartManagement.ProductFactories;
@@ -25,9 +26,6 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
             IHostEnvironment hostEnvironment)
             : base(hostEnvironment)
         {
-            // This sets EPPlus's static license context, which affects the whole process, not just
-            // this instance.
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
             LazyServiceProvider = lazyServiceProvider;
         }
 

@@ -1,6 +1,4 @@
-using Jalrinix.Basals.WorkStations;
 using Jalrinix.SparePartManagement.RequestForms;
-using Jalrinix.SparePartManagement.Stores;
 using Jalrinix.WorkOrder.Orders;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

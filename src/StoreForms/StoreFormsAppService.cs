@@ -823,14 +823,12 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
         {
             File.Copy(templatePath, tempPath);
 
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
-
             //读取excel并修改后写入临时文件
             using (var package = new ExcelPackage(new FileInfo(templatePath)))
             {
                 await SetStoreRoomsAndAreasToExcel(package).ConfigureAwait(false);
                 //使用临时路径写入
-                await package.SaveAsAsync(new FileInfo(tempPath)).ConfigureAwait(false);
+                package.SaveAs(new FileInfo(tempPath));
             }
         }
         catch (Exception ex)
@@ -1079,14 +1077,12 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
         {
             File.Copy(templatePath, tempPath);
 
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
-
             //读取excel并修改后写入临时文件
             using (var package = new ExcelPackage(new FileInfo(templatePath)))
             {
                 await SetProductStoreFromsToExcel(package, input).ConfigureAwait(false);
                 //使用临时路径写入
-                await package.SaveAsAsync(new FileInfo(tempPath)).ConfigureAwait(false);
+                package.SaveAs(new FileInfo(tempPath));
             }
         }
         catch (Exception ex)
@@ -1108,14 +1104,14 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
     {
         var items = await _storeFormRepository
             .GetListByProductAsync(input.ProductId, input.OperateBeginTime, input.OperateEndTime, loadDetails: true).ConfigureAwait(false);
-        ExcelWorksheet worksheet = package.Workbook.Worksheets[0];
+        ExcelWorksheet worksheet = package.Workbook.Worksheets[1];
 
         var unitsDic = (await _unitRepository.GetQueryableAsync().ConfigureAwait(false)).ToDictionary(x => x.Id, x => x);
         for (int i = 0; i < items.Count; i++)
         {
             var item = items[i].Form;
             var storeItem = item.Items.First(x => x.ProductId == input.ProductId);
-            string unitName = storeItem.Product.Unit.ToString();
+            string unitName = storeItem.Product.Unit?.ToString();
             Guid.TryParse(storeItem.Product.Unit, out Guid unitId);
             if (unitsDic.ContainsKey(unitId))
             {

@@ -1,22 +1,9 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
-using DataPipeline.Application.Contracts.RawHtmlDatas;
-using Jalrinix.AbpExtensions.Users.Abstractions;
-using Jalrinix.HdTargetWork.Application.Contracts.Forms;
-using Jalrinix.Models.AppService;
-using Jalrinix.Models.Core.Files;
-using Jalrinix.SparePartManagement.Application.Contracts;
-using Jalrinix.SparePartManagement.Brandses;
-using Jalrinix.SparePartManagement.Categorys;
-using Jalrinix.SparePartManagement.Factorys;
 using Jalrinix.SparePartManagement.ProductSkus;
 using Jalrinix.SparePartManagement.Products;
-using Jalrinix.SparePartManagement.ProductStoreFroms;
-using Jalrinix.SparePartManagement.SpareParts;
 using Jalrinix.SparePartManagement.StoreForms;
 using Jalrinix.SparePartManagement.StoreStatistic;
-using Jalrinix.SparePartManagement.StoreStatistics;
-using Jalrinix.SparePartManagement.Storehouses;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using NPOI.Util;
@@ -41,27 +28,27 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
 
         // Each part id filter narrows the same query with AND. If two of them are set with
         // different ids, no SKU matches and every total stays zero.
-        var skus = await newBaseHelper.GetEfCoreQueryableAsync<ProductSku>();
+        var skus = await _productSkuRepository.GetQueryableAsync();
 
         if (!input.spare1Id.IsNullOrEmpty())
         {
-            skus = skus.Where(x => x.productId == input.spare1Id);
+            skus = skus.Where(x => x.ProductId == Guid.Parse(input.spare1Id));
         }
         if (!input.spare2Id.IsNullOrEmpty())
         {
-            skus = skus.Where(x => x.productId == input.spare2Id);
+            skus = skus.Where(x => x.ProductId == Guid.Parse(input.spare2Id));
         }
         if (!input.spare3Id.IsNullOrEmpty())
         {
-            skus = skus.Where(x => x.productId == input.spare3Id);
+            skus = skus.Where(x => x.ProductId == Guid.Parse(input.spare3Id));
         }
 
-        var q = (await _storeFormProductSkuSnapshootRepository.GetQueryableAsync())
+        var q = (await _productSkuSnapshootRepository.GetQueryableAsync())
                     .Where(x => x.DiffValue != 0);
 
         if (input.StartTime != null)
         {
-            DateTime _start = input.StartTime!.Value;
+            DateTime _start = input.StartTime;
 
             // The SKUs are filtered by their own creation time as well as the movements. A SKU
             // created before the start date drops out of both the per-model totals and the plant
@@ -81,24 +68,18 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
             q = q.Where(x => x.CreationTime <= _end);
         }
 
-        if (!input.brandId.IsNullOrEmpty())
-        {
-            skus = skus.Where(x => x.brandId == input.brandId);
-            q = q.Where(x => x.brandId == input.brandId);
-        }
-
 
 
         // 按型号统计
-        foreach (var itemsku in skus)
+        foreach (var itemsku in skus.ToList())
         {
             // Each loop pass runs separate database queries against q for one SKU, so the cost
             // grows with the number of matching SKUs.
-            var query = q.Where(x => x.productSkuId == itemsku.Id);
+            var query = q.Where(x => x.ProductSkuId == itemsku.Id);
 
             if (input.StartTime != null)
             {
-                DateTime _start = input.StartTime!.Value;
+                DateTime _start = input.StartTime;
                 model.statisticTotal.DepartTotal += query.Where(x => x.DiffValue < 0 && x.CreationTime >= _start)
                                                     .Sum(x => x.DiffValue);
                 model.statisticTotal.ReceivedTotal += query.Where(x => x.DiffValue > 0 && x.CreationTime >= _start)
@@ -124,12 +105,12 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
         // filters that are already applied.
         var qq = (from sku in skus
                   from skusnap in q
-                  where skusnap.productSkuId == sku.Id
+                  where skusnap.ProductSkuId == sku.Id
                   select new { sku, skusnap }).ToList();
 
         if (input.StartTime != null && input.EndTime != null)
         {
-            DateTime _start = input.StartTime!.Value;
+            DateTime _start = input.StartTime;
             DateTime _end = input.EndTime!.Value.AddDays(1);
             qq = qq.Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end).ToList();
         }

@@ -2,20 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Jalrinix.Basals.BaseDatas;
-using Jalrinix.SparePartManagement.Consts;
-using Jalrinix.SparePartManagement.Exceptions;
-using Jalrinix.SparePartManagement.Helpers;
 using Jalrinix.SparePartManagement.Permissions;
 using Jalrinix.SparePartManagement.ProductCategories;
-using Jalrinix.SparePartManagement.ProductCategories.Dto;
 using Jalrinix.SparePartManagement.ProductSkus;
-using Jalrinix.SparePartManagement.ProductSpecifications;
 using Jalrinix.SparePartManagement.Products;
 using Jalrinix.SparePartManagement.RequestForms;
 using Jalrinix.SparePartManagement.StoreForms;
-using Jalrinix.SparePartManagement.StoreForms.Dto;
 using Jalrinix.SparePartManagement.StoreRooms;
-using Jalrinix.SparePartManagement.StoreRooms.Dto;
 using Jalrinix.SparePartManagement.Units;
 using Jalrinix.Utility.Enums;
 using Microsoft.Extensions.Logging;
@@ -28,7 +21,7 @@ using DataPipeline.Application.Contracts.Users;
 namespace Jalrinix.SparePartManagement.StoreStatistic
 {
 
-    public class StoreStatisticAppService : SparePartManagementAppService, IStoreStatisticAppService
+    public partial class StoreStatisticAppService : SparePartManagementAppService, IStoreStatisticAppService
     {
         private readonly IRepository<RequestForm> _requestformRepository;
         private readonly IRepository<StoreForm> _storeformRepository;
@@ -108,15 +101,15 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
             var orgLookUp = await _hdOrganizationUnitLookupAppService.GetLookAsync();
             var roomList2 = await _roomRepository.GetListAsync(x => true); // 库房列表
 
-            var skuQuery = await _productSkuRepository.GetQueryableAsync();
+            var skuQuery = await _productSkuRepository.WithDetailsAsync(x => x.Product);
             var skuSnapshotQuery = await _productSkuSnapshootRepository.GetQueryableAsync();
             // Only the snapshot query runs in the database. The window is inclusive at both ends,
             // BeginTime <= CreationTime <= EndTime. An empty window gives empty lists in all three
             // groupings and never an error, since every later step only iterates the groups that
             // exist.
             var skuSnapshot = (from sku in skuQuery
-                               join skusnap in skuSnapshotQuery on sku.Id equals skusnap.ProductSkuID
-                               where skusnap.CreationTime >= input.BeginTime && skusnap.CreationTime <= input.EndTime
+                               join skusnap in skuSnapshotQuery on sku.Id equals skusnap.ProductSkuId
+                               where skusnap.CreationTime >= input.StartTime && skusnap.CreationTime <= input.EndTime
                                orderby skusnap.CreationTime
                                select new { sku, skusnap }).ToList();
 
@@ -139,15 +132,15 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                              GroupCount = t.Value.Count,
                              GroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue >= 0),
 
-                             Id = first.sku.StoreRoomID,
-                             ProductCategiryTitle = productCategorys.FirstOrDefault(c => c.Id == first.sku.ProductID)?.Title,
+                             Id = first.sku.RoomId,
+                             ProductCategiryTitle = productCategorys.FirstOrDefault(c => c.Id == first.sku.Product.ProductCategoryId)?.Name,
                              ProductSkuID = t.Key,
                              UnitTitle = first.skusnap.UnitTitle,
                              ProductSkuName = first.skusnap.ProductSkuName,
                              ProductSkuTitle = first.sku.ProductSpSkuList,
                              StoreRoomAreaTitle = first.skusnap.ByAreaID,
                              minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
-                             StoreRoomTitle = roomList2.FirstOrDefault(x => x.Id == first.sku.StoreRoomID)?.Title ?? "库房",
+                             StoreRoomTitle = roomList2.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
                              maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
                              minNumber = t.Value.Min(x => x.skusnap.CreationTime),
                              MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
@@ -163,7 +156,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
             var dataRoom = roomData.Select(i => new RoomGroupUse()
             {
                 RoomName = i.Key.StoreRoomTitle,
-                RoomAreaName = roomList.FirstOrDefault(x => x.Id.ToString() == i.Key.StoreRoomAreaTitle)?.Title,
+                RoomAreaName = roomList.FirstOrDefault(x => x.Id.ToString() == i.Key.StoreRoomAreaTitle)?.Name,
                 RoomAreaCode = roomList.FirstOrDefault(x => x.Id.ToString() == i.Key.StoreRoomAreaTitle)?.Code,
                 Data = i.OrderBy(x => x.ProductCategiryTitle).ToList(),
             });
@@ -191,15 +184,15 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                                   GroupCount = t.Value.Count,
                                   GroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue >= 0),
 
-                                  Id = first.sku.StoreRoomID,
-                                  ProductCategiryTitle = productCategorys.FirstOrDefault(c => c.Id == first.sku.ProductID)?.Title,
+                                  Id = first.sku.RoomId,
+                                  ProductCategiryTitle = productCategorys.FirstOrDefault(c => c.Id == first.sku.Product.ProductCategoryId)?.Name,
                                   ProductSkuID = t.Key,
                                   UnitTitle = first.skusnap.UnitTitle,
                                   ProductSkuName = first.skusnap.ProductSkuName,
                                   ProductSkuTitle = first.sku.ProductSpSkuList,
                                   StoreRoomAreaTitle = first.skusnap.ByAreaID,
                                   minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
-                                  StoreRoomTitle = roomList2.FirstOrDefault(x => x.Id == first.sku.StoreRoomID)?.Title ?? "库房",
+                                  StoreRoomTitle = roomList2.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
                                   maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
                                   minNumber = t.Value.Min(x => x.skusnap.CreationTime),
                                   MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
@@ -236,7 +229,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                                   GroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue >= 0),
 
                                   Id = userGroup.Key,
-                                  ProductCategiryTitle = productCategorys.FirstOrDefault(x => x.Id == first.sku.ProductID)?.Title,
+                                  ProductCategiryTitle = productCategorys.FirstOrDefault(x => x.Id == first.sku.Product.ProductCategoryId)?.Name,
                                   ProductSkuID = t.Key,
                                   UnitTitle = first.skusnap.UnitTitle,
                                   ProductSkuName = first.skusnap.ProductSkuName,

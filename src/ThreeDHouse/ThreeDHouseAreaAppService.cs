@@ -12,6 +12,7 @@ using Jalrinix.SparePartManagement.ThreeDHouse.Dtos;
 using Volo.Abp;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Entities;
+using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Json;
 using Volo.Abp.Linq;
 using Volo.Abp.Uow;
@@ -192,9 +193,8 @@ public class ThreeDHouseAreaAppService : CrudAppService<ThreeDHouseArea, ThreeDH
             }
         }
 
-        // This tests entity.Stores, filled by the base mapping, not createInput.Stores; the loop
-        // below only runs when that collection is not empty.
-        if (!entity.Stores.IsNullOrEmpty())
+        // The base mapping leaves Stores empty; the stores, groups and bins of the input are built here.
+        if (!createInput.Stores.IsNullOrEmpty())
         {
             foreach (var store in createInput.Stores)
             {

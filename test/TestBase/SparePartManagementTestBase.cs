@@ -44,7 +44,7 @@ public abstract class SparePartManagementTestBase(SparePartManagementTestFixture
     protected async Task<TResult> WithUnitOfWorkAsync<TResult>(Func<IServiceProvider, Task<TResult>> action)
     {
         using var scope = App.Services.CreateScope();
-        using var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWorkManager>().Begin();
+        using var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWorkManager>().Begin(isTransactional: true);
         var result = await action(scope.ServiceProvider);
         await uow.CompleteAsync();
         return result;

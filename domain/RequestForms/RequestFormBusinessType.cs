@@ -1,0 +1,8 @@
+using System.ComponentModel;
+
+namespace Jalrinix.SparePartManagement.RequestForms;
+
+public enum RequestFormBusinessType
+{
+    [Description("设备维修")] DeviceMaintenance = 0
+}

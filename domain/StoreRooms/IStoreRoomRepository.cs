@@ -1,0 +1,8 @@
+using System;
+using Volo.Abp.Domain.Repositories;
+
+namespace Jalrinix.SparePartManagement.StoreRooms;
+
+public interface IStoreRoomRepository : IRepository<StoreRoom, Guid>
+{
+}

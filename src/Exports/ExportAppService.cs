@@ -1,0 +1,8 @@
+namespace Jalrinix.SparePartManagement.Exports;
+
+/// <summary>
+/// Logger category of the export and statistic services (StoreStatisticAppService logs under it).
+/// </summary>
+public sealed class ExportAppService
+{
+}

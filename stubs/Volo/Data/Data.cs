@@ -1,0 +1,89 @@
+// Stand-in for Volo.Abp.Data + Volo.Abp.ObjectExtending (not served): data filters switchable per async flow, extra properties.
+using System.Collections.Concurrent;
+using System.Text.Json;
+using Volo.Abp.DependencyInjection;
+
+namespace Volo.Abp.Data;
+
+public interface IDataFilter
+{
+    IDisposable Enable<TFilter>() where TFilter : class;
+    IDisposable Disable<TFilter>() where TFilter : class;
+    bool IsEnabled<TFilter>() where TFilter : class;
+}
+
+/// <summary>Every filter is enabled unless disabled in the current async flow.</summary>
+public class DataFilter : IDataFilter, ISingletonDependency
+{
+    private static readonly ConcurrentDictionary<Type, AsyncLocal<bool?>> States = new();
+
+    public IDisposable Enable<TFilter>() where TFilter : class => Set(typeof(TFilter), true);
+    public IDisposable Disable<TFilter>() where TFilter : class => Set(typeof(TFilter), false);
+    public bool IsEnabled<TFilter>() where TFilter : class => States.GetOrAdd(typeof(TFilter), _ => new()).Value ?? true;
+
+    private static IDisposable Set(Type filterType, bool enabled)
+    {
+        var state = States.GetOrAdd(filterType, _ => new());
+        var previous = state.Value;
+        state.Value = enabled;
+        return new DisposeAction(() => state.Value = previous);
+    }
+}
+
+public class ExtraPropertyDictionary : Dictionary<string, object?>
+{
+    public ExtraPropertyDictionary() { }
+    public ExtraPropertyDictionary(IDictionary<string, object?> dictionary) : base(dictionary) { }
+
+    /// <summary>Reads the JSON object text that EF Core stores (numbers, strings, booleans, null).</summary>
+    public static ExtraPropertyDictionary FromJson(string? json)
+    {
+        var result = new ExtraPropertyDictionary();
+        if (string.IsNullOrWhiteSpace(json)) return result;
+        foreach (var p in JsonDocument.Parse(json).RootElement.EnumerateObject())
+        {
+            result[p.Name] = p.Value.ValueKind switch
+            {
+                JsonValueKind.String => p.Value.GetString(),
+                JsonValueKind.Number => p.Value.TryGetInt64(out var l) ? l : p.Value.GetDecimal(),
+                JsonValueKind.True => true,
+                JsonValueKind.False => false,
+                JsonValueKind.Null => null,
+                _ => p.Value.GetRawText()
+            };
+        }
+        return result;
+    }
+
+    public string ToJson() => JsonSerializer.Serialize<Dictionary<string, object?>>(this);
+}
+
+public interface IHasExtraProperties
+{
+    ExtraPropertyDictionary ExtraProperties { get; }
+}
+
+public static class HasExtraPropertiesExtensions
+{
+    public static TSource SetProperty<TSource>(this TSource source, string name, object? value) where TSource : IHasExtraProperties
+    {
+        source.ExtraProperties[name] = value;
+        return source;
+    }
+
+    public static object? GetProperty(this IHasExtraProperties source, string name, object? defaultValue = null)
+        => source.ExtraProperties.TryGetValue(name, out var value) ? value : defaultValue;
+
+    public static TProperty GetProperty<TProperty>(this IHasExtraProperties source, string name, TProperty defaultValue = default!)
+    {
+        var value = source.GetProperty(name);
+        if (value == null) return defaultValue;
+        if (value is TProperty typed) return typed;
+        var target = Nullable.GetUnderlyingType(typeof(TProperty)) ?? typeof(TProperty);
+        return (TProperty)(target == typeof(Guid) ? Guid.Parse(value.ToString()!) : target.IsEnum ? Enum.Parse(target, value.ToString()!) : Convert.ChangeType(value, target));
+    }
+
+    public static bool HasProperty(this IHasExtraProperties source, string name) => source.ExtraProperties.ContainsKey(name);
+}
+
+public class AbpDbConcurrencyException(string message, Exception innerException) : AbpException(message, innerException);

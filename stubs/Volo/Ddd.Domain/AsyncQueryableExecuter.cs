@@ -1,0 +1,53 @@
+// Stand-in for Volo.Abp.Ddd.Domain's Volo.Abp.Linq (not served): IAsyncQueryableExecuter, over EF Core's async operators (plain LINQ for in-memory queryables).
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Query;
+using Volo.Abp.DependencyInjection;
+
+namespace Volo.Abp.Linq;
+
+public interface IAsyncQueryableExecuter
+{
+    Task<bool> AnyAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
+    Task<bool> AnyAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
+    Task<int> CountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
+    Task<int> CountAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
+    Task<long> LongCountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
+    Task<long> LongCountAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
+    Task<T> FirstAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
+    Task<T> FirstAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
+    Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
+    Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
+    Task<T?> SingleOrDefaultAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
+    Task<T?> SingleOrDefaultAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
+    Task<TResult> MaxAsync<T, TResult>(IQueryable<T> queryable, Expression<Func<T, TResult>> selector, CancellationToken cancellationToken = default);
+    Task<TResult> MinAsync<T, TResult>(IQueryable<T> queryable, Expression<Func<T, TResult>> selector, CancellationToken cancellationToken = default);
+    Task<decimal> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, decimal>> selector, CancellationToken cancellationToken = default);
+    Task<decimal?> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, decimal?>> selector, CancellationToken cancellationToken = default);
+    Task<int> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, int>> selector, CancellationToken cancellationToken = default);
+    Task<List<T>> ToListAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
+}
+
+public class AsyncQueryableExecuter : IAsyncQueryableExecuter, ISingletonDependency
+{
+    private static bool IsEf<T>(IQueryable<T> q) => q.Provider is IAsyncQueryProvider;
+
+    public Task<bool> AnyAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.AnyAsync(ct) : Task.FromResult(q.Any());
+    public Task<bool> AnyAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default) => IsEf(q) ? q.AnyAsync(p, ct) : Task.FromResult(q.Any(p));
+    public Task<int> CountAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.CountAsync(ct) : Task.FromResult(q.Count());
+    public Task<int> CountAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default) => IsEf(q) ? q.CountAsync(p, ct) : Task.FromResult(q.Count(p));
+    public Task<long> LongCountAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.LongCountAsync(ct) : Task.FromResult(q.LongCount());
+    public Task<long> LongCountAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default) => IsEf(q) ? q.LongCountAsync(p, ct) : Task.FromResult(q.LongCount(p));
+    public Task<T> FirstAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.FirstAsync(ct) : Task.FromResult(q.First());
+    public Task<T> FirstAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default) => IsEf(q) ? q.FirstAsync(p, ct) : Task.FromResult(q.First(p));
+    public Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.FirstOrDefaultAsync(ct) : Task.FromResult(q.FirstOrDefault());
+    public Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default) => IsEf(q) ? q.FirstOrDefaultAsync(p, ct) : Task.FromResult(q.FirstOrDefault(p));
+    public Task<T?> SingleOrDefaultAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.SingleOrDefaultAsync(ct) : Task.FromResult(q.SingleOrDefault());
+    public Task<T?> SingleOrDefaultAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default) => IsEf(q) ? q.SingleOrDefaultAsync(p, ct) : Task.FromResult(q.SingleOrDefault(p));
+    public Task<TResult> MaxAsync<T, TResult>(IQueryable<T> q, Expression<Func<T, TResult>> s, CancellationToken ct = default) => IsEf(q) ? q.MaxAsync(s, ct) : Task.FromResult(q.Max(s)!);
+    public Task<TResult> MinAsync<T, TResult>(IQueryable<T> q, Expression<Func<T, TResult>> s, CancellationToken ct = default) => IsEf(q) ? q.MinAsync(s, ct) : Task.FromResult(q.Min(s)!);
+    public Task<decimal> SumAsync<T>(IQueryable<T> q, Expression<Func<T, decimal>> s, CancellationToken ct = default) => IsEf(q) ? q.SumAsync(s, ct) : Task.FromResult(q.Sum(s));
+    public Task<decimal?> SumAsync<T>(IQueryable<T> q, Expression<Func<T, decimal?>> s, CancellationToken ct = default) => IsEf(q) ? q.SumAsync(s, ct) : Task.FromResult(q.Sum(s));
+    public Task<int> SumAsync<T>(IQueryable<T> q, Expression<Func<T, int>> s, CancellationToken ct = default) => IsEf(q) ? q.SumAsync(s, ct) : Task.FromResult(q.Sum(s));
+    public Task<List<T>> ToListAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.ToListAsync(ct) : Task.FromResult(q.ToList());
+}

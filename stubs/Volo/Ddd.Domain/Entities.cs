@@ -1,0 +1,123 @@
+// Stand-in for Volo.Abp.Ddd.Domain (not served): entity and aggregate-root bases, EntityHelper, EntityNotFoundException.
+using System.ComponentModel.DataAnnotations;
+using System.Linq.Expressions;
+using System.Reflection;
+using Volo.Abp.Data;
+using Volo.Abp.MultiTenancy;
+
+namespace Volo.Abp.Domain.Entities;
+
+public interface IEntity
+{
+    object?[] GetKeys();
+}
+
+public interface IEntity<TKey> : IEntity
+{
+    TKey Id { get; }
+}
+
+public interface IAggregateRoot : IEntity { }
+public interface IAggregateRoot<TKey> : IEntity<TKey>, IAggregateRoot { }
+
+public interface IHasConcurrencyStamp
+{
+    string ConcurrencyStamp { get; set; }
+}
+
+[Serializable]
+public abstract class Entity : IEntity
+{
+    public abstract object?[] GetKeys();
+    public override string ToString() => $"[ENTITY: {GetType().Name}] Keys = {string.Join(", ", GetKeys())}";
+}
+
+[Serializable]
+public abstract class Entity<TKey> : Entity, IEntity<TKey>
+{
+    public virtual TKey Id { get; protected set; } = default!;
+
+    protected Entity() { }
+    protected Entity(TKey id) { Id = id; }
+
+    public override object?[] GetKeys() => [Id];
+    public override string ToString() => $"[ENTITY: {GetType().Name}] Id = {Id}";
+}
+
+[Serializable]
+public abstract class AggregateRoot : Entity, IAggregateRoot, IHasExtraProperties, IHasConcurrencyStamp
+{
+    public virtual ExtraPropertyDictionary ExtraProperties { get; protected set; } = new();
+
+    [ConcurrencyCheck, StringLength(40)]
+    public virtual string ConcurrencyStamp { get; set; } = Guid.NewGuid().ToString("N");
+}
+
+[Serializable]
+public abstract class AggregateRoot<TKey> : Entity<TKey>, IAggregateRoot<TKey>, IHasExtraProperties, IHasConcurrencyStamp
+{
+    public virtual ExtraPropertyDictionary ExtraProperties { get; protected set; } = new();
+
+    [ConcurrencyCheck, StringLength(40)]
+    public virtual string ConcurrencyStamp { get; set; } = Guid.NewGuid().ToString("N");
+
+    protected AggregateRoot() { }
+    protected AggregateRoot(TKey id) : base(id) { }
+}
+
+public class EntityNotFoundException : BusinessException
+{
+    public Type? EntityType { get; set; }
+    public object? Id { get; set; }
+
+    public EntityNotFoundException() { }
+
+    public EntityNotFoundException(Type entityType, object? id = null, Exception? innerException = null)
+        : base("Volo.Abp.Domain:EntityNotFound",
+            id == null ? $"There is no such an entity given id. Entity type: {entityType.FullName}"
+                       : $"There is no such an entity. Entity type: {entityType.FullName}, id: {id}", null, innerException)
+    {
+        EntityType = entityType;
+        Id = id;
+    }
+
+    public EntityNotFoundException(string message) : base(message: message) { }
+}
+
+public static class EntityHelper
+{
+    public static bool IsEntity(Type type) => typeof(IEntity).IsAssignableFrom(type);
+
+    public static Type? FindPrimaryKeyType(Type entityType)
+        => entityType.GetInterfaces().Append(entityType)
+            .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntity<>))?.GetGenericArguments()[0];
+
+    public static Expression<Func<TEntity, bool>> CreateEqualityExpressionForId<TEntity, TKey>(TKey id) where TEntity : IEntity<TKey>
+    {
+        var parameter = Expression.Parameter(typeof(TEntity), "e");
+        var left = Expression.PropertyOrField(parameter, nameof(IEntity<TKey>.Id));
+        Expression<Func<TKey>> closure = () => id;
+        return Expression.Lambda<Func<TEntity, bool>>(Expression.Equal(left, Expression.Convert(closure.Body, left.Type)), parameter);
+    }
+
+    /// <summary>Sets the Id of the entity (through its non-public setter) when it still has the default value.</summary>
+    public static void TrySetId<TKey>(IEntity<TKey> entity, Func<TKey> idFactory, bool checkForDisableIdGenerationAttribute = false)
+    {
+        if (!EqualityComparer<TKey>.Default.Equals(entity.Id, default!)) return;
+        var property = entity.GetType().GetProperty(nameof(IEntity<TKey>.Id), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        if (property == null) return;
+        if (checkForDisableIdGenerationAttribute && property.IsDefined(typeof(DisableIdGenerationAttribute), true)) return;
+        property.GetSetMethod(true)?.Invoke(entity, [idFactory()]);
+    }
+
+    public static void TrySetTenantId(IEntity entity)
+    {
+        if (entity is IMultiTenant multiTenant)
+        {
+            ObjectHelper.TrySetProperty(multiTenant, x => x.TenantId, () => CurrentTenant.Instance?.Id);
+        }
+    }
+}
+
+[AttributeUsage(AttributeTargets.Property)]
+public class DisableIdGenerationAttribute : Attribute { }
