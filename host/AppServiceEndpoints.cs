@@ -110,7 +110,7 @@ public static class AppServiceEndpoints
     private static MethodInfo? FindMethod(Type type, string name, Dictionary<string, JsonElement> body)
     {
         return type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
-            .Where(m => m.DeclaringType != typeof(object) && !m.IsSpecialName && typeof(Task).IsAssignableFrom(m.ReturnType)
+            .Where(m => m.DeclaringType != typeof(object) && !m.IsSpecialName && m.DeclaringType != typeof(ApplicationService)
                         && (m.Name.Equals(name, StringComparison.OrdinalIgnoreCase) || m.Name.Equals(name + "Async", StringComparison.OrdinalIgnoreCase))
                         && m.GetCustomAttribute<RemoteServiceAttribute>()?.IsEnabled != false)
             .Where(m => body.Keys.All(k => m.GetParameters().Any(p => string.Equals(p.Name, k, StringComparison.OrdinalIgnoreCase)))
@@ -122,7 +122,12 @@ public static class AppServiceEndpoints
 
     private static async Task<object?> InvokeAsync(MethodInfo method, object service, object?[] arguments)
     {
-        var task = (Task)method.Invoke(service, arguments)!;
+        var returned = method.Invoke(service, arguments);
+        if (returned is not Task task)
+        {
+            return returned;
+        }
+
         await task;
         var resultProperty = task.GetType().GetProperty("Result");
         return resultProperty == null || resultProperty.PropertyType.Name == "VoidTaskResult" ? null : resultProperty.GetValue(task);

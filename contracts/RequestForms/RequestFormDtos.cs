@@ -55,9 +55,8 @@ public class RequestFormAttachmentDto
     public string FileType { get; set; }
 }
 
-public class RequestFormCreateDto
+public abstract class RequestFormEditDto
 {
-    public RequestFormType FormType { get; set; }
     public string Title { get; set; }
     public Guid? RoomId { get; set; }
     public Guid? ToRoomId { get; set; }
@@ -70,30 +69,22 @@ public class RequestFormCreateDto
     public string DockNo { get; set; }
     public DateTime? PlanUseTime { get; set; }
     public string Remark { get; set; }
+    /// <summary>更新时 null：附件不变</summary>
+    public List<RequestFormAttachmentDto> Attachments { get; set; }
+}
+
+public class RequestFormCreateDto : RequestFormEditDto
+{
+    public RequestFormType FormType { get; set; }
     public RequestFormBusinessType? BusinessType { get; set; }
     public string BusinessKey { get; set; }
     public string BusinessName { get; set; }
     public List<RequestFormItemCreateDto> Items { get; set; } = new();
-    public List<RequestFormAttachmentDto> Attachments { get; set; }
 }
 
-public class RequestFormUpdateDto
+public class RequestFormUpdateDto : RequestFormEditDto
 {
-    public string Title { get; set; }
-    public Guid? RoomId { get; set; }
-    public Guid? ToRoomId { get; set; }
-    public Guid? RequestUserId { get; set; }
-    public string RequestUserName { get; set; }
-    public DateTime? RequestDate { get; set; }
-    public Guid? RequestOrganizationUnitId { get; set; }
-    public string RequestOrganizationUnitName { get; set; }
-    public string UserPlace { get; set; }
-    public string DockNo { get; set; }
-    public DateTime? PlanUseTime { get; set; }
-    public string Remark { get; set; }
     public List<RequestFormItemUpdateDto> Items { get; set; } = new();
-    /// <summary>null：附件不变</summary>
-    public List<RequestFormAttachmentDto> Attachments { get; set; }
 }
 
 public class RequestFormItemCreateDto
@@ -143,29 +134,9 @@ public class GetRequestFormsInput : PagedAndSortedResultRequestDto
     public string BusinessKey { get; set; }
 }
 
-public class RequestFormExcelDownloadDto
+public class RequestFormExcelDownloadDto : GetRequestFormsInput
 {
     public string DownloadToken { get; set; }
-    public bool OnlyMyAuditing { get; set; }
-    public RequestFormType? FormType { get; set; }
-    public string FilterText { get; set; }
-    public string Title { get; set; }
-    public Guid? RoomId { get; set; }
-    public Guid? RequestUserId { get; set; }
-    public DateTime? RequestDateMin { get; set; }
-    public DateTime? RequestDateMax { get; set; }
-    public string RequestUserName { get; set; }
-    public RequestFormState? State { get; set; }
-    public Guid? ToRoomId { get; set; }
-    public string Code { get; set; }
-    public Guid? RequestOrganizationUnitId { get; set; }
-    public string RequestOrganizationUnitName { get; set; }
-    public string UserPlace { get; set; }
-    public string CancelRemark { get; set; }
-    public string DockNo { get; set; }
-    public DateTime? PlanUseTimeMin { get; set; }
-    public DateTime? PlanUseTimeMax { get; set; }
-    public string Remark { get; set; }
 }
 
 public class RequestFormExcelDto

@@ -10,13 +10,13 @@ namespace Jalrinix.SparePartManagement.BusinessLinking;
 public class BusinessLink : CreationAuditedEntity<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; protected set; }
-    public string SourceId { get; protected set; }
+    public string? SourceId { get; protected set; }
     public BusinessLinkBusinessType SourceType { get; protected set; }
-    public string TargetId { get; protected set; }
+    public string? TargetId { get; protected set; }
     public BusinessLinkBusinessType TargetType { get; protected set; }
-    public string SourceBatch { get; protected set; }
-    public string SourceTitle { get; protected set; }
-    public string TargetBatch { get; protected set; }
+    public string? SourceBatch { get; protected set; }
+    public string? SourceTitle { get; protected set; }
+    public string? TargetBatch { get; protected set; }
 
     protected BusinessLink()
     {

@@ -5,23 +5,16 @@ using Volo.Abp.Domain.Services;
 
 namespace Jalrinix.SparePartManagement.BusinessLinking;
 
-public class BusinessLinkManager : DomainService, IBusinessLinkManager
+public class BusinessLinkManager(IRepository<BusinessLink, Guid> businessLinkRepository) : DomainService, IBusinessLinkManager
 {
-    private readonly IRepository<BusinessLink, Guid> _businessLinkRepository;
-
-    public BusinessLinkManager(IRepository<BusinessLink, Guid> businessLinkRepository)
-    {
-        _businessLinkRepository = businessLinkRepository;
-    }
-
     public virtual async Task CreateAsync(string sourceId, BusinessLinkBusinessType sourceType, string targetId,
         BusinessLinkBusinessType targetType, string sourceBatch, string sourceTitle, string targetBatch = null, Guid? tenantId = null)
     {
-        if (await _businessLinkRepository.AnyAsync(x => x.SourceId == sourceId && x.TargetId == targetId).ConfigureAwait(false))
+        if (await businessLinkRepository.AnyAsync(x => x.SourceId == sourceId && x.TargetId == targetId).ConfigureAwait(false))
         {
             return;
         }
-        await _businessLinkRepository.InsertAsync(new BusinessLink(GuidGenerator.Create(), sourceId, sourceType, targetId, targetType,
+        await businessLinkRepository.InsertAsync(new BusinessLink(GuidGenerator.Create(), sourceId, sourceType, targetId, targetType,
             sourceBatch, sourceTitle, targetBatch, tenantId ?? CurrentTenant.Id)).ConfigureAwait(false);
     }
 }

@@ -12,26 +12,26 @@ namespace Jalrinix.SparePartManagement.RequestForms;
 public class RequestForm : FullAuditedAggregateRoot<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; protected set; }
-    public string Code { get; set; }
-    public string Title { get; set; }
-    public string Batch { get; set; }
+    public string? Code { get; set; }
+    public string? Title { get; set; }
+    public string? Batch { get; set; }
     public RequestFormType FormType { get; set; }
     public RequestFormState State { get; set; }
     public Guid? RoomId { get; set; }
     public Guid? ToRoomId { get; set; }
     public Guid? RequestUserId { get; set; }
-    public string RequestUserName { get; set; }
+    public string? RequestUserName { get; set; }
     public DateTime? RequestDate { get; set; }
     public Guid? RequestOrganizationUnitId { get; set; }
-    public string RequestOrganizationUnitName { get; set; }
-    public string UserPlace { get; set; }
-    public string CancelRemark { get; set; }
-    public string DockNo { get; set; }
+    public string? RequestOrganizationUnitName { get; set; }
+    public string? UserPlace { get; set; }
+    public string? CancelRemark { get; set; }
+    public string? DockNo { get; set; }
     public DateTime? PlanUseTime { get; set; }
-    public string Remark { get; set; }
+    public string? Remark { get; set; }
     public RequestFormBusinessType? BusinessType { get; protected set; }
-    public string BusinessKey { get; protected set; }
-    public string BusinessName { get; protected set; }
+    public string? BusinessKey { get; protected set; }
+    public string? BusinessName { get; protected set; }
 
     public List<RequestFormItem> Items { get; protected set; } = new();
     public List<RequestFormAttachment> Attachments { get; protected set; } = new();

@@ -6,10 +6,10 @@ namespace Jalrinix.SparePartManagement.RequestForms;
 public class RequestFormAttachment : Entity
 {
     public Guid RequestFormId { get; protected set; }
-    public string FileToken { get; protected set; }
-    public string FileName { get; protected set; }
+    public string? FileToken { get; protected set; }
+    public string? FileName { get; protected set; }
     public long FileSize { get; protected set; }
-    public string FileType { get; protected set; }
+    public string? FileType { get; protected set; }
 
     protected RequestFormAttachment()
     {

@@ -16,8 +16,8 @@ public class RequestFormItem : Entity<Guid>, ISoftDelete
     public Guid? ToShelfId { get; set; }
     public decimal Num { get; set; }
     public decimal? Price { get; set; }
-    public string Remark { get; set; }
-    public string AssetCodes { get; set; }
+    public string? Remark { get; set; }
+    public string? AssetCodes { get; set; }
     public bool? IsMustReturned { get; set; }
 
     protected RequestFormItem()

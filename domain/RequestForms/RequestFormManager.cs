@@ -11,27 +11,10 @@ using Volo.Abp.Users;
 
 namespace Jalrinix.SparePartManagement.RequestForms;
 
-public class RequestFormManager : DomainService, IRequestFormManager
+public class RequestFormManager(IRequestFormRepository requestFormRepository, IStoreFormRepository storeFormRepository,
+    IStoreFormManager storeFormManager, IRepository<ProductSku, Guid> productSkuRepository, ICurrentUser currentUser, IDataFilter dataFilter)
+    : DomainService, IRequestFormManager
 {
-    private readonly IRequestFormRepository _requestFormRepository;
-    private readonly IStoreFormRepository _storeFormRepository;
-    private readonly IStoreFormManager _storeFormManager;
-    private readonly IRepository<ProductSku, Guid> _productSkuRepository;
-    private readonly ICurrentUser _currentUser;
-    private readonly IDataFilter _dataFilter;
-
-    public RequestFormManager(IRequestFormRepository requestFormRepository, IStoreFormRepository storeFormRepository,
-        IStoreFormManager storeFormManager, IRepository<ProductSku, Guid> productSkuRepository, ICurrentUser currentUser,
-        IDataFilter dataFilter)
-    {
-        _requestFormRepository = requestFormRepository;
-        _storeFormRepository = storeFormRepository;
-        _storeFormManager = storeFormManager;
-        _productSkuRepository = productSkuRepository;
-        _currentUser = currentUser;
-        _dataFilter = dataFilter;
-    }
-
     /// <summary>
     /// 批次号：类型前缀 + yyyyMMdd + 当天该类型序号（含已删除单据）
     /// </summary>
@@ -47,9 +30,9 @@ public class RequestFormManager : DomainService, IRequestFormManager
         };
         var today = Clock.Now.Date;
         long count;
-        using (_dataFilter.Disable<ISoftDelete>())
+        using (dataFilter.Disable<ISoftDelete>())
         {
-            count = await _requestFormRepository.CountAsync(x => x.FormType == formType && x.CreationTime >= today
+            count = await requestFormRepository.CountAsync(x => x.FormType == formType && x.CreationTime >= today
                 && x.CreationTime < today.AddDays(1)).ConfigureAwait(false);
         }
         return $"{prefix}{today:yyyyMMdd}{count + 1:D4}";
@@ -60,7 +43,7 @@ public class RequestFormManager : DomainService, IRequestFormManager
     /// </summary>
     public virtual async Task MoveAsync(RequestForm requestForm)
     {
-        await _requestFormRepository.EnsureCollectionLoadedAsync(requestForm, x => x.Items).ConfigureAwait(false);
+        await requestFormRepository.EnsureCollectionLoadedAsync(requestForm, x => x.Items).ConfigureAwait(false);
         var items = requestForm.Items.Where(x => x.ProductSkuId.HasValue && x.Num > 0).ToList();
         if (items.Count == 0 || items.Any(x => !x.ToRoomId.HasValue && !x.ToShelfId.HasValue))
         {
@@ -71,7 +54,7 @@ public class RequestFormManager : DomainService, IRequestFormManager
         var inForm = NewForm(requestForm, StoreFormType.TransferIn);
         foreach (var item in items)
         {
-            var sku = await _productSkuRepository.GetAsync(item.ProductSkuId.Value).ConfigureAwait(false);
+            var sku = await productSkuRepository.GetAsync(item.ProductSkuId.Value).ConfigureAwait(false);
             outForm.Items.Add(new StoreFormItem(GuidGenerator.Create())
             {
                 FormId = outForm.Id, ProductId = sku.ProductId, ProductSkuId = sku.Id, StoreRoomId = sku.RoomId,
@@ -86,13 +69,13 @@ public class RequestFormManager : DomainService, IRequestFormManager
 
         foreach (var form in new[] { outForm, inForm })
         {
-            form.Batch = await _storeFormManager.NextBatchAsync().ConfigureAwait(false);
-            await _storeFormRepository.InsertAsync(form, autoSave: true).ConfigureAwait(false);
-            await _storeFormManager.CreateAsync(form, syncSkuOutRoom: false).ConfigureAwait(false);
+            form.Batch = await storeFormManager.NextBatchAsync().ConfigureAwait(false);
+            await storeFormRepository.InsertAsync(form, autoSave: true).ConfigureAwait(false);
+            await storeFormManager.CreateAsync(form, syncSkuOutRoom: false).ConfigureAwait(false);
         }
 
         requestForm.State = RequestFormState.Completed;
-        await _requestFormRepository.UpdateAsync(requestForm, autoSave: true).ConfigureAwait(false);
+        await requestFormRepository.UpdateAsync(requestForm, autoSave: true).ConfigureAwait(false);
     }
 
     private StoreForm NewForm(RequestForm requestForm, StoreFormType formType)
@@ -102,10 +85,10 @@ public class RequestFormManager : DomainService, IRequestFormManager
             FormType = formType,
             Title = $"{requestForm.Title}-{formType.GetDescription()}",
             RequestFormId = requestForm.Id,
-            OperatorId = _currentUser.Id,
-            OperatorName = _currentUser.Name ?? _currentUser.UserName,
+            OperatorId = currentUser.Id,
+            OperatorName = currentUser.Name ?? currentUser.UserName,
             OperationTime = Clock.Now,
-            CreatorId = _currentUser.Id
+            CreatorId = currentUser.Id
         };
         ObjectHelper.TrySetProperty(form, x => x.TenantId, () => requestForm.TenantId);
         return form;

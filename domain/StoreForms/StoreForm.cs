@@ -19,8 +19,8 @@ public class StoreForm : AggregateRoot<Guid>, IMultiTenant, IHasCreationTime, IM
     public Guid? CreatorId { get; set; }
     public bool IsDeleted { get; set; }
 
-    public string Title { get; set; }
-    public string Batch { get; set; }
+    public string? Title { get; set; }
+    public string? Batch { get; set; }
     public StoreFormType FormType { get; set; }
     public StoreFormStatus Status { get; set; }
     public Guid? RequestFormId { get; set; }
@@ -28,11 +28,11 @@ public class StoreForm : AggregateRoot<Guid>, IMultiTenant, IHasCreationTime, IM
     public Guid? StoreFormId { get; set; }
     public Guid? StoreCheckFormId { get; set; }
     public Guid? OperatorId { get; set; }
-    public string OperatorName { get; set; }
+    public string? OperatorName { get; set; }
     public DateTime OperationTime { get; set; }
     public Guid? OrganizationUnitId { get; set; }
-    public string OrganizationUnitDisplay { get; set; }
-    public string Remark { get; set; }
+    public string? OrganizationUnitDisplay { get; set; }
+    public string? Remark { get; set; }
     public bool IsDraft { get; set; }
     public bool IsNeedReturn { get; set; }
     public bool IsReturned { get; set; }

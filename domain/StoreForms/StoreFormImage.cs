@@ -8,10 +8,10 @@ public class StoreFormImage : Entity, ISoftDelete
 {
     public bool IsDeleted { get; set; }
     public Guid StoreFormId { get; protected set; }
-    public string FileToken { get; protected set; }
-    public string FileName { get; protected set; }
+    public string? FileToken { get; protected set; }
+    public string? FileName { get; protected set; }
     public long? FileSize { get; protected set; }
-    public string FileContentType { get; protected set; }
+    public string? FileContentType { get; protected set; }
     public bool IsSignature { get; protected set; }
 
     protected StoreFormImage()

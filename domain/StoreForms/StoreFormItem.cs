@@ -20,13 +20,13 @@ public class StoreFormItem : Entity<Guid>, ISoftDelete
     public DateTime? ProductionDate { get; set; }
     public decimal Num { get; set; }
     public decimal? NumBefore { get; set; }
-    public string Remark { get; set; }
+    public string? Remark { get; set; }
     public bool? IsMustReturned { get; set; }
     public bool IsReturned { get; set; }
     public decimal ReturnedCount { get; protected set; }
     /// <summary>归还单明细所归还的出库单明细</summary>
     public Guid? StoreFormItemId { get; set; }
-    public string AssetCodes { get; set; }
+    public string? AssetCodes { get; set; }
 
     public Product Product { get; set; }
 

@@ -17,47 +17,13 @@ using Volo.Abp.Uow;
 
 namespace Jalrinix.SparePartManagement.StoreForms;
 
-public class StoreFormManager : DomainService, IStoreFormManager
+public class StoreFormManager(IStoreFormRepository storeFormRepository, IRepository<ProductSku, Guid> productSkuRepository,
+    IProductSkuManager productSkuManager, IProductStockRepository productStockRepository, IInventoryManager inventoryManager,
+    IRepository<StoreFormProductSkuSnapshoot, Guid> skuSnapshootRepository, IRepository<StoreFormProductSnapshoot, Guid> productSnapshootRepository,
+    IRepository<Product, Guid> productRepository, IRepository<ProductCategory, Guid> productCategoryRepository, IRepository<Unit, Guid> unitRepository,
+    IRepository<StoreRoom, Guid> storeRoomRepository, IRepository<StoreRoomArea, Guid> storeRoomAreaRepository,
+    IUnitOfWorkManager unitOfWorkManager, IDataFilter dataFilter) : DomainService, IStoreFormManager
 {
-    private readonly IStoreFormRepository _storeFormRepository;
-    private readonly IRepository<ProductSku, Guid> _productSkuRepository;
-    private readonly IProductSkuManager _productSkuManager;
-    private readonly IProductStockRepository _productStockRepository;
-    private readonly IInventoryManager _inventoryManager;
-    private readonly IRepository<StoreFormProductSkuSnapshoot, Guid> _skuSnapshootRepository;
-    private readonly IRepository<StoreFormProductSnapshoot, Guid> _productSnapshootRepository;
-    private readonly IRepository<Product, Guid> _productRepository;
-    private readonly IRepository<ProductCategory, Guid> _productCategoryRepository;
-    private readonly IRepository<Unit, Guid> _unitRepository;
-    private readonly IRepository<StoreRoom, Guid> _storeRoomRepository;
-    private readonly IRepository<StoreRoomArea, Guid> _storeRoomAreaRepository;
-    private readonly IUnitOfWorkManager _unitOfWorkManager;
-    private readonly IDataFilter _dataFilter;
-
-    public StoreFormManager(IStoreFormRepository storeFormRepository, IRepository<ProductSku, Guid> productSkuRepository,
-        IProductSkuManager productSkuManager, IProductStockRepository productStockRepository, IInventoryManager inventoryManager,
-        IRepository<StoreFormProductSkuSnapshoot, Guid> skuSnapshootRepository,
-        IRepository<StoreFormProductSnapshoot, Guid> productSnapshootRepository, IRepository<Product, Guid> productRepository,
-        IRepository<ProductCategory, Guid> productCategoryRepository, IRepository<Unit, Guid> unitRepository,
-        IRepository<StoreRoom, Guid> storeRoomRepository, IRepository<StoreRoomArea, Guid> storeRoomAreaRepository,
-        IUnitOfWorkManager unitOfWorkManager, IDataFilter dataFilter)
-    {
-        _storeFormRepository = storeFormRepository;
-        _productSkuRepository = productSkuRepository;
-        _productSkuManager = productSkuManager;
-        _productStockRepository = productStockRepository;
-        _inventoryManager = inventoryManager;
-        _skuSnapshootRepository = skuSnapshootRepository;
-        _productSnapshootRepository = productSnapshootRepository;
-        _productRepository = productRepository;
-        _productCategoryRepository = productCategoryRepository;
-        _unitRepository = unitRepository;
-        _storeRoomRepository = storeRoomRepository;
-        _storeRoomAreaRepository = storeRoomAreaRepository;
-        _unitOfWorkManager = unitOfWorkManager;
-        _dataFilter = dataFilter;
-    }
-
     /// <summary>
     /// 批次号：yyyyMMdd + 当天序号（含已删除单据）
     /// </summary>
@@ -65,16 +31,16 @@ public class StoreFormManager : DomainService, IStoreFormManager
     {
         var today = Clock.Now.Date;
         long count;
-        using (_dataFilter.Disable<ISoftDelete>())
+        using (dataFilter.Disable<ISoftDelete>())
         {
-            count = await _storeFormRepository.CountAsync(x => x.CreationTime >= today && x.CreationTime < today.AddDays(1)).ConfigureAwait(false);
+            count = await storeFormRepository.CountAsync(x => x.CreationTime >= today && x.CreationTime < today.AddDays(1)).ConfigureAwait(false);
         }
         return $"{today:yyyyMMdd}{count + 1:D4}";
     }
 
     public virtual async Task<StoreForm> CreateAsync(StoreForm form, bool syncSkuOutRoom)
     {
-        await _storeFormRepository.EnsureCollectionLoadedAsync(form, x => x.Items).ConfigureAwait(false);
+        await storeFormRepository.EnsureCollectionLoadedAsync(form, x => x.Items).ConfigureAwait(false);
         var direction = form.FormType.GetStockDirection();
         foreach (var item in form.Items)
         {
@@ -94,12 +60,12 @@ public class StoreFormManager : DomainService, IStoreFormManager
         {
             form.IsNeedReturn = form.Items.Any(x => x.IsMustReturned == true);
         }
-        return await _storeFormRepository.UpdateAsync(form, autoSave: true).ConfigureAwait(false);
+        return await storeFormRepository.UpdateAsync(form, autoSave: true).ConfigureAwait(false);
     }
 
     public virtual async Task CancelAsync(Guid id, Guid userId)
     {
-        var form = await _storeFormRepository.GetAsync(id).ConfigureAwait(false);
+        var form = await storeFormRepository.GetAsync(id).ConfigureAwait(false);
         if (form.IsDraft || form.IsInvalid)
         {
             throw new UserFriendlyException("草稿或已作废的单据不能作废！");
@@ -107,20 +73,20 @@ public class StoreFormManager : DomainService, IStoreFormManager
 
         foreach (var item in form.Items.Where(x => x.ProductSkuId.HasValue))
         {
-            var posted = await _skuSnapshootRepository.GetListAsync(x => x.StoreFormItemId == item.Id).ConfigureAwait(false);
+            var posted = await skuSnapshootRepository.GetListAsync(x => x.StoreFormItemId == item.Id).ConfigureAwait(false);
             var diff = -posted.Sum(x => x.DiffValue);
             if (diff == 0)
             {
                 continue;
             }
-            var sku = await _productSkuRepository.GetAsync(item.ProductSkuId.Value).ConfigureAwait(false);
+            var sku = await productSkuRepository.GetAsync(item.ProductSkuId.Value).ConfigureAwait(false);
             await PostAsync(form, item, sku, diff, false, userId).ConfigureAwait(false);
         }
 
         // 归还单作废：撤回原出库单明细的归还数量
         if (form.StoreFormId.HasValue)
         {
-            var outForm = await _storeFormRepository.FindAsync(form.StoreFormId.Value).ConfigureAwait(false);
+            var outForm = await storeFormRepository.FindAsync(form.StoreFormId.Value).ConfigureAwait(false);
             if (outForm != null)
             {
                 foreach (var item in form.Items.Where(x => x.StoreFormItemId.HasValue))
@@ -133,13 +99,13 @@ public class StoreFormManager : DomainService, IStoreFormManager
                 {
                     outForm.IsReturned = false;
                 }
-                await _storeFormRepository.UpdateAsync(outForm).ConfigureAwait(false);
+                await storeFormRepository.UpdateAsync(outForm).ConfigureAwait(false);
             }
         }
 
         form.IsInvalid = true;
         form.Status = StoreFormStatus.Invalid;
-        await _storeFormRepository.UpdateAsync(form, autoSave: true).ConfigureAwait(false);
+        await storeFormRepository.UpdateAsync(form, autoSave: true).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -149,7 +115,7 @@ public class StoreFormManager : DomainService, IStoreFormManager
     {
         if (item.StoreRoomId == Guid.Empty && item.ShelfId.HasValue)
         {
-            item.StoreRoomId = (await _storeRoomAreaRepository.GetAsync(item.ShelfId.Value).ConfigureAwait(false)).RoomId;
+            item.StoreRoomId = (await storeRoomAreaRepository.GetAsync(item.ShelfId.Value).ConfigureAwait(false)).RoomId;
         }
 
         if (form.FormType.IsInStore() || (form.FormType.IsCheckType() && !item.ProductSkuId.HasValue))
@@ -158,12 +124,12 @@ public class StoreFormManager : DomainService, IStoreFormManager
             {
                 throw new UserFriendlyException("请指定库位！");
             }
-            var sku = await _productSkuRepository.FirstOrDefaultAsync(x => x.ProductId == item.ProductId && x.RoomId == item.StoreRoomId
+            var sku = await productSkuRepository.FirstOrDefaultAsync(x => x.ProductId == item.ProductId && x.RoomId == item.StoreRoomId
                 && x.ShelfId == item.ShelfId && x.ProductionDate == item.ProductionDate).ConfigureAwait(false);
             if (sku == null)
             {
                 sku = new ProductSku(GuidGenerator.Create(), item.ProductId, item.StoreRoomId, item.ShelfId, item.ProductionDate, form.TenantId);
-                await _productSkuRepository.InsertAsync(sku, autoSave: true).ConfigureAwait(false);
+                await productSkuRepository.InsertAsync(sku, autoSave: true).ConfigureAwait(false);
             }
             item.ProductSkuId = sku.Id;
             return sku;
@@ -173,7 +139,7 @@ public class StoreFormManager : DomainService, IStoreFormManager
         {
             throw new UserFriendlyException("出库明细必须指定库存（SKU）！");
         }
-        var itemSku = await _productSkuRepository.GetAsync(item.ProductSkuId.Value).ConfigureAwait(false);
+        var itemSku = await productSkuRepository.GetAsync(item.ProductSkuId.Value).ConfigureAwait(false);
         if (syncSkuOutRoom || item.StoreRoomId == Guid.Empty)
         {
             item.StoreRoomId = itemSku.RoomId;
@@ -187,19 +153,19 @@ public class StoreFormManager : DomainService, IStoreFormManager
     /// </summary>
     protected virtual async Task PostAsync(StoreForm form, StoreFormItem item, ProductSku sku, decimal diff, bool isAccounOf, Guid? operatorId = null)
     {
-        var product = await _productRepository.GetAsync(item.ProductId, includeDetails: false).ConfigureAwait(false);
-        var productBefore = (await _productStockRepository.FindByProductIdAsync(item.ProductId).ConfigureAwait(false))?.TotalQuantity ?? 0;
+        var product = await productRepository.GetAsync(item.ProductId, includeDetails: false).ConfigureAwait(false);
+        var productBefore = (await productStockRepository.FindByProductIdAsync(item.ProductId).ConfigureAwait(false))?.TotalQuantity ?? 0;
         var before = sku.Num;
-        await _productSkuManager.ChangeStockAsync(sku, diff).ConfigureAwait(false);
-        await _productSkuRepository.UpdateAsync(sku).ConfigureAwait(false);
+        await productSkuManager.ChangeStockAsync(sku, diff).ConfigureAwait(false);
+        await productSkuRepository.UpdateAsync(sku).ConfigureAwait(false);
 
-        var room = await _storeRoomRepository.FindAsync(sku.RoomId, includeDetails: false).ConfigureAwait(false);
+        var room = await storeRoomRepository.FindAsync(sku.RoomId, includeDetails: false).ConfigureAwait(false);
         string unitTitle = product.Unit;
         if (Guid.TryParse(product.Unit, out var unitId))
         {
-            unitTitle = (await _unitRepository.FindAsync(unitId, includeDetails: false).ConfigureAwait(false))?.UnitName ?? unitTitle;
+            unitTitle = (await unitRepository.FindAsync(unitId, includeDetails: false).ConfigureAwait(false))?.UnitName ?? unitTitle;
         }
-        await _skuSnapshootRepository.InsertAsync(new StoreFormProductSkuSnapshoot(GuidGenerator.Create())
+        await skuSnapshootRepository.InsertAsync(new StoreFormProductSkuSnapshoot(GuidGenerator.Create())
         {
             TenantId = form.TenantId,
             ProductId = item.ProductId,
@@ -217,9 +183,9 @@ public class StoreFormManager : DomainService, IStoreFormManager
         }).ConfigureAwait(false);
 
         var category = product.ProductCategoryId.HasValue
-            ? await _productCategoryRepository.FindAsync(product.ProductCategoryId.Value, includeDetails: false).ConfigureAwait(false)
+            ? await productCategoryRepository.FindAsync(product.ProductCategoryId.Value, includeDetails: false).ConfigureAwait(false)
             : null;
-        await _productSnapshootRepository.InsertAsync(new StoreFormProductSnapshoot(GuidGenerator.Create())
+        await productSnapshootRepository.InsertAsync(new StoreFormProductSnapshoot(GuidGenerator.Create())
         {
             TenantId = form.TenantId,
             ProductId = item.ProductId,
@@ -231,9 +197,9 @@ public class StoreFormManager : DomainService, IStoreFormManager
             ProductCategoryName = category?.Name
         }).ConfigureAwait(false);
 
-        await _inventoryManager.CreateAsync(item.ProductId, sku.Id, sku.RoomId, sku.ShelfId, before, diff, form.Id, form.Batch,
+        await inventoryManager.CreateAsync(item.ProductId, sku.Id, sku.RoomId, sku.ShelfId, before, diff, form.Id, form.Batch,
             isAccounOf, isAccounOf ? item.Remark : "作废", operatorId ?? form.OperatorId, operatorId.HasValue ? null : form.OperatorName).ConfigureAwait(false);
 
-        await _unitOfWorkManager.Current.SaveChangesAsync().ConfigureAwait(false);
+        await unitOfWorkManager.Current.SaveChangesAsync().ConfigureAwait(false);
     }
 }

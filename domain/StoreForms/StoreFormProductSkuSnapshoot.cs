@@ -20,13 +20,13 @@ public class StoreFormProductSkuSnapshoot : CreationAuditedEntity<Guid>, IMultiT
     /// <summary>明细库房所属工厂</summary>
     public Guid? FactoryId { get; set; }
     /// <summary>库位</summary>
-    public string ByAreaID { get; set; }
+    public string? ByAreaID { get; set; }
     /// <summary>领用部门</summary>
     public Guid? ByOrgID { get; set; }
     /// <summary>操作人</summary>
     public Guid? ByUser { get; set; }
-    public string UnitTitle { get; set; }
-    public string ProductSkuName { get; set; }
+    public string? UnitTitle { get; set; }
+    public string? ProductSkuName { get; set; }
 
     public StoreFormProductSkuSnapshoot()
     {

@@ -17,7 +17,7 @@ public class StoreFormProductSnapshoot : CreationAuditedEntity<Guid>, IMultiTena
     public decimal AfterNum { get; set; }
     public decimal DiffValue { get => AfterNum - BeforeNum; private set { } }
     public Guid? ProductCategoryId { get; set; }
-    public string ProductCategoryName { get; set; }
+    public string? ProductCategoryName { get; set; }
 
     public StoreFormProductSnapshoot()
     {

@@ -80,6 +80,9 @@ public static class StoreChecksModelCreatingExtensions
             b.HasOne(x => x.Product).WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
             b.HasOne(x => x.Room).WithMany().HasForeignKey(x => x.RoomId).OnDelete(DeleteBehavior.Restrict);
             b.HasOne(x => x.RoomArea).WithMany().HasForeignKey(x => x.ShelfId).OnDelete(DeleteBehavior.Restrict);
+            // An item counts a product of its form: it goes with that product.
+            b.HasOne<StoreCheckFormProduct>().WithMany().HasForeignKey(x => new { x.FormId, x.ProductId })
+                .OnDelete(DeleteBehavior.Cascade);
             b.HasIndex(x => new { x.FormId, x.ProductId });
         });
         builder.Entity<StoreCheckFormProduct>(b =>

@@ -79,12 +79,15 @@ public class EfCoreProductCategoryRepository
     public virtual async Task<string> GetNextChildCodeAsync(Guid? parentId,
         CancellationToken cancellationToken = default)
     {
+        // Categories inserted in this unit of work but not saved yet count too.
         var dbSet = await GetDbSetAsync();
         var parentCode = parentId.HasValue
-            ? (await dbSet.IgnoreQueryFilters().FirstAsync(x => x.Id == parentId.Value, cancellationToken)).Code
+            ? (dbSet.Local.FirstOrDefault(x => x.Id == parentId.Value) ??
+               await dbSet.IgnoreQueryFilters().FirstAsync(x => x.Id == parentId.Value, cancellationToken)).Code
             : null;
         var codes = await dbSet.IgnoreQueryFilters().Where(x => x.ParentId == parentId).Select(x => x.Code)
             .ToListAsync(cancellationToken);
+        codes.AddRange(dbSet.Local.Where(x => x.ParentId == parentId).Select(x => x.Code));
         var last = codes.Where(x => !string.IsNullOrEmpty(x))
             .Select(x => int.TryParse(x.Split('.').Last(), out var n) ? n : 0).DefaultIfEmpty(0).Max();
         return ProductCategory.CreateCode(parentCode, last + 1);

@@ -1,3 +1,4 @@
+using AutoMapper;
 using Jalrinix.SparePartManagement.ProductFactories;
 using Jalrinix.SparePartManagement.StoreBoxes;
 using Jalrinix.SparePartManagement.StoreBoxes.Dtos;
@@ -19,22 +20,10 @@ public partial class SparePartManagementApplicationAutoMapperProfile
 
         CreateMap<StoreBox, StoreBoxDto>()
             .ForMember(d => d.Suggests, o => o.MapFrom(s => s.Suggests.Select(x => x.ProductId)));
-        // Code, the location and the suggestions are set through the box's methods by the service.
-        CreateMap<CreateUpdateStoreBoxDto, StoreBox>()
+        // Code and the suggestions are set through the box's methods by the service.
+        CreateMap<CreateUpdateStoreBoxDto, StoreBox>(MemberList.None)
             .ConstructUsing(s => new StoreBox(Guid.Empty, s.Code!))
-            .ForMember(d => d.Id, o => o.Ignore())
-            .ForMember(d => d.TenantId, o => o.Ignore())
             .ForMember(d => d.Code, o => o.Ignore())
-            .ForMember(d => d.StoreRoomAreaId, o => o.Ignore())
-            .ForMember(d => d.Suggests, o => o.Ignore())
-            .ForMember(d => d.ExtraProperties, o => o.Ignore())
-            .ForMember(d => d.ConcurrencyStamp, o => o.Ignore())
-            .ForMember(d => d.CreationTime, o => o.Ignore())
-            .ForMember(d => d.CreatorId, o => o.Ignore())
-            .ForMember(d => d.LastModificationTime, o => o.Ignore())
-            .ForMember(d => d.LastModifierId, o => o.Ignore())
-            .ForMember(d => d.IsDeleted, o => o.Ignore())
-            .ForMember(d => d.DeleterId, o => o.Ignore())
-            .ForMember(d => d.DeletionTime, o => o.Ignore());
+            .ForMember(d => d.Suggests, o => o.Ignore());
     }
 }

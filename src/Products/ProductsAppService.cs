@@ -689,7 +689,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
     /// <returns></returns>
     private async Task SetSparepartsToExcel(ExcelPackage package, List<Product> items, int start = 3)
     {
-        var worksheet = package.Workbook.Worksheets[1];
+        var worksheet = package.Workbook.Worksheets[0];
         // 修改Sheet名称
         worksheet.Name = "产品数据";
         List<NameValue> categories = new List<NameValue>();
@@ -886,6 +886,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
 
     public void SetCellDropdownList(XSSFSheet ws, string[] vals, int startCol, int endCol)
     {
+        if (vals.Length == 0) return; //NPOI拒绝空的下拉列表
         XSSFDataValidationHelper helper = new XSSFDataValidationHelper(ws);
         //设置行列数
         CellRangeAddressList addressList = new CellRangeAddressList(2, 99999, startCol, endCol);

@@ -1104,7 +1104,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
     {
         var items = await _storeFormRepository
             .GetListByProductAsync(input.ProductId, input.OperateBeginTime, input.OperateEndTime, loadDetails: true).ConfigureAwait(false);
-        ExcelWorksheet worksheet = package.Workbook.Worksheets[1];
+        ExcelWorksheet worksheet = package.Workbook.Worksheets[0];
 
         var unitsDic = (await _unitRepository.GetQueryableAsync().ConfigureAwait(false)).ToDictionary(x => x.Id, x => x);
         for (int i = 0; i < items.Count; i++)

@@ -1,4 +1,5 @@
 using Jalrinix.SparePartManagement.ProductCoding;
+using Jalrinix.SparePartManagement.ProductFactories;
 using Jalrinix.SparePartManagement.Products.Dtos;
 using Jalrinix.SparePartManagement.ProductSkus;
 using Jalrinix.SparePartManagement.ProductStocks;
@@ -76,7 +77,7 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
     private Task InStoreAsync(Guid productId, Room room, decimal num, DateTime? productionDate = null) =>
         CallAsync<StoreFormsAppService, StoreFormDto>(s => s.CreateAsync(new StoreFormCreateDto
         {
-            FormType = StoreFormType.ReceiveInStore, Title = "in",
+            FormType = StoreFormType.ReceiveInStore, Title = "in", OrganizationUnitDisplay = "Store",
             Items = [new() { ProductId = productId, RoomId = room.RoomId, ShelfId = room.ShelfId, Num = num, ProductionDate = productionDate }]
         }));
 
@@ -308,7 +309,7 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
         var token = await CallAsync<ProductsAppService, DownloadTokenResultDto>(s => s.GetDownloadTokenAsync());
         var file = await CallAsync<ProductsAppService, IRemoteStreamContent>(s =>
             s.GetListAsExcelFileAsync(new ProductExcelDownloadDto { DownloadToken = token.Token, ProductCode = product.ProductCode }));
-        var sheet = (await ReadAsync(file)).Workbook.Worksheets[1];
+        var sheet = (await ReadAsync(file)).Workbook.Worksheets[0];
         Assert.Equal(product.ProductCode, sheet.Cells[3, 2].Value);
         Assert.Equal("piece", sheet.Cells[3, 8].Value);
 
@@ -317,11 +318,17 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
         {
             DownloadToken = token.Token, Begin = DateTime.Today, End = DateTime.Today, Ids = [product.Id], MaxResultCount = 10
         }));
-        Assert.Equal(product.ProductCode, (await ReadAsync(file)).Workbook.Worksheets[1].Cells[2, 3].Value);
+        Assert.Equal(product.ProductCode, (await ReadAsync(file)).Workbook.Worksheets[0].Cells[2, 3].Value);
 
+        // Units, suppliers and factories get drop-downs; the empty category list gets none.
+        await WithUnitOfWorkAsync(async sp =>
+        {
+            await sp.GetRequiredService<IRepository<Supplier, Guid>>().InsertAsync(new Supplier(Guid.NewGuid(), "S" + NewName(), null, null, null, null));
+            await sp.GetRequiredService<IRepository<ProductFactory, Guid>>().InsertAsync(new ProductFactory(Guid.NewGuid(), "F" + NewName(), null, null, null, null));
+        });
         var (bytes, name) = await CallAsync<ProductsAppService, (byte[], string)>(s => s.DownLoadTemplate());
         Assert.Equal("备件导入模板.xlsx", name);
-        Assert.True(new ExcelPackage(new MemoryStream(bytes)).Workbook.Worksheets[1].DataValidations.Count >= 4);
+        Assert.Equal(3, new ExcelPackage(new MemoryStream(bytes)).Workbook.Worksheets[0].DataValidations.Count);
     }
 
     private static async Task<ExcelPackage> ReadAsync(IRemoteStreamContent content)

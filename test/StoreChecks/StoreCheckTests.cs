@@ -4,6 +4,7 @@ using Jalrinix.SparePartManagement.ProductSkus;
 using Jalrinix.SparePartManagement.Shared;
 using Jalrinix.SparePartManagement.StoreCheckForms;
 using Jalrinix.SparePartManagement.StoreCheckJobs;
+using Jalrinix.SparePartManagement.StoreForms;
 using Jalrinix.SparePartManagement.StoreChecks;
 using Jalrinix.SparePartManagement.StoreRoomAreas;
 using Jalrinix.SparePartManagement.StoreRooms;
@@ -21,7 +22,7 @@ using Xunit;
 
 namespace Jalrinix.SparePartManagement.StoreChecks;
 
-public class StoreCheckTests(SparePartManagementTestFixture fixture) : SparePartManagementTestBase(fixture)
+public class StoreCheckTests(SparePartManagementTestFixture fixture) : StoreFormTestBase(fixture)
 {
     private record Room(Guid RoomId, Guid ShelfId, Guid ProductId, Guid OtherProductId);
 
@@ -92,11 +93,12 @@ public class StoreCheckTests(SparePartManagementTestFixture fixture) : SparePart
             PeriodDay = 7, Items = rooms.ToList(), StartNow = startNow
         }));
 
-    private static async Task<ExcelWorksheet> ReadSheetAsync(IRemoteStreamContent content, int index = 1)
+    private static async Task<ExcelWorksheet> ReadSheetAsync(IRemoteStreamContent content)
     {
         var stream = new MemoryStream();
         await content.GetStream().CopyToAsync(stream);
-        return new ExcelPackage(stream).Workbook.Worksheets[index];
+        stream.Position = 0;
+        return new ExcelPackage(stream).Workbook.Worksheets.First();
     }
 
     [Fact]
@@ -378,17 +380,18 @@ public class StoreCheckTests(SparePartManagementTestFixture fixture) : SparePart
     [Fact]
     public async Task The_ledger_lists_the_stock_postings_by_filter()
     {
-        var productId = Guid.NewGuid();
-        var first = await CallAsync<IInventoryManager, Inventory>(m => m.CreateAsync(productId, null, null, null, 0, 8, null, "B1"));
-        await CallAsync<IInventoryManager, Inventory>(m => m.CreateAsync(productId, null, null, null, 8, -3, null, "B2"));
+        var a = await ArrangeAsync();
+        var inForm = await CreateAsync(InForm(a, 8));
+        var sku = (await GetSkusAsync(a.ProductId)).Single();
+        var outForm = await CreateAsync(OutForm(a, sku.Id, 3));
 
         var outs = await CallAsync<InventoriesAppService, PagedResultDto<InventoryDto>>(s =>
-            s.GetListAsync(new GetInventoriesInput { ProductId = productId, OperateType = InventoryOperateType.OutStore }));
+            s.GetListAsync(new GetInventoriesInput { ProductId = a.ProductId, OperateType = InventoryOperateType.OutStore }));
         var line = Assert.Single(outs.Items);
-        Assert.Equal((3m, 8m, 5m, "B2"), (line.Num, line.BeforeNum, line.AfterNum, line.Batch));
+        Assert.Equal((3m, 8m, 5m, outForm.Id), (line.Num, line.BeforeNum, line.AfterNum, line.StoreFormId!.Value));
         var all = await CallAsync<InventoriesAppService, PagedResultDto<InventoryDto>>(s =>
-            s.GetListAsync(new GetInventoriesInput { ProductId = productId, NumMin = 1, Sorting = "Num desc", MaxResultCount = 1 }));
-        Assert.Equal((2, "B1"), (all.TotalCount, all.Items[0].Batch));
-        Assert.Equal(8m, (await CallAsync<InventoriesAppService, InventoryDto>(s => s.GetAsync(first.Id))).Num);
+            s.GetListAsync(new GetInventoriesInput { ProductId = a.ProductId, NumMin = 1, Sorting = "Num desc", MaxResultCount = 1 }));
+        Assert.Equal((2, inForm.Id), (all.TotalCount, all.Items[0].StoreFormId!.Value));
+        Assert.Equal(8m, (await CallAsync<InventoriesAppService, InventoryDto>(s => s.GetAsync(all.Items[0].Id))).Num);
     }
 }

@@ -58,10 +58,12 @@ public class RequestFormsAppServiceTests(SparePartManagementTestFixture fixture)
         Assert.Equal(created.Id, Assert.Single((await CallAsync<RequestFormsAppService, PagedResultDto<RequestFormDto>>(s => s.GetListAsync(input))).Items).Id);
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<RequestFormsAppService, long>(s => s.GetCountAsync(new GetRequestFormsInput { OnlyMyAuditing = true })));
 
+        var all = new GetRequestFormsInput { FormType = RequestFormType.Request };
+        var before = await CallAsync<RequestFormsAppService, long>(s => s.GetCountAsync(all));
         var second = await CreateRequestAsync(a);
         await CallAsync<RequestFormsAppService>(s => s.DeleteAsync(created.Id));
         await CallAsync<RequestFormsAppService>(s => s.DeleteBatchAsync(new DeleteBatchDto { Ids = [second.Id] }));
-        Assert.Equal(0, await CallAsync<RequestFormsAppService, long>(s => s.GetCountAsync(new GetRequestFormsInput { FormType = RequestFormType.Request })));
+        Assert.Equal(before - 1, await CallAsync<RequestFormsAppService, long>(s => s.GetCountAsync(all)));
     }
 
     [Fact]

@@ -208,7 +208,7 @@ public class StoreFormsAppServiceTests(SparePartManagementTestFixture fixture) :
         var file = await CallAsync<StoreFormsAppService, FileDto>(s =>
             s.GetFormHistoryAsExcelFileAsync(new StoreFormByProductExcelDownloadInput { ProductId = a.ProductId }));
         using var package = new ExcelPackage(new FileInfo(file.FilePath));
-        var sheet = package.Workbook.Worksheets[1];
+        var sheet = package.Workbook.Worksheets[0];
         Assert.Equal((a.ProductName, "出库", "入库"), (sheet.Cells[2, 1].Text, sheet.Cells[2, 3].Text, sheet.Cells[3, 3].Text));
     }
 

@@ -21,12 +21,6 @@ public class AbpCachingModule : AbpModule
     }
 }
 
-[AttributeUsage(AttributeTargets.Class)]
-public class CacheNameAttribute(string name) : Attribute
-{
-    public string Name { get; } = name;
-}
-
 public interface IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : class
 {
     Task<TCacheItem?> GetAsync(TCacheKey key, CancellationToken token = default);
@@ -41,8 +35,7 @@ public interface IDistributedCache<TCacheItem> : IDistributedCache<TCacheItem, s
 public class DistributedCache<TCacheItem, TCacheKey>(IDistributedCache cache, ICurrentTenant currentTenant) : IDistributedCache<TCacheItem, TCacheKey>
     where TCacheItem : class
 {
-    private static readonly string CacheName = ((CacheNameAttribute?)Attribute.GetCustomAttribute(typeof(TCacheItem), typeof(CacheNameAttribute)))?.Name
-                                               ?? typeof(TCacheItem).FullName!.RemovePostFix("CacheItem");
+    private static readonly string CacheName = typeof(TCacheItem).FullName!.RemovePostFix("CacheItem");
     private static readonly SemaphoreSlim FactoryLock = new(1, 1);
 
     public static DistributedCacheEntryOptions DefaultOptions => new() { SlidingExpiration = TimeSpan.FromMinutes(20) };

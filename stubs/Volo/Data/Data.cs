@@ -63,27 +63,4 @@ public interface IHasExtraProperties
     ExtraPropertyDictionary ExtraProperties { get; }
 }
 
-public static class HasExtraPropertiesExtensions
-{
-    public static TSource SetProperty<TSource>(this TSource source, string name, object? value) where TSource : IHasExtraProperties
-    {
-        source.ExtraProperties[name] = value;
-        return source;
-    }
-
-    public static object? GetProperty(this IHasExtraProperties source, string name, object? defaultValue = null)
-        => source.ExtraProperties.TryGetValue(name, out var value) ? value : defaultValue;
-
-    public static TProperty GetProperty<TProperty>(this IHasExtraProperties source, string name, TProperty defaultValue = default!)
-    {
-        var value = source.GetProperty(name);
-        if (value == null) return defaultValue;
-        if (value is TProperty typed) return typed;
-        var target = Nullable.GetUnderlyingType(typeof(TProperty)) ?? typeof(TProperty);
-        return (TProperty)(target == typeof(Guid) ? Guid.Parse(value.ToString()!) : target.IsEnum ? Enum.Parse(target, value.ToString()!) : Convert.ChangeType(value, target));
-    }
-
-    public static bool HasProperty(this IHasExtraProperties source, string name) => source.ExtraProperties.ContainsKey(name);
-}
-
 public class AbpDbConcurrencyException(string message, Exception innerException) : AbpException(message, innerException);

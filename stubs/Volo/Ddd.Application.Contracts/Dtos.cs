@@ -39,12 +39,8 @@ namespace Volo.Abp.Application.Dtos
         public DateTime? DeletionTime { get; set; }
     }
 
-    public interface IListResult<T> { IReadOnlyList<T> Items { get; set; } }
-    public interface IHasTotalCount { long TotalCount { get; set; } }
-    public interface IPagedResult<T> : IListResult<T>, IHasTotalCount { }
-
     [Serializable]
-    public class ListResultDto<T> : IListResult<T>
+    public class ListResultDto<T>
     {
         private IReadOnlyList<T>? _items;
 
@@ -59,7 +55,7 @@ namespace Volo.Abp.Application.Dtos
     }
 
     [Serializable]
-    public class PagedResultDto<T> : ListResultDto<T>, IPagedResult<T>
+    public class PagedResultDto<T> : ListResultDto<T>
     {
         public long TotalCount { get; set; }
 
@@ -124,13 +120,6 @@ namespace Volo.Abp.Application.Services
 
     public interface ICrudAppService<TEntityDto, in TKey, in TGetListInput, in TCreateInput, in TUpdateInput>
         : ICrudAppService<TEntityDto, TEntityDto, TKey, TGetListInput, TCreateInput, TUpdateInput> { }
-
-    public interface ICrudAppService<TEntityDto, in TKey, in TGetListInput, in TCreateInput>
-        : ICrudAppService<TEntityDto, TKey, TGetListInput, TCreateInput, TCreateInput> { }
-
-    public interface ICrudAppService<TEntityDto, in TKey, in TGetListInput> : ICrudAppService<TEntityDto, TKey, TGetListInput, TEntityDto> { }
-
-    public interface ICrudAppService<TEntityDto, in TKey> : ICrudAppService<TEntityDto, TKey, PagedAndSortedResultRequestDto> { }
 }
 
 namespace System.Linq

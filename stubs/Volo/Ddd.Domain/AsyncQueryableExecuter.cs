@@ -8,24 +8,17 @@ namespace Volo.Abp.Linq;
 
 public interface IAsyncQueryableExecuter
 {
-    Task<bool> AnyAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-    Task<bool> AnyAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
-    Task<int> CountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-    Task<int> CountAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
-    Task<long> LongCountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-    Task<long> LongCountAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
-    Task<T> FirstAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-    Task<T> FirstAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
-    Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-    Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
-    Task<T?> SingleOrDefaultAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-    Task<T?> SingleOrDefaultAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
-    Task<TResult> MaxAsync<T, TResult>(IQueryable<T> queryable, Expression<Func<T, TResult>> selector, CancellationToken cancellationToken = default);
-    Task<TResult> MinAsync<T, TResult>(IQueryable<T> queryable, Expression<Func<T, TResult>> selector, CancellationToken cancellationToken = default);
-    Task<decimal> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, decimal>> selector, CancellationToken cancellationToken = default);
-    Task<decimal?> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, decimal?>> selector, CancellationToken cancellationToken = default);
-    Task<int> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, int>> selector, CancellationToken cancellationToken = default);
-    Task<List<T>> ToListAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
+    Task<bool> AnyAsync<T>(IQueryable<T> q, CancellationToken ct = default);
+    Task<bool> AnyAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default);
+    Task<int> CountAsync<T>(IQueryable<T> q, CancellationToken ct = default);
+    Task<int> CountAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default);
+    Task<long> LongCountAsync<T>(IQueryable<T> q, CancellationToken ct = default);
+    Task<long> LongCountAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default);
+    Task<T> FirstAsync<T>(IQueryable<T> q, CancellationToken ct = default);
+    Task<T> FirstAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default);
+    Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> q, CancellationToken ct = default);
+    Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default);
+    Task<List<T>> ToListAsync<T>(IQueryable<T> q, CancellationToken ct = default);
 }
 
 public class AsyncQueryableExecuter : IAsyncQueryableExecuter, ISingletonDependency
@@ -42,12 +35,5 @@ public class AsyncQueryableExecuter : IAsyncQueryableExecuter, ISingletonDepende
     public Task<T> FirstAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default) => IsEf(q) ? q.FirstAsync(p, ct) : Task.FromResult(q.First(p));
     public Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.FirstOrDefaultAsync(ct) : Task.FromResult(q.FirstOrDefault());
     public Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default) => IsEf(q) ? q.FirstOrDefaultAsync(p, ct) : Task.FromResult(q.FirstOrDefault(p));
-    public Task<T?> SingleOrDefaultAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.SingleOrDefaultAsync(ct) : Task.FromResult(q.SingleOrDefault());
-    public Task<T?> SingleOrDefaultAsync<T>(IQueryable<T> q, Expression<Func<T, bool>> p, CancellationToken ct = default) => IsEf(q) ? q.SingleOrDefaultAsync(p, ct) : Task.FromResult(q.SingleOrDefault(p));
-    public Task<TResult> MaxAsync<T, TResult>(IQueryable<T> q, Expression<Func<T, TResult>> s, CancellationToken ct = default) => IsEf(q) ? q.MaxAsync(s, ct) : Task.FromResult(q.Max(s)!);
-    public Task<TResult> MinAsync<T, TResult>(IQueryable<T> q, Expression<Func<T, TResult>> s, CancellationToken ct = default) => IsEf(q) ? q.MinAsync(s, ct) : Task.FromResult(q.Min(s)!);
-    public Task<decimal> SumAsync<T>(IQueryable<T> q, Expression<Func<T, decimal>> s, CancellationToken ct = default) => IsEf(q) ? q.SumAsync(s, ct) : Task.FromResult(q.Sum(s));
-    public Task<decimal?> SumAsync<T>(IQueryable<T> q, Expression<Func<T, decimal?>> s, CancellationToken ct = default) => IsEf(q) ? q.SumAsync(s, ct) : Task.FromResult(q.Sum(s));
-    public Task<int> SumAsync<T>(IQueryable<T> q, Expression<Func<T, int>> s, CancellationToken ct = default) => IsEf(q) ? q.SumAsync(s, ct) : Task.FromResult(q.Sum(s));
     public Task<List<T>> ToListAsync<T>(IQueryable<T> q, CancellationToken ct = default) => IsEf(q) ? q.ToListAsync(ct) : Task.FromResult(q.ToList());
 }

@@ -17,9 +17,6 @@ public interface IEntity<TKey> : IEntity
     TKey Id { get; }
 }
 
-public interface IAggregateRoot : IEntity { }
-public interface IAggregateRoot<TKey> : IEntity<TKey>, IAggregateRoot { }
-
 public interface IHasConcurrencyStamp
 {
     string ConcurrencyStamp { get; set; }
@@ -29,7 +26,6 @@ public interface IHasConcurrencyStamp
 public abstract class Entity : IEntity
 {
     public abstract object?[] GetKeys();
-    public override string ToString() => $"[ENTITY: {GetType().Name}] Keys = {string.Join(", ", GetKeys())}";
 }
 
 [Serializable]
@@ -41,20 +37,10 @@ public abstract class Entity<TKey> : Entity, IEntity<TKey>
     protected Entity(TKey id) { Id = id; }
 
     public override object?[] GetKeys() => [Id];
-    public override string ToString() => $"[ENTITY: {GetType().Name}] Id = {Id}";
 }
 
 [Serializable]
-public abstract class AggregateRoot : Entity, IAggregateRoot, IHasExtraProperties, IHasConcurrencyStamp
-{
-    public virtual ExtraPropertyDictionary ExtraProperties { get; protected set; } = new();
-
-    [ConcurrencyCheck, StringLength(40)]
-    public virtual string ConcurrencyStamp { get; set; } = Guid.NewGuid().ToString("N");
-}
-
-[Serializable]
-public abstract class AggregateRoot<TKey> : Entity<TKey>, IAggregateRoot<TKey>, IHasExtraProperties, IHasConcurrencyStamp
+public abstract class AggregateRoot<TKey> : Entity<TKey>, IHasExtraProperties, IHasConcurrencyStamp
 {
     public virtual ExtraPropertyDictionary ExtraProperties { get; protected set; } = new();
 
@@ -86,12 +72,6 @@ public class EntityNotFoundException : BusinessException
 
 public static class EntityHelper
 {
-    public static bool IsEntity(Type type) => typeof(IEntity).IsAssignableFrom(type);
-
-    public static Type? FindPrimaryKeyType(Type entityType)
-        => entityType.GetInterfaces().Append(entityType)
-            .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntity<>))?.GetGenericArguments()[0];
-
     public static Expression<Func<TEntity, bool>> CreateEqualityExpressionForId<TEntity, TKey>(TKey id) where TEntity : IEntity<TKey>
     {
         var parameter = Expression.Parameter(typeof(TEntity), "e");

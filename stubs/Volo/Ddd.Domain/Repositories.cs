@@ -11,7 +11,6 @@ public interface IReadOnlyBasicRepository<TEntity> : IRepository where TEntity :
 {
     Task<List<TEntity>> GetListAsync(bool includeDetails = false, CancellationToken cancellationToken = default);
     Task<long> GetCountAsync(CancellationToken cancellationToken = default);
-    Task<List<TEntity>> GetPagedListAsync(int skipCount, int maxResultCount, string sorting, bool includeDetails = false, CancellationToken cancellationToken = default);
 }
 
 public interface IReadOnlyBasicRepository<TEntity, TKey> : IReadOnlyBasicRepository<TEntity> where TEntity : class, IEntity<TKey>
@@ -38,13 +37,11 @@ public interface IBasicRepository<TEntity> : IReadOnlyBasicRepository<TEntity> w
     Task<TEntity> UpdateAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default);
     Task UpdateManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default);
     Task DeleteAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default);
-    Task DeleteManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default);
 }
 
 public interface IBasicRepository<TEntity, TKey> : IBasicRepository<TEntity>, IReadOnlyBasicRepository<TEntity, TKey> where TEntity : class, IEntity<TKey>
 {
     Task DeleteAsync(TKey id, bool autoSave = false, CancellationToken cancellationToken = default);
-    Task DeleteManyAsync(IEnumerable<TKey> ids, bool autoSave = false, CancellationToken cancellationToken = default);
 }
 
 public interface IRepository<TEntity> : IReadOnlyRepository<TEntity>, IBasicRepository<TEntity> where TEntity : class, IEntity
@@ -52,7 +49,6 @@ public interface IRepository<TEntity> : IReadOnlyRepository<TEntity>, IBasicRepo
     Task<TEntity?> FindAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default);
     Task<TEntity> GetAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default);
     Task DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool autoSave = false, CancellationToken cancellationToken = default);
-    Task DeleteDirectAsync(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken = default);
 }
 
 public interface IRepository<TEntity, TKey> : IRepository<TEntity>, IReadOnlyRepository<TEntity, TKey>, IBasicRepository<TEntity, TKey> where TEntity : class, IEntity<TKey> { }
@@ -101,10 +97,5 @@ public static class RepositoryAsyncExtensions
     public static Task<T> FirstAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, bool>> p, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.FirstAsync(q, p, ct));
     public static Task<T?> FirstOrDefaultAsync<T>(this IReadOnlyRepository<T> r, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.FirstOrDefaultAsync(q, ct));
     public static Task<T?> FirstOrDefaultAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, bool>> p, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.FirstOrDefaultAsync(q, p, ct));
-    public static Task<T?> SingleOrDefaultAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, bool>> p, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.SingleOrDefaultAsync(q, p, ct));
-    public static Task<TResult> MaxAsync<T, TResult>(this IReadOnlyRepository<T> r, Expression<Func<T, TResult>> s, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.MaxAsync(q, s, ct));
-    public static Task<TResult> MinAsync<T, TResult>(this IReadOnlyRepository<T> r, Expression<Func<T, TResult>> s, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.MinAsync(q, s, ct));
-    public static Task<decimal> SumAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, decimal>> s, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.SumAsync(q, s, ct));
-    public static Task<int> SumAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, int>> s, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.SumAsync(q, s, ct));
     public static Task<List<T>> ToListAsync<T>(this IReadOnlyRepository<T> r, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.ToListAsync(q, ct));
 }

@@ -229,14 +229,6 @@ namespace Volo.Abp.EntityFrameworkCore.Modeling
             {
                 b.Property(nameof(IHasExtraProperties.ExtraProperties));
             }
-            if (typeof(ISoftDelete).IsAssignableFrom(type))
-            {
-                b.Property(nameof(ISoftDelete.IsDeleted)).IsRequired();
-            }
-            if (typeof(IMultiTenant).IsAssignableFrom(type))
-            {
-                b.Property(nameof(IMultiTenant.TenantId)).IsRequired(false);
-            }
         }
     }
 }

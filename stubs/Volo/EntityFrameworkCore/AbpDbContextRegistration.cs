@@ -32,28 +32,19 @@ namespace Volo.Abp.EntityFrameworkCore
 
     public class AbpDbContextOptions
     {
-        internal List<Action<AbpDbContextConfigurationContext>> DefaultConfigureActions { get; } = new();
-        internal Dictionary<Type, List<Action<AbpDbContextConfigurationContext>>> ConfigureActions { get; } = new();
+        internal List<Action<AbpDbContextConfigurationContext>> ConfigureActions { get; } = new();
 
-        public void Configure(Action<AbpDbContextConfigurationContext> action) => DefaultConfigureActions.Add(action);
-
-        public void Configure<TDbContext>(Action<AbpDbContextConfigurationContext> action) where TDbContext : DbContext
-        {
-            if (!ConfigureActions.TryGetValue(typeof(TDbContext), out var actions)) ConfigureActions[typeof(TDbContext)] = actions = new();
-            actions.Add(action);
-        }
+        public void Configure(Action<AbpDbContextConfigurationContext> action) => ConfigureActions.Add(action);
     }
 
-    public class AbpDbContextRegistrationOptions(Type dbContextType)
+    /// <summary>Default repositories serve every entity of the model (as includeAllEntities: true).</summary>
+    public class AbpDbContextRegistrationOptions
     {
-        public Type OriginalDbContextType { get; } = dbContextType;
         public bool RegisterDefaultRepositories { get; private set; }
-        public bool IncludeAllEntitiesForDefaultRepositories { get; private set; }
 
         public AbpDbContextRegistrationOptions AddDefaultRepositories(bool includeAllEntities = false)
         {
             RegisterDefaultRepositories = true;
-            IncludeAllEntitiesForDefaultRepositories = includeAllEntities;
             return this;
         }
     }
@@ -131,8 +122,7 @@ namespace Volo.Abp.EntityFrameworkCore
             var builder = new DbContextOptionsBuilder<TDbContext>();
             var options = serviceProvider.GetRequiredService<IOptions<AbpDbContextOptions>>().Value;
             var context = new AbpDbContextConfigurationContext(builder, serviceProvider, typeof(TDbContext));
-            var actions = options.ConfigureActions.TryGetValue(typeof(TDbContext), out var specific) ? specific : options.DefaultConfigureActions;
-            foreach (var action in actions) action(context);
+            foreach (var action in options.ConfigureActions) action(context);
             return builder.Options;
         }
     }
@@ -145,7 +135,7 @@ namespace Microsoft.Extensions.DependencyInjection
         public static IServiceCollection AddAbpDbContext<TDbContext>(this IServiceCollection services,
             Action<AbpDbContextRegistrationOptions>? optionsBuilder = null) where TDbContext : AbpDbContext<TDbContext>
         {
-            var options = new AbpDbContextRegistrationOptions(typeof(TDbContext));
+            var options = new AbpDbContextRegistrationOptions();
             optionsBuilder?.Invoke(options);
 
             services.TryAddSingleton(sp => AbpDbContextFactory.CreateOptions<TDbContext>(sp));

@@ -1,5 +1,4 @@
 // Stand-in for Volo.Abp.EntityFrameworkCore (not served): EfCoreRepository (the repository interfaces over a DbContext) and the default repositories.
-using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -61,13 +60,6 @@ public class EfCoreRepository<TDbContext, TEntity> : IRepository<TEntity>, ISupp
     public virtual async Task<long> GetCountAsync(CancellationToken cancellationToken = default)
         => await (await GetQueryableAsync()).LongCountAsync(cancellationToken);
 
-    public virtual async Task<List<TEntity>> GetPagedListAsync(int skipCount, int maxResultCount, string sorting, bool includeDetails = false, CancellationToken cancellationToken = default)
-    {
-        var query = includeDetails ? await WithDetailsAsync() : await GetQueryableAsync();
-        if (!string.IsNullOrWhiteSpace(sorting)) query = query.OrderBy(sorting);
-        return await query.PageBy(skipCount, maxResultCount).ToListAsync(cancellationToken);
-    }
-
     public virtual async Task<TEntity?> FindAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default)
         => await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).Where(predicate).SingleOrDefaultAsync(cancellationToken);
 
@@ -114,20 +106,12 @@ public class EfCoreRepository<TDbContext, TEntity> : IRepository<TEntity>, ISupp
         await SaveChangesAsync(autoSave, cancellationToken);
     }
 
-    public virtual async Task DeleteManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default)
-    {
-        (await GetDbSetAsync()).RemoveRange(entities);
-        await SaveChangesAsync(autoSave, cancellationToken);
-    }
-
     public virtual async Task DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool autoSave = false, CancellationToken cancellationToken = default)
     {
-        var entities = await (await GetQueryableAsync()).Where(predicate).ToListAsync(cancellationToken);
-        await DeleteManyAsync(entities, autoSave, cancellationToken);
+        var dbSet = await GetDbSetAsync();
+        dbSet.RemoveRange(await dbSet.Where(predicate).ToListAsync(cancellationToken));
+        await SaveChangesAsync(autoSave, cancellationToken);
     }
-
-    public virtual async Task DeleteDirectAsync(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken = default)
-        => await (await GetDbSetAsync()).Where(predicate).ExecuteDeleteAsync(cancellationToken);
 
     public virtual async Task EnsureCollectionLoadedAsync<TProperty>(TEntity entity, Expression<Func<TEntity, IEnumerable<TProperty>>> propertyExpression, CancellationToken cancellationToken)
         where TProperty : class
@@ -160,13 +144,6 @@ public class EfCoreRepository<TDbContext, TEntity, TKey>(IDbContextProvider<TDbC
     {
         var entity = await FindAsync(id, cancellationToken: cancellationToken);
         if (entity != null) await DeleteAsync(entity, autoSave, cancellationToken);
-    }
-
-    public virtual async Task DeleteManyAsync(IEnumerable<TKey> ids, bool autoSave = false, CancellationToken cancellationToken = default)
-    {
-        var idList = ids.ToList();
-        var entities = await (await GetQueryableAsync()).Where(e => idList.Contains(e.Id)).ToListAsync(cancellationToken);
-        await DeleteManyAsync(entities, autoSave, cancellationToken);
     }
 }
 

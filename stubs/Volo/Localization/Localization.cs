@@ -50,22 +50,6 @@ public class AbpLocalizationOptions
     public Type? DefaultResourceType { get; set; }
 }
 
-public interface ILocalizableString
-{
-    LocalizedString Localize(IStringLocalizerFactory stringLocalizerFactory);
-}
-
-public class LocalizableString(Type? resourceType, string name) : ILocalizableString
-{
-    public Type? ResourceType { get; } = resourceType;
-    public string Name { get; } = name;
-
-    public static LocalizableString Create<TResource>(string name) => new(typeof(TResource), name);
-
-    public LocalizedString Localize(IStringLocalizerFactory stringLocalizerFactory)
-        => (ResourceType == null ? ((AbpStringLocalizerFactory)stringLocalizerFactory).CreateDefault() : stringLocalizerFactory.Create(ResourceType))[Name];
-}
-
 public class AbpStringLocalizerFactory(IOptions<AbpLocalizationOptions> options) : IStringLocalizerFactory
 {
     private readonly ConcurrentDictionary<Type, JsonStringLocalizer> _localizers = new();

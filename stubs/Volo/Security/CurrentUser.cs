@@ -13,7 +13,6 @@ namespace Volo.Abp.Security.Claims
         public const string UserName = ClaimTypes.Name;
         public const string Name = ClaimTypes.GivenName;
         public const string SurName = ClaimTypes.Surname;
-        public const string Role = ClaimTypes.Role;
         public const string TenantId = "tenantid";
     }
 
@@ -50,7 +49,7 @@ namespace Volo.Abp.Security.Claims
             Add(AbpClaimTypes.Name, section["Name"]);
             Add(AbpClaimTypes.SurName, section["SurName"]);
             Add(AbpClaimTypes.TenantId, currentTenant.Id?.ToString());
-            return new ClaimsPrincipal(new ClaimsIdentity(claims, "Configuration", AbpClaimTypes.UserName, AbpClaimTypes.Role));
+            return new ClaimsPrincipal(new ClaimsIdentity(claims, "Configuration", AbpClaimTypes.UserName, ClaimTypes.Role));
         }
     }
 }
@@ -65,11 +64,7 @@ namespace Volo.Abp.Users
         string? Name { get; }
         string? SurName { get; }
         Guid? TenantId { get; }
-        string[] Roles { get; }
         Claim? FindClaim(string claimType);
-        Claim[] FindClaims(string claimType);
-        Claim[] GetAllClaims();
-        bool IsInRole(string roleName);
     }
 
     public class CurrentUser(ICurrentPrincipalAccessor principalAccessor) : ICurrentUser, ITransientDependency
@@ -80,11 +75,7 @@ namespace Volo.Abp.Users
         public string? Name => FindClaim(AbpClaimTypes.Name)?.Value;
         public string? SurName => FindClaim(AbpClaimTypes.SurName)?.Value;
         public Guid? TenantId => Guid.TryParse(FindClaim(AbpClaimTypes.TenantId)?.Value, out var id) ? id : null;
-        public string[] Roles => FindClaims(AbpClaimTypes.Role).Select(c => c.Value).Distinct().ToArray();
         public Claim? FindClaim(string claimType) => principalAccessor.Principal.Claims.FirstOrDefault(c => c.Type == claimType);
-        public Claim[] FindClaims(string claimType) => principalAccessor.Principal.Claims.Where(c => c.Type == claimType).ToArray();
-        public Claim[] GetAllClaims() => principalAccessor.Principal.Claims.ToArray();
-        public bool IsInRole(string roleName) => FindClaims(AbpClaimTypes.Role).Any(c => c.Value == roleName);
     }
 
     public static class CurrentUserExtensions
@@ -93,7 +84,5 @@ namespace Volo.Abp.Users
         {
             return currentUser.Id ?? throw new AbpException("Current user Id is not available!");
         }
-
-        public static string? FindClaimValue(this ICurrentUser currentUser, string claimType) => currentUser.FindClaim(claimType)?.Value;
     }
 }

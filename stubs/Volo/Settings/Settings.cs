@@ -3,28 +3,17 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
-using Volo.Abp.Localization;
 using Volo.Abp.MultiTenancy;
 
 namespace Volo.Abp.Settings;
 
-public class SettingDefinition(string name, string? defaultValue = null, ILocalizableString? displayName = null, ILocalizableString? description = null,
-    bool isVisibleToClients = false, bool isInherited = true, bool isEncrypted = false)
+public class SettingDefinition(string name, string? defaultValue = null, bool isVisibleToClients = false, bool isInherited = true, bool isEncrypted = false)
 {
     public string Name { get; } = name;
     public string? DefaultValue { get; set; } = defaultValue;
-    public ILocalizableString? DisplayName { get; set; } = displayName;
-    public ILocalizableString? Description { get; set; } = description;
     public bool IsVisibleToClients { get; set; } = isVisibleToClients;
     public bool IsInherited { get; set; } = isInherited;
     public bool IsEncrypted { get; set; } = isEncrypted;
-    public Dictionary<string, object> Properties { get; } = new();
-
-    public SettingDefinition WithProperty(string key, object value)
-    {
-        Properties[key] = value;
-        return this;
-    }
 }
 
 public interface ISettingDefinitionContext
@@ -34,12 +23,7 @@ public interface ISettingDefinitionContext
     void Add(params SettingDefinition[] definitions);
 }
 
-public interface ISettingDefinitionProvider
-{
-    void Define(ISettingDefinitionContext context);
-}
-
-public abstract class SettingDefinitionProvider : ISettingDefinitionProvider, ITransientDependency
+public abstract class SettingDefinitionProvider : ITransientDependency
 {
     public abstract void Define(ISettingDefinitionContext context);
 }
@@ -53,7 +37,6 @@ public class AbpSettingDefinitionProviderTypes
 public interface ISettingDefinitionManager
 {
     Task<SettingDefinition> GetAsync(string name);
-    Task<IReadOnlyList<SettingDefinition>> GetAllAsync();
     Task<SettingDefinition?> GetOrNullAsync(string name);
 }
 
@@ -75,7 +58,7 @@ public class SettingDefinitionManager(IServiceProvider serviceProvider, AbpSetti
                 using var scope = serviceProvider.CreateScope();
                 foreach (var type in providerTypes.Types)
                 {
-                    ((ISettingDefinitionProvider)(scope.ServiceProvider.GetService(type) ?? ActivatorUtilities.CreateInstance(scope.ServiceProvider, type))).Define(this);
+                    ((SettingDefinitionProvider)(scope.ServiceProvider.GetService(type) ?? ActivatorUtilities.CreateInstance(scope.ServiceProvider, type))).Define(this);
                 }
                 return _definitions = all;
             }
@@ -93,8 +76,6 @@ public class SettingDefinitionManager(IServiceProvider serviceProvider, AbpSetti
 
     public Task<SettingDefinition> GetAsync(string name)
         => Task.FromResult(Definitions.GetValueOrDefault(name) ?? throw new AbpException("Undefined setting: " + name));
-
-    public Task<IReadOnlyList<SettingDefinition>> GetAllAsync() => Task.FromResult<IReadOnlyList<SettingDefinition>>(Definitions.Values.ToList());
 
     public Task<SettingDefinition?> GetOrNullAsync(string name) => Task.FromResult(Definitions.GetValueOrDefault(name));
 }

@@ -9,9 +9,6 @@ namespace Volo.Abp.Uow;
 public class UnitOfWorkAttribute : Attribute
 {
     public bool? IsTransactional { get; set; }
-    public int? Timeout { get; set; }
-    public System.Data.IsolationLevel? IsolationLevel { get; set; }
-    public bool IsDisabled { get; set; }
 
     public UnitOfWorkAttribute() { }
     public UnitOfWorkAttribute(bool isTransactional) { IsTransactional = isTransactional; }
@@ -27,7 +24,6 @@ public interface IUnitOfWorkDatabase
 
 public interface IUnitOfWork : IDisposable, IServiceProviderAccessor
 {
-    Guid Id { get; }
     IUnitOfWork? Outer { get; }
     bool IsTransactional { get; }
     bool IsCompleted { get; }
@@ -38,8 +34,6 @@ public interface IUnitOfWork : IDisposable, IServiceProviderAccessor
     void AddDatabase(string key, IUnitOfWorkDatabase database);
     Task SaveChangesAsync(CancellationToken cancellationToken = default);
     Task CompleteAsync(CancellationToken cancellationToken = default);
-    Task RollbackAsync(CancellationToken cancellationToken = default);
-    void OnCompleted(Func<Task> handler);
     /// <summary>Runs <paramref name="publish"/> in CompleteAsync, after the changes are saved and before the commit; its changes are saved too.</summary>
     void AddEventToPublish(Func<Task> publish);
 }
@@ -81,10 +75,8 @@ public class UnitOfWorkManager(IServiceProvider serviceProvider) : IUnitOfWorkMa
 public class UnitOfWork(IServiceProvider serviceProvider, UnitOfWork? outer, bool isTransactional) : IUnitOfWork
 {
     private readonly Dictionary<string, IUnitOfWorkDatabase> _databases = new();
-    private readonly List<Func<Task>> _completedHandlers = new();
     private readonly List<Func<Task>> _eventsToPublish = new();
 
-    public Guid Id { get; } = Guid.NewGuid();
     internal UnitOfWork? OuterUnitOfWork => outer;
     public IUnitOfWork? Outer => outer;
     public IServiceProvider ServiceProvider => serviceProvider;
@@ -95,7 +87,6 @@ public class UnitOfWork(IServiceProvider serviceProvider, UnitOfWork? outer, boo
 
     public IUnitOfWorkDatabase? FindDatabase(string key) => _databases.GetValueOrDefault(key);
     public void AddDatabase(string key, IUnitOfWorkDatabase database) => _databases[key] = database;
-    public void OnCompleted(Func<Task> handler) => _completedHandlers.Add(handler);
     public void AddEventToPublish(Func<Task> publish) => _eventsToPublish.Add(publish);
 
     public async Task SaveChangesAsync(CancellationToken cancellationToken = default)
@@ -122,16 +113,6 @@ public class UnitOfWork(IServiceProvider serviceProvider, UnitOfWork? outer, boo
             await database.CommitAsync(cancellationToken);
         }
         IsCompleted = true;
-        foreach (var handler in _completedHandlers)
-        {
-            await handler();
-        }
-    }
-
-    public Task RollbackAsync(CancellationToken cancellationToken = default)
-    {
-        ReleaseDatabases();
-        return Task.CompletedTask;
     }
 
     public void Dispose()
@@ -152,7 +133,6 @@ public class UnitOfWork(IServiceProvider serviceProvider, UnitOfWork? outer, boo
 /// <summary>Joins the outer unit of work: completing it does nothing, the outer one saves.</summary>
 internal class ChildUnitOfWork(UnitOfWork parent) : IUnitOfWork
 {
-    public Guid Id => parent.Id;
     public IUnitOfWork? Outer => parent.Outer;
     public IServiceProvider ServiceProvider => parent.ServiceProvider;
     public bool IsTransactional => parent.IsTransactional;
@@ -161,10 +141,8 @@ internal class ChildUnitOfWork(UnitOfWork parent) : IUnitOfWork
     public bool RequiresOwnDatabases => parent.RequiresOwnDatabases;
     public IUnitOfWorkDatabase? FindDatabase(string key) => parent.FindDatabase(key);
     public void AddDatabase(string key, IUnitOfWorkDatabase database) => parent.AddDatabase(key, database);
-    public void OnCompleted(Func<Task> handler) => parent.OnCompleted(handler);
     public void AddEventToPublish(Func<Task> publish) => parent.AddEventToPublish(publish);
     public Task SaveChangesAsync(CancellationToken cancellationToken = default) => parent.SaveChangesAsync(cancellationToken);
     public Task CompleteAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public Task RollbackAsync(CancellationToken cancellationToken = default) => parent.RollbackAsync(cancellationToken);
     public void Dispose() { }
 }

@@ -1,0 +1,222 @@
+using Jalrinix.SparePartManagement.Exports;
+using Jalrinix.SparePartManagement.ProductCategories;
+using Jalrinix.SparePartManagement.Products;
+using Jalrinix.SparePartManagement.Products.Dtos;
+using Jalrinix.SparePartManagement.StoreCheckForms;
+using Jalrinix.SparePartManagement.StoreForms;
+using Jalrinix.SparePartManagement.StoreRoomAreas;
+using Jalrinix.SparePartManagement.StoreRooms;
+using Jalrinix.SparePartManagement.StoreStatistic;
+using Jalrinix.SparePartManagement.Units;
+using Microsoft.Extensions.DependencyInjection;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using Volo.Abp.Domain.Entities;
+using Volo.Abp.Domain.Repositories;
+using Volo.Abp.SettingManagement;
+using Xunit;
+
+namespace Jalrinix.SparePartManagement.Statistics;
+
+public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePartManagementTestBase(fixture)
+{
+    // host configuration (MakerData): factory 一号工厂; 生产部 is both an organization unit and a base-data unit
+    private static readonly Guid Factory1 = Guid.Parse("3a000000-0000-0000-0000-0000000000c1");
+    private static readonly Guid Unit1 = Guid.Parse("3a000000-0000-0000-0000-0000000000b1");
+
+    private record Moved(Guid ProductId, string Tag, Guid RoomId, Guid ShelfId, Guid SkuId, Guid InId, Guid OutId);
+
+    private Task<StoreFormDto> CreateFormAsync(StoreFormCreateDto input) => CallAsync<StoreFormsAppService, StoreFormDto>(s => s.CreateAsync(input));
+
+    private Task<StoreFormDto> InAsync(Guid productId, Guid roomId, Guid shelfId, decimal num) => CreateFormAsync(new StoreFormCreateDto
+    {
+        FormType = StoreFormType.ReceiveInStore,
+        Items = [new StoreFormItemCreateDto { ProductId = productId, RoomId = roomId, ShelfId = shelfId, Num = num, ProductionDate = new DateTime(2024, 1, 1) }]
+    });
+
+    /// <summary>A product of a hazardous category in a new room of factory 1 (unit 生产部); 10 in, then 4 out to 生产部.</summary>
+    private async Task<Moved> MoveAsync(Guid? productUnit = null)
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var categoryId = await WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<ProductCategory, Guid>>().InsertAsync(
+            new ProductCategory(Guid.NewGuid(), "甲醇", null, "UN1230", null, null, null, null, default) { Code = "C" + tag, DangerousCharacter = "易燃", PackingMaterial = "桶" })).Id);
+        var unitId = await WithUnitOfWorkAsync(async sp =>
+        {
+            var units = sp.GetRequiredService<IRepository<Unit, Guid>>();
+            var unit = new Unit { UnitName = "瓶" };
+            EntityHelper.TrySetId(unit, () => productUnit ?? Guid.NewGuid());
+            return (await units.FindAsync(unit.Id) ?? await units.InsertAsync(unit)).Id;
+        });
+        var product = await CallAsync<ProductsAppService, ProductDto>(s => s.CreateAsync(new ProductCreateDto
+        {
+            Name = "P" + tag, Specification = "S" + tag, Unit = unitId, ProductCategoryId = categoryId
+        }));
+        var (roomId, shelfId) = await AddRoomAsync(tag);
+        var inForm = await InAsync(product.Id, roomId, shelfId, 10);
+        var skuId = inForm.Items[0].ProductSkuId!.Value;
+        var outForm = await CreateFormAsync(new StoreFormCreateDto
+        {
+            FormType = StoreFormType.SendOutStore, OrganizationUnitId = Unit1,
+            Items = [new StoreFormItemCreateDto { ProductId = product.Id, ProductSkuId = skuId, Num = 4 }]
+        });
+        return new Moved(product.Id, tag, roomId, shelfId, skuId, inForm.Id, outForm.Id);
+    }
+
+    private Task<(Guid, Guid)> AddRoomAsync(string tag) => WithUnitOfWorkAsync(async sp =>
+    {
+        var room = await sp.GetRequiredService<IRepository<StoreRoom, Guid>>().InsertAsync(new StoreRoom(Guid.NewGuid(), "R" + tag, "Room" + tag, Unit1) { FactoryId = Factory1 });
+        var area = await sp.GetRequiredService<IRepository<StoreRoomArea, Guid>>().InsertAsync(new StoreRoomArea(Guid.NewGuid(), room.Id, "A" + tag, "Area" + tag));
+        var settings = sp.GetRequiredService<ISettingManager>();
+        await settings.SetForCurrentTenantAsync("SparePartManagement.InStoreDirectIsEnabled", "True");
+        await settings.SetForCurrentTenantAsync("SparePartManagement.OutStoreDirectIsEnabled", "True");
+        return (room.Id, area.Id);
+    });
+
+    private Task SetCreationTimeAsync(Guid formId, DateTime time) => WithUnitOfWorkAsync(async sp =>
+    {
+        var repo = sp.GetRequiredService<IRepository<StoreFormProductSkuSnapshoot>>();
+        foreach (var snap in await repo.GetListAsync(x => x.StoreFormId == formId))
+        {
+            snap.SetCreationTime(time);
+            await repo.UpdateAsync(snap);
+        }
+    });
+
+    /// <summary>Links the forms to a stock-check form, which the hazardous-goods register requires of issued stock.</summary>
+    private Task LinkCheckFormAsync(params Guid[] formIds) => WithUnitOfWorkAsync(async sp =>
+    {
+        var check = await sp.GetRequiredService<IRepository<StoreCheckForm, Guid>>().InsertAsync(
+            new StoreCheckForm(Guid.NewGuid(), "B" + Guid.NewGuid().ToString("N")[..8], null, null, null, null, null, StoreCheckFormStatus.Finished, null, null, null, null));
+        var forms = sp.GetRequiredService<IRepository<StoreForm, Guid>>();
+        foreach (var id in formIds)
+        {
+            var form = await forms.GetAsync(id);
+            form.StoreCheckFormId = check.Id;
+            await forms.UpdateAsync(form);
+        }
+    });
+
+    private Task<FactoryData> HistoryAsync(StoreStatisticInputDto input) =>
+        CallAsync<StoreStatisticAppService, FactoryData>(s => s.GetHistoryInventoryStatistic(input));
+
+    private static decimal[] Nums(List<StatisticFactoryData> data) => data.Select(x => x.Num).ToArray();
+
+    private static ISheet Decode(string data)
+    {
+        const string prefix = "data:text/plain;base64,";
+        Assert.StartsWith(prefix, data);
+        return new XSSFWorkbook(new MemoryStream(Convert.FromBase64String(data[prefix.Length..]))).GetSheetAt(0);
+    }
+
+    private static string[] Cells(ISheet sheet, int row) => Enumerable.Range(0, 7).Select(j => sheet.GetRow(row).GetCell(j).StringCellValue).ToArray();
+
+    [Fact]
+    public async Task GetEnums_lists_the_statistic_types_and_directions()
+    {
+        var enums = await CallAsync<StoreStatisticAppService, StatisticEnumDtos>(s => Task.FromResult(s.GetEnums()));
+        Assert.Equal(["TimeIncrement", "MonthIncrement", "CumulativeYear"], enums.StatisticTypes.Select(x => x.Name));
+        Assert.Equal(["All", "Increase", "Decrease"], enums.Directions.Select(x => x.Name));
+        Assert.Equal("按月", enums.StatisticTypes[1].Description);
+    }
+
+    [Fact]
+    public async Task GetStatic_groups_usage_by_room_location_organization_and_person()
+    {
+        var m = await MoveAsync();
+        var data = await CallAsync<StoreStatisticAppService, FactoryData>(s => s.GetStatic(new StoreStatisticInputDto
+        {
+            StartTime = DateTime.Now.AddHours(-1), EndTime = DateTime.Now.AddHours(1)
+        }));
+
+        var room = Assert.Single(data.RoomGroupRefers, x => x.RoomName == "Room" + m.Tag);
+        Assert.Equal(("Area" + m.Tag, "A" + m.Tag), (room.RoomAreaName, room.RoomAreaCode));
+        var row = Assert.Single(room.Data);
+        Assert.Equal((m.SkuId, 10m, -4m, 2, 1, 1), (row.ProductSkuID, row.DiffValuleCount, row.minusDiffValues, row.GroupCount, row.GroupDiffValuleCount, row.MinusGroupDiffValuleCount));
+        Assert.Equal(("甲醇", "S" + m.Tag, "P" + m.Tag, m.RoomId), (row.ProductCategiryTitle, row.ProductSkuTitle, row.ProductSkuName, row.Id));
+
+        var org = Assert.Single(data.OrgGroupRefers, g => g.Data.Any(x => x.ProductSkuID == m.SkuId && x.ByOrgID == Unit1));
+        Assert.Equal("生产部", org.RoomName);
+        Assert.Equal(-4m, org.Data.Single(x => x.ProductSkuID == m.SkuId).minusDiffValues);
+        Assert.Equal("管理员", Assert.Single(data.PeopleUserGroupRefers, g => g.Data.Any(x => x.ProductSkuID == m.SkuId)).Name);
+    }
+
+    [Fact]
+    public async Task StatisticFactory_totals_in_out_and_closing_overall_and_per_factory()
+    {
+        var m = await MoveAsync();
+        var data = await CallAsync<StoreStatisticAppService, FactoryData>(s => s.StatisticFactory(new StoreStatisticInputDto
+        {
+            spare1Id = m.ProductId.ToString(), StartTime = DateTime.Today.AddDays(-1), EndTime = DateTime.Today
+        }));
+
+        Assert.Equal((10m, -4m, 6m), (data.statisticTotal.ReceivedTotal, data.statisticTotal.DepartTotal, data.statisticTotal.TotalClosing));
+        var factory = Assert.Single(data.ModuleTops);
+        Assert.Equal((Factory1, 10m, -4m, 6m), (factory.FactoryId, factory.ReceivedTotal, factory.DepartTotal, factory.TotalClosing));
+    }
+
+    [Fact]
+    public async Task GetHistoryInventoryStatistic_buckets_stock_by_day_month_and_year_per_room_and_merged_rooms()
+    {
+        var m = await MoveAsync();
+        var in2 = await InAsync(m.ProductId, m.RoomId, m.ShelfId, 5);
+        var (room2, shelf2) = await AddRoomAsync(m.Tag + "2");
+        var inRoom2 = await InAsync(m.ProductId, room2, shelf2, 3);
+        await SetCreationTimeAsync(m.InId, new DateTime(2025, 1, 10, 10, 0, 0));   // room 1: +10 → 10
+        await SetCreationTimeAsync(inRoom2.Id, new DateTime(2025, 1, 11, 8, 0, 0)); // room 2: +3 → 3
+        await SetCreationTimeAsync(m.OutId, new DateTime(2025, 1, 12, 9, 0, 0));   // room 1: -4 → 6
+        await SetCreationTimeAsync(in2.Id, new DateTime(2025, 1, 12, 15, 0, 0));   // room 1: +5 → 11
+
+        StoreStatisticInputDto Input(StatisticTypeEnum type, DirectionEnum direction, DateTime start, DateTime end) => new()
+        {
+            ProductId = m.ProductId, RoomIds = [m.RoomId], MergeRoomIds = [[m.RoomId, room2]],
+            StatisticType = type, Direction = direction, StartTime = start, EndTime = end
+        };
+        DateTime d10 = new(2025, 1, 10), d13 = new(2025, 1, 13), jan = new(2025, 1, 1);
+
+        var all = await HistoryAsync(Input(StatisticTypeEnum.TimeIncrement, DirectionEnum.All, d10, d13));
+        var room = Assert.Single(all.RoomDatas);
+        Assert.Equal((m.RoomId, m.ProductId), (room.RoomId, room.ProductId));
+        Assert.Equal([10m, 10m, 11m, 11m], Nums(room.FactoryDatas));
+        Assert.Equal((d10, d10.AddDays(1)), (room.FactoryDatas[0].StartTime, room.FactoryDatas[0].EndTime));
+        Assert.Equal([10m, 13m, 14m, 14m], Nums(Assert.Single(all.MergeDatas).FactoryDatas));
+
+        var increase = await HistoryAsync(Input(StatisticTypeEnum.TimeIncrement, DirectionEnum.Increase, d10, d13));
+        Assert.Equal([10m, 0m, 5m, 0m], Nums(increase.RoomDatas[0].FactoryDatas));
+        Assert.Equal([10m, 3m, 5m, 0m], Nums(increase.MergeDatas[0].FactoryDatas));
+        var decrease = await HistoryAsync(Input(StatisticTypeEnum.TimeIncrement, DirectionEnum.Decrease, d10, d13));
+        Assert.Equal([0m, 0m, -4m, 0m], Nums(decrease.RoomDatas[0].FactoryDatas));
+
+        Assert.Equal([11m, 11m], Nums((await HistoryAsync(Input(StatisticTypeEnum.MonthIncrement, DirectionEnum.All, jan, jan.AddMonths(1)))).RoomDatas[0].FactoryDatas));
+        Assert.Equal([15m, 0m], Nums((await HistoryAsync(Input(StatisticTypeEnum.MonthIncrement, DirectionEnum.Increase, jan, jan.AddMonths(1)))).RoomDatas[0].FactoryDatas));
+        Assert.Equal([14m], Nums((await HistoryAsync(Input(StatisticTypeEnum.CumulativeYear, DirectionEnum.All, jan, jan.AddMonths(5)))).MergeDatas[0].FactoryDatas));
+        Assert.Equal([-4m], Nums((await HistoryAsync(Input(StatisticTypeEnum.CumulativeYear, DirectionEnum.Decrease, jan, jan.AddMonths(5)))).RoomDatas[0].FactoryDatas));
+    }
+
+    [Fact]
+    public async Task ExportDanger_writes_the_register_per_factory_with_issued_stock_when_a_factory_has_two_rooms()
+    {
+        var m = await MoveAsync(Unit1);
+        await AddRoomAsync(m.Tag + "2");
+        await LinkCheckFormAsync(m.OutId);
+
+        var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportDanger(new DangerousProductExportADto { FactoryIds = [Factory1] }, null)));
+        string[] expected = ["一号工厂", "生产部", "UN1230", "甲醇", "生产部", "易燃", "桶"];
+        Assert.Equal(expected, Cells(sheet, 3));
+        Assert.Equal(expected, Cells(sheet, 4));
+    }
+
+    [Fact]
+    public async Task ExportChemistry_writes_the_register_per_store_room()
+    {
+        var m = await MoveAsync(Unit1);
+        await LinkCheckFormAsync(m.InId, m.OutId);
+
+        var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportChemistry(
+            new DangerousProductExportDto { Stores = [m.RoomId], FactoryIds = [Factory1] }, null)));
+        string[] expected = ["Room" + m.Tag + "-R" + m.Tag, "生产部", "UN1230", "甲醇", "生产部", "易燃", "桶"];
+        Assert.Equal(expected, Cells(sheet, 3));
+        Assert.Equal(expected, Cells(sheet, 4));
+        Assert.Equal(expected, Cells(sheet, 5));
+        Assert.Null(sheet.GetRow(6));
+    }
+}
