@@ -156,7 +156,6 @@ public class StoreFormWithItemDto
     public string Batch { get; set; }
     public StoreFormType FormType { get; set; }
     public bool IsDraft { get; set; }
-    public bool IsInvalid { get; set; }
     public DateTime OperationTime { get; set; }
     public string OperatorName { get; set; }
     public Guid ItemId { get; set; }

@@ -45,8 +45,7 @@ public class StoreFormManager(IStoreFormRepository storeFormRepository, IReposit
         foreach (var item in form.Items)
         {
             var sku = await GetOrCreateSkuAsync(form, item, syncSkuOutRoom).ConfigureAwait(false);
-            // 盘点：库存设为盘点数量
-            var diff = direction == 0 ? item.Num - sku.Num : direction * item.Num;
+            var diff = direction * item.Num;
             if (sku.Num + diff < 0)
             {
                 throw new UserFriendlyException($"库存不足，当前库存 {sku.Num:0.##}，需出库 {item.Num:0.##}");
@@ -118,7 +117,7 @@ public class StoreFormManager(IStoreFormRepository storeFormRepository, IReposit
             item.StoreRoomId = (await storeRoomAreaRepository.GetAsync(item.ShelfId.Value).ConfigureAwait(false)).RoomId;
         }
 
-        if (form.FormType.IsInStore() || (form.FormType.IsCheckType() && !item.ProductSkuId.HasValue))
+        if (form.FormType.IsInStore())
         {
             if (!item.ShelfId.HasValue)
             {

@@ -23,11 +23,8 @@ public static class StoreFormTypeExtensions
 
     public static bool IsReturnType(this StoreFormType type) => type is StoreFormType.ReturnOutStore or StoreFormType.ReturnOutStoreMaterial;
 
-    /// <summary>
-    /// 库存变化方向：1 增加，-1 减少，0 盘点（按明细数量设置）
-    /// </summary>
-    public static int GetStockDirection(this StoreFormType type) =>
-        type.IsCheckType() ? 0 : type.IsInStore() || type.IsReturnType() ? 1 : -1;
+    /// <summary>库存变化方向：1 增加，-1 减少</summary>
+    public static int GetStockDirection(this StoreFormType type) => type.IsInStore() || type.IsReturnType() ? 1 : -1;
 
     public static string GetDescription(this StoreFormType type)
     {

@@ -115,7 +115,7 @@ public class EfCoreStoreFormRepository : EfCoreRepository<SparePartManagementDbC
                select new StoreFormWithItemModel
                {
                    FormId = form.Id, Title = form.Title, Batch = form.Batch, FormType = form.FormType, IsDraft = form.IsDraft,
-                   IsInvalid = form.IsInvalid, OperationTime = form.OperationTime, OperatorName = form.OperatorName, ItemId = item.Id,
+                   OperationTime = form.OperationTime, OperatorName = form.OperatorName, ItemId = item.Id,
                    ProductId = item.ProductId, ProductSkuId = item.ProductSkuId, RoomId = item.StoreRoomId, ShelfId = item.ShelfId,
                    ProductionDate = item.ProductionDate, Num = item.Num
                };

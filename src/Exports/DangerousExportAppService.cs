@@ -370,6 +370,7 @@ namespace Jalrinix.SparePartManagement.Exports
             .Where(x => x.Status == StoreFormStatus.SendOut || x.Status == StoreFormStatus.Received || x.Status == StoreFormStatus.Return);
             var _storeFormItems = await _storeFormItemRepository.GetQueryableAsync();
             var _storeRooms = (await _storeRoomRepository.GetQueryableAsync()).Where(x => _roomIds == null || _roomIds.Count == 0 ? true : _roomIds.Contains(x.Id));
+            var _factoryRoomIds = _roomProps.Where(r => _factoryIds.Contains(r.Value.factoryId)).Select(r => r.Key).ToList();
 
 
             //出库出去的化学品
@@ -400,7 +401,7 @@ namespace Jalrinix.SparePartManagement.Exports
                     productSkuSnapshot = t.productSkuSnapShoot,
                     productSku = sku
                 })
-                .Where(x => _roomProps.Where(r => _factoryIds.Contains(r.Value.factoryId)).Select(r => r.Key).Contains(x.storeFormItem.StoreRoomId))
+                .Where(x => _factoryRoomIds.Contains(x.storeFormItem.StoreRoomId))
                    .Join(_storeRooms, a => a.storeFormItem.StoreRoomId, storerooms => storerooms.Id, (t, storeRoom) => new
                    {
                        t.storeFom,
@@ -477,10 +478,7 @@ namespace Jalrinix.SparePartManagement.Exports
 
         }
 
-        /// <summary>
-        /// Writes the values into the row's cells from the first column on, keeping the cells the
-        /// template already has.
-        /// </summary>
+        /// <summary>Writes the values into the row's cells from column 0 on, reusing the template's cells.</summary>
         private static void AppendCells(IRow row, string[] cols)
         {
             for (var j = 0; j < cols.Length; j++)

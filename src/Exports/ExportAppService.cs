@@ -1,8 +1,6 @@
 namespace Jalrinix.SparePartManagement.Exports;
 
-/// <summary>
-/// Logger category of the export and statistic services (StoreStatisticAppService logs under it).
-/// </summary>
+/// <summary>Logger category of the export and statistic services.</summary>
 public sealed class ExportAppService
 {
 }

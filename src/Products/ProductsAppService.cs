@@ -146,6 +146,10 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
             throw new UserFriendlyException("单位Id不存在", logLevel: LogLevel.Warning);
         }
         entity = await _productRepository.InsertAsync(entity, autoSave: true);
+        if (entity.ParentId.HasValue)
+        {
+            await LazyServiceProvider.LazyGetRequiredService<ILocalEventBus>().PublishAsync(new ProductParentIdChangedEvent { ParentId = entity.ParentId.Value });
+        }
 
         if (!input.Children.IsNullOrEmpty())
         {

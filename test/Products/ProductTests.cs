@@ -77,7 +77,7 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
     private Task InStoreAsync(Guid productId, Room room, decimal num, DateTime? productionDate = null) =>
         CallAsync<StoreFormsAppService, StoreFormDto>(s => s.CreateAsync(new StoreFormCreateDto
         {
-            FormType = StoreFormType.ReceiveInStore, Title = "in", OrganizationUnitDisplay = "Store",
+            FormType = StoreFormType.ReceiveInStore, Title = "in",
             Items = [new() { ProductId = productId, RoomId = room.RoomId, ShelfId = room.ShelfId, Num = num, ProductionDate = productionDate }]
         }));
 
@@ -93,6 +93,7 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
         Assert.All(children, x => Assert.StartsWith("BJ", x.ProductCode));
         var read = await GetAsync(product.Id);
         Assert.Equal(unit, read.UnitDto!.Id);
+        Assert.Equal(2, read.ChildCount);
         Assert.False(read.IsMustReturned);
         // The product is found by scanning its own code.
         Assert.Equal(product.Id, (await CallAsync<ProductsAppService, ProductDto>(s => s.GetByQrCodeAsync(product.ProductCode))).Id);
@@ -280,6 +281,28 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
     }
 
     [Fact]
+    public async Task Out_store_without_a_sku_takes_the_oldest_skus_first_and_a_shortage_makes_a_draft()
+    {
+        var unit = await CreateUnitAsync();
+        var product = await CreateAsync(unit);
+        var room = await CreateRoomAsync();
+        await InStoreAsync(product.Id, room, 2);
+        await InStoreAsync(product.Id, room, 5, DateTime.Today.AddMonths(-1));
+        Task<StoreFormDto> OutStoreAsync(decimal num) => CallAsync<StoreFormsAppService, StoreFormDto>(s => s.CreateWithoutAuthAsync(new StoreFormCreateDto
+        {
+            FormType = StoreFormType.SendOutStore, Title = "out",
+            Items = [new() { ProductId = product.Id, RoomId = room.RoomId, Num = num }]
+        }));
+
+        var form = await OutStoreAsync(6);
+        Assert.False(form.IsDraft);
+        Assert.Equal(new[] { 5m, 1m }, form.Items.Select(x => x.Num));
+        Assert.Equal(1, (await CallAsync<ProductStockAppService, ProductStockDto>(s => s.GetByProductIdAsync(product.Id))).TotalQuantity);
+
+        Assert.True((await OutStoreAsync(3)).IsDraft);
+    }
+
+    [Fact]
     public async Task Codes_are_made_paged_and_resolved()
     {
         var unit = await CreateUnitAsync();
@@ -329,6 +352,68 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
         var (bytes, name) = await CallAsync<ProductsAppService, (byte[], string)>(s => s.DownLoadTemplate());
         Assert.Equal("备件导入模板.xlsx", name);
         Assert.Equal(3, new ExcelPackage(new MemoryStream(bytes)).Workbook.Worksheets[0].DataValidations.Count);
+    }
+
+    [Fact]
+    public async Task Units_form_a_two_level_tree_and_a_used_unit_is_not_deleted()
+    {
+        var unit = await CreateUnitAsync();
+        var piece = await CallAsync<UnitRelationAppService, UnitDto>(s => s.Get(unit));
+        Assert.Equal("piece", piece.UnitName);
+        var box = piece.ParentUnit!;
+        var tree = await CallAsync<UnitRelationAppService, List<UnitDto>>(s => s.GetUnitTree());
+        Assert.Equal(unit, Assert.Single(tree.Single(x => x.Id == box.Id).Children!).Id);
+
+        await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<UnitRelationAppService>(s =>
+            s.CreateUnit(new UnitCreateDto { UnitName = "piece", Rate = 10, ParentUnitId = box.Id })));
+        await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<UnitRelationAppService>(s => s.Delete(box.Id)));
+        await CreateAsync(unit);
+        var ex = await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<UnitRelationAppService>(s => s.Delete(unit)));
+        Assert.Contains("产品使用", ex.Message);
+
+        await CallAsync<UnitRelationAppService>(s => s.UpdateUnit(new UnitUpdateDto { Id = box.Id, UnitName = box.UnitName + "x", Remark = "r" }));
+        Assert.Equal(box.UnitName + "x", (await CallAsync<UnitRelationAppService, UnitDto>(s => s.Get(box.Id))).UnitName);
+    }
+
+    [Fact]
+    public async Task Skus_are_exported_found_by_asset_code_and_their_snapshots_rebuilt()
+    {
+        var unit = await CreateUnitAsync();
+        var product = await CreateAsync(unit);
+        var room = await CreateRoomAsync();
+        await InStoreAsync(product.Id, room, 4);
+        var asset = "A" + NewName();
+        var skuId = await WithUnitOfWorkAsync(async sp =>
+        {
+            var repository = sp.GetRequiredService<IProductSkuRepository>();
+            var sku = (await repository.GetListAsync(x => x.ProductId == product.Id)).Single();
+            sku.AssetCodes = asset + ",B1";
+            // Lose the SKU's history, which Init rebuilds from its forms.
+            await sp.GetRequiredService<IRepository<StoreFormProductSkuSnapshoot>>().DeleteAsync(x => x.ProductSkuId == sku.Id);
+            return sku.Id;
+        });
+
+        var found = await CallAsync<ProductSkusAppService, ListResultDto<ProductSkuDto>>(s =>
+            s.GetProductSkuByAssetCodeAsync(new GetProductSkuByAssetCodeDto { AssetCodes = [asset] }));
+        Assert.Equal(product.ProductCode, Assert.Single(found.Items).Product!.ProductCode);
+        Assert.Equal(4, (await CallAsync<ProductSkusAppService, ProductSkuDto>(s => s.GetAsync(skuId))).Num);
+
+        await Assert.ThrowsAsync<AbpAuthorizationException>(() => CallAsync<ProductSkusAppService, IRemoteStreamContent>(s =>
+            s.GetListAsExcelFileAsync(new ProductSkuExcelDownloadDto { DownloadToken = "wrong" })));
+        var token = await CallAsync<ProductSkusAppService, DownloadTokenResultDto>(s => s.GetDownloadTokenAsync());
+        var file = await CallAsync<ProductSkusAppService, IRemoteStreamContent>(s =>
+            s.GetListAsExcelFileAsync(new ProductSkuExcelDownloadDto { DownloadToken = token.Token, ProductId = product.Id }));
+        var sheet = (await ReadAsync(file)).Workbook.Worksheets[0];
+        Assert.Equal(product.ProductCode, sheet.Cells[2, 1].Value);
+
+        await CallAsync<ProductSkusInitAppService>(s => s.Init());
+        var snapshot = await WithUnitOfWorkAsync(async sp =>
+            (await sp.GetRequiredService<IRepository<StoreFormProductSkuSnapshoot>>().GetListAsync(x => x.ProductSkuId == skuId)).Single());
+        Assert.Equal((0m, 4m), (snapshot.BeforeNum, snapshot.AfterNum));
+
+        var stocks = await CallAsync<ProductStockAppService, ListResultDto<ProductStockDto>>(s =>
+            s.GetListAsync(new ProductStockRequestInput { ProductIds = [product.Id, Guid.NewGuid()] }));
+        Assert.Equal(4, Assert.Single(stocks.Items).TotalQuantity);
     }
 
     private static async Task<ExcelPackage> ReadAsync(IRemoteStreamContent content)

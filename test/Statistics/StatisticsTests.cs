@@ -11,7 +11,6 @@ using Jalrinix.SparePartManagement.Units;
 using Microsoft.Extensions.DependencyInjection;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
-using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.SettingManagement;
 using Xunit;
@@ -35,22 +34,27 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     });
 
     /// <summary>A product of a hazardous category in a new room of factory 1 (unit 生产部); 10 in, then 4 out to 生产部.</summary>
-    private async Task<Moved> MoveAsync(Guid? productUnit = null)
+    private async Task<Moved> MoveAsync(bool ofUnit1 = false)
     {
         var tag = Guid.NewGuid().ToString("N")[..8];
-        var categoryId = await WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<ProductCategory, Guid>>().InsertAsync(
-            new ProductCategory(Guid.NewGuid(), "甲醇", null, "UN1230", null, null, null, null, default) { Code = "C" + tag, DangerousCharacter = "易燃", PackingMaterial = "桶" })).Id);
-        var unitId = await WithUnitOfWorkAsync(async sp =>
-        {
-            var units = sp.GetRequiredService<IRepository<Unit, Guid>>();
-            var unit = new Unit { UnitName = "瓶" };
-            EntityHelper.TrySetId(unit, () => productUnit ?? Guid.NewGuid());
-            return (await units.FindAsync(unit.Id) ?? await units.InsertAsync(unit)).Id;
-        });
+        var (categoryId, unitId) = await WithUnitOfWorkAsync(async sp => (
+            (await sp.GetRequiredService<IRepository<ProductCategory, Guid>>().InsertAsync(new ProductCategory(Guid.NewGuid(), "甲醇", null, "UN1230", null, null, null, null, default)
+                { Code = "C" + tag, DangerousCharacter = "易燃", PackingMaterial = "桶" })).Id,
+            (await sp.GetRequiredService<IRepository<Unit, Guid>>().InsertAsync(new Unit { UnitName = "瓶" })).Id));
         var product = await CallAsync<ProductsAppService, ProductDto>(s => s.CreateAsync(new ProductCreateDto
         {
             Name = "P" + tag, Specification = "S" + tag, Unit = unitId, ProductCategoryId = categoryId
         }));
+        if (ofUnit1)
+        {
+            await WithUnitOfWorkAsync(async sp =>
+            {
+                var products = sp.GetRequiredService<IRepository<Product, Guid>>();
+                var entity = await products.GetAsync(product.Id);
+                entity.UnitId = Unit1;
+                await products.UpdateAsync(entity);
+            });
+        }
         var (roomId, shelfId) = await AddRoomAsync(tag);
         var inForm = await InAsync(product.Id, roomId, shelfId, 10);
         var skuId = inForm.Items[0].ProductSkuId!.Value;
@@ -195,7 +199,7 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     [Fact]
     public async Task ExportDanger_writes_the_register_per_factory_with_issued_stock_when_a_factory_has_two_rooms()
     {
-        var m = await MoveAsync(Unit1);
+        var m = await MoveAsync(true);
         await AddRoomAsync(m.Tag + "2");
         await LinkCheckFormAsync(m.OutId);
 
@@ -208,7 +212,7 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     [Fact]
     public async Task ExportChemistry_writes_the_register_per_store_room()
     {
-        var m = await MoveAsync(Unit1);
+        var m = await MoveAsync(true);
         await LinkCheckFormAsync(m.InId, m.OutId);
 
         var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportChemistry(

@@ -22,7 +22,7 @@ using Xunit;
 
 namespace Jalrinix.SparePartManagement.StoreChecks;
 
-public class StoreCheckTests(SparePartManagementTestFixture fixture) : StoreFormTestBase(fixture)
+public class StoreCheckTests(SparePartManagementTestFixture fixture) : SparePartManagementTestBase(fixture)
 {
     private record Room(Guid RoomId, Guid ShelfId, Guid ProductId, Guid OtherProductId);
 
@@ -380,18 +380,26 @@ public class StoreCheckTests(SparePartManagementTestFixture fixture) : StoreForm
     [Fact]
     public async Task The_ledger_lists_the_stock_postings_by_filter()
     {
-        var a = await ArrangeAsync();
-        var inForm = await CreateAsync(InForm(a, 8));
-        var sku = (await GetSkusAsync(a.ProductId)).Single();
-        var outForm = await CreateAsync(OutForm(a, sku.Id, 3));
+        var room = await SeedRoomAsync();
+        var sku = await WithUnitOfWorkAsync(async sp =>
+        {
+            var settings = sp.GetRequiredService<ISettingManager>();
+            await settings.SetForCurrentTenantAsync("SparePartManagement.InStoreDirectIsEnabled", "True");
+            await settings.SetForCurrentTenantAsync("SparePartManagement.OutStoreDirectIsEnabled", "True");
+            return await sp.GetRequiredService<IRepository<ProductSku, Guid>>().GetAsync(x => x.ProductId == room.ProductId);
+        });
+        var outForm = await CallAsync<StoreFormsAppService, StoreFormDto>(s => s.CreateAsync(new StoreFormCreateDto
+            { FormType = StoreFormType.SendOutStore, Items = [new() { ProductId = room.ProductId, ProductSkuId = sku.Id, Num = 2 }] }));
+        var inForm = await CallAsync<StoreFormsAppService, StoreFormDto>(s => s.CreateAsync(new StoreFormCreateDto
+            { FormType = StoreFormType.ReceiveInStore, Items = [new() { ProductId = room.ProductId, RoomId = room.RoomId, ShelfId = room.ShelfId, Num = 4 }] }));
 
         var outs = await CallAsync<InventoriesAppService, PagedResultDto<InventoryDto>>(s =>
-            s.GetListAsync(new GetInventoriesInput { ProductId = a.ProductId, OperateType = InventoryOperateType.OutStore }));
+            s.GetListAsync(new GetInventoriesInput { ProductId = room.ProductId, OperateType = InventoryOperateType.OutStore }));
         var line = Assert.Single(outs.Items);
-        Assert.Equal((3m, 8m, 5m, outForm.Id), (line.Num, line.BeforeNum, line.AfterNum, line.StoreFormId!.Value));
+        Assert.Equal((2m, 5m, 3m, outForm.Id), (line.Num, line.BeforeNum, line.AfterNum, line.StoreFormId!.Value));
         var all = await CallAsync<InventoriesAppService, PagedResultDto<InventoryDto>>(s =>
-            s.GetListAsync(new GetInventoriesInput { ProductId = a.ProductId, NumMin = 1, Sorting = "Num desc", MaxResultCount = 1 }));
+            s.GetListAsync(new GetInventoriesInput { ProductId = room.ProductId, NumMin = 1, Sorting = "Num desc", MaxResultCount = 1 }));
         Assert.Equal((2, inForm.Id), (all.TotalCount, all.Items[0].StoreFormId!.Value));
-        Assert.Equal(8m, (await CallAsync<InventoriesAppService, InventoryDto>(s => s.GetAsync(all.Items[0].Id))).Num);
+        Assert.Equal(7m, (await CallAsync<InventoriesAppService, InventoryDto>(s => s.GetAsync(all.Items[0].Id))).AfterNum);
     }
 }

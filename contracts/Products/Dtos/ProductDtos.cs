@@ -53,6 +53,10 @@ public class ProductEditDto
     /// The unit id.
     /// </summary>
     public Guid Unit { get; set; }
+    /// <summary>
+    /// The organization unit the product belongs to.
+    /// </summary>
+    public Guid? UnitId { get; set; }
     public decimal? Price { get; set; }
     public decimal? SingleLimit { get; set; }
     public int? Warranty { get; set; }
