@@ -503,9 +503,11 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
             worksheet.Cells[1, 10].Style.Font.Bold = true;
 
             // 填充数据
+            var unitNames = (await _unitRepository.GetQueryableAsync()).ToDictionary(x => x.Id.ToString(), x => x.UnitName);
             for (int i = 0; i < productsWithFormsDtos.Count; i++)
             {
                 var productsWithForm = productsWithFormsDtos[i];
+                var unitName = unitNames.GetValueOrDefault(productsWithForm.Product.Unit ?? ""); // Product.Unit存的是单位Id
                 string warranty = "";
                 if (productsWithForm.Product.Warranty.HasValue)
                 {
@@ -520,11 +522,11 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
                 worksheet.Cells[i + 1 + 1, 6].Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
                 worksheet.Cells[i + 1 + 1, 7].Value = warranty;
                 worksheet.Cells[i + 1 + 1, 7].Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
-                worksheet.Cells[i + 1 + 1, 8].Value = productsWithForm.InStoreCount.GetValueOrDefault() + " " + productsWithForm.Product.Unit;
+                worksheet.Cells[i + 1 + 1, 8].Value = productsWithForm.InStoreCount.GetValueOrDefault() + " " + unitName;
                 worksheet.Cells[i + 1 + 1, 8].Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
-                worksheet.Cells[i + 1 + 1, 9].Value = productsWithForm.OutStoreCount.GetValueOrDefault() + " " + productsWithForm.Product.Unit;
+                worksheet.Cells[i + 1 + 1, 9].Value = productsWithForm.OutStoreCount.GetValueOrDefault() + " " + unitName;
                 worksheet.Cells[i + 1 + 1, 9].Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
-                worksheet.Cells[i + 1 + 1, 10].Value = (productsWithForm.Stock?.TotalQuantity ?? 0.00M) + " " + productsWithForm.Product.Unit;
+                worksheet.Cells[i + 1 + 1, 10].Value = (productsWithForm.Stock?.TotalQuantity ?? 0.00M) + " " + unitName;
                 worksheet.Cells[i + 1 + 1, 10].Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
             }
             package.SaveAs(new FileInfo(fileName));

@@ -70,7 +70,9 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
         var room = await sp.GetRequiredService<IRepository<StoreRoom, Guid>>().InsertAsync(new StoreRoom(Guid.NewGuid(), "R" + code, "Room " + code));
         var shelf = await sp.GetRequiredService<IRepository<StoreRoomArea, Guid>>()
             .InsertAsync(new StoreRoomArea(Guid.NewGuid(), room.Id, "S" + code, "Shelf", "Room/Shelf " + code));
-        await sp.GetRequiredService<ISettingManager>().SetForCurrentTenantAsync(SparePartManagementSettings.InStoreDirectIsEnabled, "true");
+        var settings = sp.GetRequiredService<ISettingManager>();
+        await settings.SetForCurrentTenantAsync(SparePartManagementSettings.InStoreDirectIsEnabled, "true");
+        await settings.SetForCurrentTenantAsync(SparePartManagementSettings.OutStoreDirectIsEnabled, "true");
         return new Room(room.Id, shelf.Id);
     });
 
@@ -341,7 +343,9 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
         {
             DownloadToken = token.Token, Begin = DateTime.Today, End = DateTime.Today, Ids = [product.Id], MaxResultCount = 10
         }));
-        Assert.Equal(product.ProductCode, (await ReadAsync(file)).Workbook.Worksheets[0].Cells[2, 3].Value);
+        sheet = (await ReadAsync(file)).Workbook.Worksheets[0];
+        Assert.Equal(product.ProductCode, sheet.Cells[2, 3].Value);
+        Assert.Equal("0 piece", sheet.Cells[2, 10].Value);
 
         // Units, suppliers and factories get drop-downs; the empty category list gets none.
         await WithUnitOfWorkAsync(async sp =>
