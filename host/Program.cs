@@ -22,7 +22,6 @@ public class Program
             builder.Configuration.AddInMemoryCollection(settings);
         }
 
-        builder.Services.AddAuthorization();
         var application = await builder.Services.AddApplicationAsync<SparePartManagementHttpApiHostModule>();
         var app = builder.Build();
         await application.InitializeAsync(app.Services);

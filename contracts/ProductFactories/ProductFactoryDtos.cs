@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using Volo.Abp.Application.Dtos;
 
 namespace Jalrinix.SparePartManagement.ProductFactories;
@@ -13,6 +14,7 @@ public class ProductFactoryDto : FullAuditedEntityDto<Guid>
 
 public class ProductFactoryCreateDto
 {
+    [Required]
     public string FactoryName { get; set; } = null!;
     public string? FactoryCode { get; set; }
     public string? Address { get; set; }

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using Volo.Abp.Application.Dtos;
 
 namespace Jalrinix.SparePartManagement.Suppliers;
@@ -13,6 +14,7 @@ public class SupplierDto : FullAuditedEntityDto<Guid>
 
 public class SupplierCreateDto
 {
+    [Required]
     public string SupplierName { get; set; } = null!;
     public string? SupplierCode { get; set; }
     public string? SupplierAddress { get; set; }

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using Volo.Abp.Application.Dtos;
 
 namespace Jalrinix.SparePartManagement.Tags;
@@ -11,6 +12,7 @@ public class TagDto : FullAuditedEntityDto<Guid>
 public class TagCreateDto
 {
     public int UsageCount { get; set; }
+    [Required]
     public string Name { get; set; } = null!;
 }
 

@@ -43,18 +43,8 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
             (await sp.GetRequiredService<IRepository<Unit, Guid>>().InsertAsync(new Unit { UnitName = "瓶" })).Id));
         var product = await CallAsync<ProductsAppService, ProductDto>(s => s.CreateAsync(new ProductCreateDto
         {
-            Name = "P" + tag, Specification = "S" + tag, Unit = unitId, ProductCategoryId = categoryId
+            Name = "P" + tag, Specification = "S" + tag, Unit = unitId, ProductCategoryId = categoryId, UnitId = ofUnit1 ? Unit1 : null
         }));
-        if (ofUnit1)
-        {
-            await WithUnitOfWorkAsync(async sp =>
-            {
-                var products = sp.GetRequiredService<IRepository<Product, Guid>>();
-                var entity = await products.GetAsync(product.Id);
-                entity.UnitId = Unit1;
-                await products.UpdateAsync(entity);
-            });
-        }
         var (roomId, shelfId) = await AddRoomAsync(tag);
         var inForm = await InAsync(product.Id, roomId, shelfId, 10);
         var skuId = inForm.Items[0].ProductSkuId!.Value;
@@ -197,11 +187,12 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     }
 
     [Fact]
-    public async Task ExportDanger_writes_the_register_per_factory_with_issued_stock_when_a_factory_has_two_rooms()
+    public async Task ExportDanger_writes_the_register_per_factory_with_issued_stock_beside_rooms_without_unit_and_two_rooms_of_a_factory()
     {
         var m = await MoveAsync(true);
         await AddRoomAsync(m.Tag + "2");
         await LinkCheckFormAsync(m.OutId);
+        await WithUnitOfWorkAsync(sp => sp.GetRequiredService<IRepository<StoreRoom, Guid>>().InsertAsync(new StoreRoom(Guid.NewGuid(), "N" + m.Tag, "no unit")));
 
         var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportDanger(new DangerousProductExportADto { FactoryIds = [Factory1] }, null)));
         string[] expected = ["一号工厂", "生产部", "UN1230", "甲醇", "生产部", "易燃", "桶"];
