@@ -7,7 +7,7 @@ using Volo.Abp.EventBus.Local;
 namespace Jalrinix.SparePartManagement.Products;
 
 /// <summary>
-/// Sets the parent's child count from its children.
+/// Sets the child count of the parent and of each product below it.
 /// </summary>
 public class ProductParentIdChangedEventHandler : ILocalEventHandler<ProductParentIdChangedEvent>, ITransientDependency
 {
@@ -22,7 +22,12 @@ public class ProductParentIdChangedEventHandler : ILocalEventHandler<ProductPare
     {
         var parent = await _productRepository.FindAsync(eventData.ParentId, includeDetails: false);
         if (parent == null) return;
-        parent.SetChildCount((int)await _productRepository.CountAsync(x => x.ParentId == parent.Id));
+        var children = await _productRepository.GetListAsync(x => x.ParentId == parent.Id);
+        parent.SetChildCount(children.Count);
         await _productRepository.UpdateAsync(parent, autoSave: true);
+        foreach (var child in children)
+        {
+            await HandleEventAsync(new ProductParentIdChangedEvent { ParentId = child.Id });
+        }
     }
 }

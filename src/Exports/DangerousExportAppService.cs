@@ -97,10 +97,10 @@ namespace Jalrinix.SparePartManagement.Exports
             // room is flagged as lab.
             var hyjsrs = ((await _baseDataAppService.GetJsrTypes()).Items)
                 .FirstOrDefault(x => x.Value.Contains("化验"))?.Name;
-            var _rooms = await _roomRepository.GetListAsync();
-            // Rooms without an OrganizationUnitId are skipped; DistinctBy keeps one user per unit,
-            // and only that user's Position decides the room's lab flag below.
-            var users = (await _hdUserAppService.GetUsersByOrganizationUnitIdsAsync(_rooms.Where(x => x.OrganizationUnitId.HasValue).Select(x => x.OrganizationUnitId.Value).ToList()))
+            var _rooms = await _roomRepository.GetListAsync(x => x.OrganizationUnitId != null); // a room without unit has no row
+            // .Value requires every room to have an OrganizationUnitId; DistinctBy keeps one user
+            // per unit, and only that user's Position decides the room's lab flag below.
+            var users = (await _hdUserAppService.GetUsersByOrganizationUnitIdsAsync(_rooms.Select(x => x.OrganizationUnitId.Value).ToList()))
                 .DistinctBy(x => x.OrganizationUnitId).ToList();
             // Keyed by FactoryId, the first room of a factory standing for it (as the unit choice
             // below); a room counts as lab only if the first distinct user of its unit has a
@@ -300,8 +300,8 @@ namespace Jalrinix.SparePartManagement.Exports
             var Organizations = await _hdOrganizationUnitLookupAppService.GetListAsync();
             var _factories = (await _baseDataAppService.GetFactories()).Items.Where(x => _factoryIds.Contains(x.Id)).ToList();
 
-            // A null or empty Stores list means all rooms.
-            var _rooms = (await _roomRepository.GetQueryableAsync()).Where(x => _roomIds == null || _roomIds.Count == 0 ? true : _roomIds.Contains(x.Id)).ToList();
+            // A null or empty Stores list means all rooms (a room without unit has no row).
+            var _rooms = (await _roomRepository.GetQueryableAsync()).Where(x => _roomIds == null || _roomIds.Count == 0 ? true : _roomIds.Contains(x.Id)).Where(x => x.OrganizationUnitId != null).ToList();
 
             var unitIds = _rooms.Where(x => x.OrganizationUnitId.HasValue).Select(x => x.OrganizationUnitId.Value);
             var users = (await _hdUserAppService.GetUsersByOrganizationUnitIdsAsync(unitIds.ToList()))

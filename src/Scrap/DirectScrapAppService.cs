@@ -112,6 +112,8 @@ namespace Jalrinix.SparePartManagement.Scrap
             var unitDic = unitQueryable.ToDictionary(x => x.Id, x => x);
             var dto = new DirectScrapsDto
             {
+                Id = _scrap.Id,
+                CreationTime = _scrap.CreationTime,
                 Title = _scrap.Title,
 
                 CreatorId = _scrap.CreatorId,
@@ -185,6 +187,7 @@ namespace Jalrinix.SparePartManagement.Scrap
             #endregion
             var result = new PagedResultDto<DirectScrapsCreateItemEntityDto>
             {
+                TotalCount = queryResult.Count,
                 Items = ObjectMapper.Map<List<DirectScrapsCreateItemEntityDto>, List<DirectScrapsCreateItemEntityDto>>(queryResult.Select(x =>
                 {
                     // The indexer throws if an item's return form id has no matching form, and

@@ -32,6 +32,8 @@ public class AppServiceEndpointsTests(SparePartManagementTestFixture fixture) : 
     {
         var created = await _client.PostAsJsonAsync("/api/app/suppliers/create", new { input = new { supplierName = "HTTP supplier" } });
         Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        var nameless = await _client.PostAsJsonAsync("/api/app/tags/create", new { input = new { usageCount = 1 } });
+        Assert.Equal(HttpStatusCode.BadRequest, nameless.StatusCode);
 
         var list = await _client.PostAsJsonAsync("/api/app/suppliers/getList", new { input = new { supplierName = "HTTP supplier" } });
         var page = await list.Content.ReadFromJsonAsync<JsonElement>();

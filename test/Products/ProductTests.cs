@@ -185,8 +185,10 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
 
         // A wrong count is rebuilt from the children.
         await ChangeProductAsync(parent.Id, x => x.SetChildCount(7));
+        await ChangeProductAsync(child.Id, x => x.SetChildCount(3));
         await CallAsync<ProductsAppService>(s => s.UpdateChildCount());
         Assert.Equal(2, (await GetAsync(parent.Id)).ChildCount);
+        Assert.Equal(0, (await GetAsync(child.Id)).ChildCount);
     }
 
     [Fact]
@@ -301,7 +303,12 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
         Assert.Equal(new[] { 5m, 1m }, form.Items.Select(x => x.Num));
         Assert.Equal(1, (await CallAsync<ProductStockAppService, ProductStockDto>(s => s.GetByProductIdAsync(product.Id))).TotalQuantity);
 
-        Assert.True((await OutStoreAsync(3)).IsDraft);
+        // A cancelled form counts neither in nor out.
+        await CallAsync<StoreFormsAppService>(s => s.CancelAsync(form.Id));
+        var row = Assert.Single((await CallAsync<ProductsAppService, PagedResultDto<ProductWithFormsDto>>(s =>
+            s.GetListWithFormsAsync(new GetListWithFormsRequestDto { Begin = DateTime.Today, End = DateTime.Today, Ids = [product.Id] }))).Items);
+        Assert.Equal((7m, 0m), (row.InStoreCount, row.OutStoreCount));
+        Assert.True((await OutStoreAsync(8)).IsDraft);
     }
 
     [Fact]

@@ -57,6 +57,7 @@ public class DirectScrapTests(SparePartManagementTestFixture fixture) : SparePar
         var scrap = await CreateScrapAsync(stock, 2);
 
         var dto = await CallAsync<DirectScrapAppService, DirectScrapsDto>(s => s.GetById(scrap.Id));
+        Assert.Equal(scrap.Id, dto.Id);
         var item = Assert.Single(dto.Items);
         Assert.Equal(("Pump" + stock.Name, "Room" + stock.Name, "Shelf" + stock.Name, stock.FormId, 2m),
             (item.ProductName, item.RoomName, item.ShelfName, item.ReturnInStoreFormId, item.Num));
@@ -64,6 +65,7 @@ public class DirectScrapTests(SparePartManagementTestFixture fixture) : SparePar
         var items = await CallAsync<DirectScrapAppService, PagedResultDto<DirectScrapsCreateItemEntityDto>>(s =>
             s.GetItemPage(new DirectScrapPageRequest { Id = scrap.Id }));
         item = Assert.Single(items.Items);
+        Assert.Equal(1, items.TotalCount);
         Assert.Equal(("Return" + stock.Name, "管理员"), (item.ReturnInStoreFormTitle, item.CreatorName));
 
         var path = await CallAsync<DirectScrapAppService, string>(s => s.GetItemPageExport(new DirectScrapPageRequest { Id = scrap.Id }));

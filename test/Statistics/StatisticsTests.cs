@@ -66,6 +66,10 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
         return (room.Id, area.Id);
     });
 
+    /// <summary>A room of factory 1 without organization unit: it gets no row of the register.</summary>
+    private Task<Guid> NoUnitRoomAsync() => WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<StoreRoom, Guid>>()
+        .InsertAsync(new StoreRoom(Guid.NewGuid(), "N" + Guid.NewGuid().ToString("N")[..8], "no unit") { FactoryId = Factory1 })).Id);
+
     private Task SetCreationTimeAsync(Guid formId, DateTime time) => WithUnitOfWorkAsync(async sp =>
     {
         var repo = sp.GetRequiredService<IRepository<StoreFormProductSkuSnapshoot>>();
@@ -189,10 +193,10 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     [Fact]
     public async Task ExportDanger_writes_the_register_per_factory_with_issued_stock_beside_rooms_without_unit_and_two_rooms_of_a_factory()
     {
+        await NoUnitRoomAsync();
         var m = await MoveAsync(true);
         await AddRoomAsync(m.Tag + "2");
         await LinkCheckFormAsync(m.OutId);
-        await WithUnitOfWorkAsync(sp => sp.GetRequiredService<IRepository<StoreRoom, Guid>>().InsertAsync(new StoreRoom(Guid.NewGuid(), "N" + m.Tag, "no unit")));
 
         var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportDanger(new DangerousProductExportADto { FactoryIds = [Factory1] }, null)));
         string[] expected = ["一号工厂", "生产部", "UN1230", "甲醇", "生产部", "易燃", "桶"];
@@ -205,9 +209,10 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     {
         var m = await MoveAsync(true);
         await LinkCheckFormAsync(m.InId, m.OutId);
+        var noUnit = await NoUnitRoomAsync();
 
         var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportChemistry(
-            new DangerousProductExportDto { Stores = [m.RoomId], FactoryIds = [Factory1] }, null)));
+            new DangerousProductExportDto { Stores = [m.RoomId, noUnit], FactoryIds = [Factory1] }, null)));
         string[] expected = ["Room" + m.Tag + "-R" + m.Tag, "生产部", "UN1230", "甲醇", "生产部", "易燃", "桶"];
         Assert.Equal(expected, Cells(sheet, 3));
         Assert.Equal(expected, Cells(sheet, 4));
