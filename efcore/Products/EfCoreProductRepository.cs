@@ -290,7 +290,7 @@ public class EfCoreProductRepository : EfCoreRepository<SparePartManagementDbCon
         var rows = await (
                 from snapshot in dbContext.Set<StoreFormProductSkuSnapshoot>()
                 join form in dbContext.Set<StoreForm>() on snapshot.StoreFormId equals form.Id
-                where form.FormType != StoreFormType.Check && skus.Any(s => s.Id == snapshot.ProductSkuId)
+                where form.FormType != StoreFormType.Check && !form.IsInvalid && skus.Any(s => s.Id == snapshot.ProductSkuId)
                 select new { snapshot.ProductId, snapshot.CreationTime, Diff = snapshot.AfterNum - snapshot.BeforeNum })
             .WhereIf(begin.HasValue, x => x.CreationTime >= begin)
             .WhereIf(end.HasValue, x => x.CreationTime <= end)
