@@ -72,7 +72,7 @@ public static class AppServiceEndpoints
                 await uow.CompleteAsync();
                 return result is IRemoteStreamContent content
                     ? Results.File(content.GetStream(), content.ContentType ?? "application/octet-stream", content.FileName)
-                    : Results.Json(result, JsonOptions);
+                    : result == null ? Results.NoContent() : Results.Json(result, JsonOptions);
             }
             catch (Exception exception)
             {

@@ -128,7 +128,12 @@ public class StoreFormManager(IStoreFormRepository storeFormRepository, IReposit
             if (sku == null)
             {
                 sku = new ProductSku(GuidGenerator.Create(), item.ProductId, item.StoreRoomId, item.ShelfId, item.ProductionDate, form.TenantId);
+                sku.SetExpired(await productRepository.GetAsync(item.ProductId).ConfigureAwait(false));
                 await productSkuRepository.InsertAsync(sku, autoSave: true).ConfigureAwait(false);
+            }
+            if (!string.IsNullOrEmpty(item.AssetCodes))
+            {
+                sku.AssetCodes = string.IsNullOrEmpty(sku.AssetCodes) ? item.AssetCodes : sku.AssetCodes + "," + item.AssetCodes;
             }
             item.ProductSkuId = sku.Id;
             return sku;
