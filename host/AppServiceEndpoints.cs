@@ -2,6 +2,8 @@ using System.ComponentModel.DataAnnotations;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Jalrinix.SparePartManagement.Localization;
+using Microsoft.Extensions.Localization;
 using Volo.Abp;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Authorization;
@@ -76,7 +78,7 @@ public static class AppServiceEndpoints
             }
             catch (Exception exception)
             {
-                return ToError(exception is TargetInvocationException { InnerException: not null } wrapped ? wrapped.InnerException : exception);
+                return ToError(exception is TargetInvocationException { InnerException: not null } wrapped ? wrapped.InnerException : exception, http.RequestServices);
             }
         });
     }
@@ -133,8 +135,20 @@ public static class AppServiceEndpoints
         return resultProperty == null || resultProperty.PropertyType.Name == "VoidTaskResult" ? null : resultProperty.GetValue(task);
     }
 
-    private static IResult ToError(Exception exception)
+    private static IResult ToError(Exception exception, IServiceProvider provider)
     {
+        var message = exception.Message;
+        if (exception is BusinessException { Code: not null } business and not UserFriendlyException)
+        {
+            // As ABP does, the code is the key of the text, with {Name} filled from the exception's data.
+            message = provider.GetRequiredService<IStringLocalizerFactory>().Create(typeof(SparePartManagementResource))[business.Code].Value;
+            foreach (System.Collections.DictionaryEntry entry in business.Data)
+            {
+                message = message.Replace("{" + entry.Key + "}", entry.Value?.ToString());
+            }
+        }
+
+
         var status = exception switch
         {
             AbpAuthorizationException => StatusCodes.Status403Forbidden,
@@ -143,7 +157,7 @@ public static class AppServiceEndpoints
             JsonException or ArgumentException => StatusCodes.Status400BadRequest,
             _ => StatusCodes.Status500InternalServerError
         };
-        return Error(status, (exception as IHasErrorCode)?.Code ?? (status == StatusCodes.Status400BadRequest ? "Validation" : null), exception.Message);
+        return Error(status, (exception as IHasErrorCode)?.Code ?? (status == StatusCodes.Status400BadRequest ? "Validation" : null), message);
     }
 
     private static IResult Error(int status, string? code, string message)

@@ -355,7 +355,7 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
                 // the same job fails until its status changes.
                 if (job.Status == StoreCheckJobStatus.InProgress)
                 {
-                    throw new BusinessException(message: "盘点任务正在执行中，不能发起新的盘点单！");
+                    throw new BusinessException("盘点任务正在执行中，不能发起新的盘点单！");
                 }
 
                 // The status change is made on the tracked job and relies on the unit of work to

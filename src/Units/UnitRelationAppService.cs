@@ -60,7 +60,7 @@ public class UnitRelationAppService : SparePartManagementAppService, IUnitRelati
         {
             // Under a parent, a name may repeat only with a different rate, e.g. "box" at 10 and
             // "box" at 12 may both exist.
-            if ((await _unitRepository.GetQueryableAsync()).FirstOrDefault(x => x.ParentUnitId == dto.ParentUnitId && x.UnitName == dto.UnitName && x.Rate == dto.Rate) != null)
+            if ((await _unitRepository.GetQueryableAsync()).FirstOrDefault(x => x.ParentUnitId == dto.ParentUnitId && x.UnitName == dto.UnitName && x.Rate == (float?)dto.Rate) != null)
             {
                 throw new UserFriendlyException("存在相同名称且转换率相同的单位,不能添加");
             }
@@ -142,7 +142,7 @@ public class UnitRelationAppService : SparePartManagementAppService, IUnitRelati
         }
         else
         {
-            if (await _unitRepository.FirstOrDefaultAsync(x => x.ParentUnitId == dto.ParentUnitId && x.UnitName == dto.UnitName && x.Id != dto.Id && x.Rate == dto.Rate) != null)
+            if (await _unitRepository.FirstOrDefaultAsync(x => x.ParentUnitId == dto.ParentUnitId && x.UnitName == dto.UnitName && x.Id != dto.Id && x.Rate == (float?)dto.Rate) != null)
             {
                 throw new UserFriendlyException("存在其他相同名字相同转换率的单位,修改失败");
             }

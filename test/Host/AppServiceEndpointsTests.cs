@@ -50,6 +50,11 @@ public class AppServiceEndpointsTests(SparePartManagementTestFixture fixture) : 
         var refused = await _client.PostAsJsonAsync("/api/app/suppliers/getListAsExcelFile", new { input = new { downloadToken = "wrong" } });
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
 
+        var room = Guid.NewGuid();
+        var unknownRoom = await _client.PostAsJsonAsync("/api/app/storeCheckForms/create", new { input = new { roomId = room } });
+        Assert.Equal(HttpStatusCode.Forbidden, unknownRoom.StatusCode);
+        Assert.Equal($"库房{room}不存在！", (await unknownRoom.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetProperty("message").GetString());
+
         var notServed = await _client.PostAsJsonAsync("/api/app/suppliers/createByName", new { name = "x" });
         Assert.Equal(HttpStatusCode.NotFound, notServed.StatusCode);
     }

@@ -37,9 +37,9 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
         var box = "box" + NewName();
         await CallAsync<UnitRelationAppService>(s => s.CreateUnit(new UnitCreateDto { UnitName = box }));
         var data = await CallAsync<UnitRelationAppService, Dictionary<string, Guid>>(s => s.GetUnitData());
-        await CallAsync<UnitRelationAppService>(s => s.CreateUnit(new UnitCreateDto { UnitName = "piece", Rate = 10, ParentUnitId = data[box] }));
+        await CallAsync<UnitRelationAppService>(s => s.CreateUnit(new UnitCreateDto { UnitName = "piece", Rate = 1.2, ParentUnitId = data[box] }));
         data = await CallAsync<UnitRelationAppService, Dictionary<string, Guid>>(s => s.GetUnitData());
-        return data[$"1{box}=10piece"];
+        return data[$"1{box}=1.2piece"];
     }
 
     private Task<ProductDto> CreateAsync(Guid unit, string? code = null, params string[] children) =>
@@ -376,7 +376,7 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
         Assert.Equal(unit, Assert.Single(tree.Single(x => x.Id == box.Id).Children!).Id);
 
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<UnitRelationAppService>(s =>
-            s.CreateUnit(new UnitCreateDto { UnitName = "piece", Rate = 10, ParentUnitId = box.Id })));
+            s.CreateUnit(new UnitCreateDto { UnitName = "piece", Rate = 1.2, ParentUnitId = box.Id })));
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<UnitRelationAppService>(s => s.Delete(box.Id)));
         await CreateAsync(unit);
         var ex = await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<UnitRelationAppService>(s => s.Delete(unit)));
