@@ -112,7 +112,7 @@ public static class AppServiceEndpoints
     private static MethodInfo? FindMethod(Type type, string name, Dictionary<string, JsonElement> body)
     {
         return type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
-            .Where(m => m.DeclaringType != typeof(object) && !m.IsSpecialName && m.DeclaringType != typeof(ApplicationService)
+            .Where(m => m.DeclaringType != typeof(object) && !m.IsSpecialName && m.DeclaringType != typeof(ApplicationService) && m.DeclaringType != typeof(SparePartManagementAppService)
                         && (m.Name.Equals(name, StringComparison.OrdinalIgnoreCase) || m.Name.Equals(name + "Async", StringComparison.OrdinalIgnoreCase))
                         && m.GetCustomAttribute<RemoteServiceAttribute>()?.IsEnabled != false)
             .Where(m => body.Keys.All(k => m.GetParameters().Any(p => string.Equals(p.Name, k, StringComparison.OrdinalIgnoreCase)))

@@ -1,25 +1,18 @@
-// Stand-in for Volo.Abp.Settings (not served): setting definitions from every SettingDefinitionProvider, and ISettingProvider
-// reading the value of the current tenant, else the global value, else the definition's default.
+// Stand-in for Volo.Abp.Settings (not served): setting definitions from every SettingDefinitionProvider and the in-memory value store.
 using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
-using Volo.Abp.MultiTenancy;
 
 namespace Volo.Abp.Settings;
 
-public class SettingDefinition(string name, string? defaultValue = null, bool isVisibleToClients = false, bool isInherited = true, bool isEncrypted = false)
+public class SettingDefinition(string name, string? defaultValue = null)
 {
     public string Name { get; } = name;
     public string? DefaultValue { get; set; } = defaultValue;
-    public bool IsVisibleToClients { get; set; } = isVisibleToClients;
-    public bool IsInherited { get; set; } = isInherited;
-    public bool IsEncrypted { get; set; } = isEncrypted;
 }
 
 public interface ISettingDefinitionContext
 {
-    SettingDefinition? GetOrNull(string name);
-    IReadOnlyList<SettingDefinition> GetAll();
     void Add(params SettingDefinition[] definitions);
 }
 
@@ -37,7 +30,6 @@ public class AbpSettingDefinitionProviderTypes
 public interface ISettingDefinitionManager
 {
     Task<SettingDefinition> GetAsync(string name);
-    Task<SettingDefinition?> GetOrNullAsync(string name);
 }
 
 public class SettingDefinitionManager(IServiceProvider serviceProvider, AbpSettingDefinitionProviderTypes providerTypes)
@@ -67,8 +59,6 @@ public class SettingDefinitionManager(IServiceProvider serviceProvider, AbpSetti
 
     private Dictionary<string, SettingDefinition> _building = new();
 
-    SettingDefinition? ISettingDefinitionContext.GetOrNull(string name) => _building.GetValueOrDefault(name);
-    IReadOnlyList<SettingDefinition> ISettingDefinitionContext.GetAll() => _building.Values.ToList();
     void ISettingDefinitionContext.Add(params SettingDefinition[] definitions)
     {
         foreach (var definition in definitions) _building[definition.Name] = definition;
@@ -76,11 +66,9 @@ public class SettingDefinitionManager(IServiceProvider serviceProvider, AbpSetti
 
     public Task<SettingDefinition> GetAsync(string name)
         => Task.FromResult(Definitions.GetValueOrDefault(name) ?? throw new AbpException("Undefined setting: " + name));
-
-    public Task<SettingDefinition?> GetOrNullAsync(string name) => Task.FromResult(Definitions.GetValueOrDefault(name));
 }
 
-/// <summary>Setting values by provider ("T" = tenant, "G" = global) and provider key; kept in memory for the application's lifetime.</summary>
+/// <summary>Setting values by provider ("T" = tenant) and provider key; kept in memory for the application's lifetime.</summary>
 public class InMemorySettingStore : ISingletonDependency
 {
     private readonly ConcurrentDictionary<(string Name, string ProviderName, string ProviderKey), string> _values = new();
@@ -91,19 +79,5 @@ public class InMemorySettingStore : ISingletonDependency
     {
         if (value == null) _values.TryRemove((name, providerName, providerKey ?? ""), out _);
         else _values[(name, providerName, providerKey ?? "")] = value;
-    }
-}
-
-public interface ISettingProvider
-{
-    Task<string?> GetOrNullAsync(string name);
-}
-
-public class SettingProvider(ISettingDefinitionManager definitionManager, InMemorySettingStore store, ICurrentTenant currentTenant) : ISettingProvider, ITransientDependency
-{
-    public async Task<string?> GetOrNullAsync(string name)
-    {
-        var definition = await definitionManager.GetAsync(name);
-        return store.Get(name, "T", currentTenant.Id?.ToString()) ?? store.Get(name, "G", null) ?? definition.DefaultValue;
     }
 }
