@@ -12,7 +12,6 @@ public partial class SparePartManagementApplicationAutoMapperProfile : Profile
         CreateProductMaps();
         CreateStoreFormMaps();
         CreateStoreCheckMaps();
-        CreateStatisticMaps();
         CreateThreeDHouseMaps();
         CreateMasterDataMaps();
     }
@@ -20,7 +19,6 @@ public partial class SparePartManagementApplicationAutoMapperProfile : Profile
     partial void CreateProductMaps();
     partial void CreateStoreFormMaps();
     partial void CreateStoreCheckMaps();
-    partial void CreateStatisticMaps();
     partial void CreateThreeDHouseMaps();
     partial void CreateMasterDataMaps();
 }

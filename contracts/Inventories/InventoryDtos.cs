@@ -35,21 +35,6 @@ public class InventoryExcelDto
     public string? Remark { get; set; }
 }
 
-public class InventoryFilterDto
-{
-    public string? FilterText { get; set; }
-    public Guid? ProductId { get; set; }
-    public InventoryOperateType? OperateType { get; set; }
-    public decimal? NumMin { get; set; }
-    public decimal? NumMax { get; set; }
-    public string? Batch { get; set; }
-    public bool? IsAccounOf { get; set; }
-    public string? OperatorName { get; set; }
-    public Guid? OperatorId { get; set; }
-    public DateTime? OperationTimeMin { get; set; }
-    public DateTime? OperationTimeMax { get; set; }
-}
-
 public class GetInventoriesInput : PagedAndSortedResultRequestDto
 {
     public string? FilterText { get; set; }
@@ -65,7 +50,7 @@ public class GetInventoriesInput : PagedAndSortedResultRequestDto
     public DateTime? OperationTimeMax { get; set; }
 }
 
-public class InventoryExcelDownloadDto : InventoryFilterDto
+public class InventoryExcelDownloadDto : GetInventoriesInput
 {
     public string DownloadToken { get; set; }
 }

@@ -41,13 +41,9 @@ public class ProductCategoryCreateDto : ProductCategoryUpdateDto
     public ProductCategoryEnum Type { get; set; }
 }
 
-public class ProductCategoryExcelDownloadDto
+public class ProductCategoryExcelDownloadDto : GetProductCategoriesInput
 {
     public string DownloadToken { get; set; }
-    public string? FilterText { get; set; }
-    public string? Name { get; set; }
-    public string? Description { get; set; }
-    public bool? IsMustReturned { get; set; }
 }
 
 /// <summary>A row of the category sheet.</summary>

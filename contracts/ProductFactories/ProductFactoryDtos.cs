@@ -36,15 +36,9 @@ public class GetProductFactoriesInput : PagedAndSortedResultRequestDto
     public string? Tel { get; set; }
 }
 
-public class ProductFactoryExcelDownloadDto
+public class ProductFactoryExcelDownloadDto : GetProductFactoriesInput
 {
     public string DownloadToken { get; set; } = null!;
-    public string? FilterText { get; set; }
-    public string? FactoryName { get; set; }
-    public string? FactoryCode { get; set; }
-    public string? Address { get; set; }
-    public string? Contacts { get; set; }
-    public string? Tel { get; set; }
 }
 
 /// <summary>

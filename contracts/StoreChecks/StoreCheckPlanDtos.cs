@@ -75,14 +75,9 @@ public class GetStoreCheckPlansInput : PagedAndSortedResultRequestDto
     public StoreCheckPlanStatus? Status { get; set; }
 }
 
-public class StoreCheckPlanExcelDownloadDto
+public class StoreCheckPlanExcelDownloadDto : GetStoreCheckPlansInput
 {
     public string DownloadToken { get; set; }
-    public string? FilterText { get; set; }
-    public DateTime? DateBeginMin { get; set; }
-    public DateTime? DateBeginMax { get; set; }
-    public StoreCheckPlanType? PlanType { get; set; }
-    public StoreCheckPlanStatus? Status { get; set; }
 }
 
 public class StoreCheckPlanExcelDto

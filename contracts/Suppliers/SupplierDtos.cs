@@ -36,15 +36,9 @@ public class GetSuppliersInput : PagedAndSortedResultRequestDto
     public string? Tel { get; set; }
 }
 
-public class SupplierExcelDownloadDto
+public class SupplierExcelDownloadDto : GetSuppliersInput
 {
     public string DownloadToken { get; set; } = null!;
-    public string? FilterText { get; set; }
-    public string? SupplierName { get; set; }
-    public string? SupplierCode { get; set; }
-    public string? SupplierAddress { get; set; }
-    public string? Contacts { get; set; }
-    public string? Tel { get; set; }
 }
 
 /// <summary>

@@ -28,13 +28,9 @@ public class GetTagsInput : PagedAndSortedResultRequestDto
     public int? UsageCountMax { get; set; }
 }
 
-public class TagExcelDownloadDto
+public class TagExcelDownloadDto : GetTagsInput
 {
     public string DownloadToken { get; set; } = null!;
-    public string? FilterText { get; set; }
-    public string? Name { get; set; }
-    public int? UsageCountMin { get; set; }
-    public int? UsageCountMax { get; set; }
 }
 
 /// <summary>

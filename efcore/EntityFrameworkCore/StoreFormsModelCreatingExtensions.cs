@@ -38,7 +38,6 @@ public static class StoreFormsModelCreatingExtensions
         {
             b.ToTable("StoreFormProductSkuSnapshoots");
             b.ConfigureByConvention();
-            b.Property(x => x.DiffValue);
             b.HasIndex(x => x.ProductSkuId);
             b.HasIndex(x => x.StoreFormItemId);
         });
@@ -46,7 +45,6 @@ public static class StoreFormsModelCreatingExtensions
         {
             b.ToTable("StoreFormProductSnapshoots");
             b.ConfigureByConvention();
-            b.Property(x => x.DiffValue);
             b.HasIndex(x => new { x.ProductId, x.StoreFormId });
         });
         builder.Entity<RequestForm>(b =>

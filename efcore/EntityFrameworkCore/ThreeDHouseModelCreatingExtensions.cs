@@ -59,7 +59,6 @@ public static class ThreeDHouseModelCreatingExtensions
             b.ConfigureByConvention();
             b.Property(x => x.Name).IsRequired().HasMaxLength(256);
             b.Property(x => x.Code).IsRequired().HasMaxLength(512);
-            b.Ignore(x => x.DisplayName);
             b.HasIndex(x => x.Code);
             b.HasIndex(x => x.ParentId);
         });

@@ -98,8 +98,8 @@ namespace Jalrinix.SparePartManagement.Exports
             var hyjsrs = ((await _baseDataAppService.GetJsrTypes()).Items)
                 .FirstOrDefault(x => x.Value.Contains("化验"))?.Name;
             var _rooms = await _roomRepository.GetListAsync(x => x.OrganizationUnitId != null); // a room without unit has no row
-            // .Value requires every room to have an OrganizationUnitId; DistinctBy keeps one user
-            // per unit, and only that user's Position decides the room's lab flag below.
+            // DistinctBy keeps one user per unit, and only that user's Position decides the room's
+            // lab flag below.
             var users = (await _hdUserAppService.GetUsersByOrganizationUnitIdsAsync(_rooms.Select(x => x.OrganizationUnitId.Value).ToList()))
                 .DistinctBy(x => x.OrganizationUnitId).ToList();
             // Keyed by FactoryId, the first room of a factory standing for it (as the unit choice

@@ -25,7 +25,6 @@ namespace Jalrinix.SparePartManagement.Products
 
         private readonly IProductSkuRepository _productSkuRepository;
         private readonly IObjectMapper<SparePartManagementApplicationModule> _objectMapper;
-        private readonly Dictionary<Guid, Product> _products = new();
         private readonly Dictionary<Guid, List<ProductSku>> _skus = new();
 
         protected IDistributedCache<NameValueCacheItem> NameValueCache { get; }
@@ -64,14 +63,10 @@ namespace Jalrinix.SparePartManagement.Products
         }
 
         /// <summary>
-        /// Products loaded in advance for a page.
+        /// Products loaded in advance for a page; the items are read with their products, so nothing is kept.
         /// </summary>
         public void PreSetProducts(List<Product> products)
         {
-            foreach (var product in products)
-            {
-                _products[product.Id] = product;
-            }
         }
 
         /// <summary>

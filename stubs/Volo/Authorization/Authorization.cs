@@ -2,24 +2,11 @@
 // signed-in user of the sign-in stand-in always holds: every policy requires an authenticated user and nothing more.
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Volo.Abp.ExceptionHandling;
-using Volo.Abp.Logging;
 
 namespace Volo.Abp.Authorization
 {
-    public class AbpAuthorizationException : AbpException, IHasLogLevel, IHasErrorCode
-    {
-        public LogLevel LogLevel { get; set; } = LogLevel.Warning;
-        public string? Code { get; }
-
-        public AbpAuthorizationException(string? message = null, string? code = null, Exception? innerException = null)
-            : base(message, innerException)
-        {
-            Code = code;
-        }
-    }
+    public class AbpAuthorizationException(string? message = null) : AbpException(message);
 
     /// <summary>Every policy name is a permission; the user holds every permission, so it only needs to be signed in.</summary>
     public class AbpAuthorizationPolicyProvider(IOptions<AuthorizationOptions> options) : DefaultAuthorizationPolicyProvider(options)

@@ -27,7 +27,6 @@ public interface IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : cla
     Task<TCacheItem?> GetOrAddAsync(TCacheKey key, Func<Task<TCacheItem>> factory, Func<DistributedCacheEntryOptions>? optionsFactory = null, CancellationToken token = default);
     Task SetAsync(TCacheKey key, TCacheItem value, DistributedCacheEntryOptions? options = null, CancellationToken token = default);
     Task RefreshAsync(TCacheKey key, CancellationToken token = default);
-    Task RemoveAsync(TCacheKey key, CancellationToken token = default);
 }
 
 public interface IDistributedCache<TCacheItem> : IDistributedCache<TCacheItem, string> where TCacheItem : class { }
@@ -72,8 +71,6 @@ public class DistributedCache<TCacheItem, TCacheKey>(IDistributedCache cache, IC
         => cache.SetAsync(NormalizeKey(key), JsonSerializer.SerializeToUtf8Bytes(value), options ?? DefaultOptions, token);
 
     public Task RefreshAsync(TCacheKey key, CancellationToken token = default) => cache.RefreshAsync(NormalizeKey(key), token);
-
-    public Task RemoveAsync(TCacheKey key, CancellationToken token = default) => cache.RemoveAsync(NormalizeKey(key), token);
 }
 
 public class DistributedCache<TCacheItem>(IDistributedCache cache, ICurrentTenant currentTenant)

@@ -7,7 +7,6 @@ namespace Volo.Abp.Data;
 
 public interface IDataFilter
 {
-    IDisposable Enable<TFilter>() where TFilter : class;
     IDisposable Disable<TFilter>() where TFilter : class;
     bool IsEnabled<TFilter>() where TFilter : class;
 }
@@ -17,7 +16,6 @@ public class DataFilter : IDataFilter, ISingletonDependency
 {
     private static readonly ConcurrentDictionary<Type, AsyncLocal<bool?>> States = new();
 
-    public IDisposable Enable<TFilter>() where TFilter : class => Set(typeof(TFilter), true);
     public IDisposable Disable<TFilter>() where TFilter : class => Set(typeof(TFilter), false);
     public bool IsEnabled<TFilter>() where TFilter : class => States.GetOrAdd(typeof(TFilter), _ => new()).Value ?? true;
 
@@ -32,9 +30,6 @@ public class DataFilter : IDataFilter, ISingletonDependency
 
 public class ExtraPropertyDictionary : Dictionary<string, object?>
 {
-    public ExtraPropertyDictionary() { }
-    public ExtraPropertyDictionary(IDictionary<string, object?> dictionary) : base(dictionary) { }
-
     /// <summary>Reads the JSON object text that EF Core stores (numbers, strings, booleans, null).</summary>
     public static ExtraPropertyDictionary FromJson(string? json)
     {

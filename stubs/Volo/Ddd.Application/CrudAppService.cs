@@ -24,13 +24,13 @@ public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, T
 
     public virtual async Task<TEntityDto> GetAsync(TKey id)
     {
-        await CheckGetPolicyAsync();
+        await CheckPolicyAsync(GetPolicyName);
         return await MapToGetOutputDtoAsync(await GetEntityByIdAsync(id));
     }
 
     public virtual async Task<PagedResultDto<TEntityDto>> GetListAsync(TGetListInput input)
     {
-        await CheckGetListPolicyAsync();
+        await CheckPolicyAsync(GetListPolicyName);
         var query = await CreateFilteredQueryAsync(input);
         var totalCount = await AsyncExecuter.CountAsync(query);
         query = ApplyPaging(ApplySorting(query, input), input);
@@ -40,7 +40,7 @@ public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, T
 
     public virtual async Task<TEntityDto> CreateAsync(TCreateInput input)
     {
-        await CheckCreatePolicyAsync();
+        await CheckPolicyAsync(CreatePolicyName);
         var entity = await MapToEntityAsync(input);
         TryToSetTenantId(entity);
         await Repository.InsertAsync(entity, autoSave: true);
@@ -49,7 +49,7 @@ public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, T
 
     public virtual async Task<TEntityDto> UpdateAsync(TKey id, TUpdateInput input)
     {
-        await CheckUpdatePolicyAsync();
+        await CheckPolicyAsync(UpdatePolicyName);
         var entity = await GetEntityByIdAsync(id);
         await MapToEntityAsync(input, entity);
         await Repository.UpdateAsync(entity, autoSave: true);
@@ -58,7 +58,7 @@ public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, T
 
     public virtual async Task DeleteAsync(TKey id)
     {
-        await CheckDeletePolicyAsync();
+        await CheckPolicyAsync(DeletePolicyName);
         await DeleteByIdAsync(id);
     }
 
@@ -129,10 +129,4 @@ public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, T
             typeof(TEntity).GetProperty(nameof(IMultiTenant.TenantId))!.SetValue(entity, CurrentTenant.Id);
         }
     }
-
-    protected virtual Task CheckGetPolicyAsync() => CheckPolicyAsync(GetPolicyName);
-    protected virtual Task CheckGetListPolicyAsync() => CheckPolicyAsync(GetListPolicyName);
-    protected virtual Task CheckCreatePolicyAsync() => CheckPolicyAsync(CreatePolicyName);
-    protected virtual Task CheckUpdatePolicyAsync() => CheckPolicyAsync(UpdatePolicyName);
-    protected virtual Task CheckDeletePolicyAsync() => CheckPolicyAsync(DeletePolicyName);
 }

@@ -51,24 +51,9 @@ public abstract class AggregateRoot<TKey> : Entity<TKey>, IHasExtraProperties, I
     protected AggregateRoot(TKey id) : base(id) { }
 }
 
-public class EntityNotFoundException : BusinessException
-{
-    public Type? EntityType { get; set; }
-    public object? Id { get; set; }
-
-    public EntityNotFoundException() { }
-
-    public EntityNotFoundException(Type entityType, object? id = null, Exception? innerException = null)
-        : base("Volo.Abp.Domain:EntityNotFound",
-            id == null ? $"There is no such an entity given id. Entity type: {entityType.FullName}"
-                       : $"There is no such an entity. Entity type: {entityType.FullName}, id: {id}", null, innerException)
-    {
-        EntityType = entityType;
-        Id = id;
-    }
-
-    public EntityNotFoundException(string message) : base(message: message) { }
-}
+public class EntityNotFoundException(Type entityType, object? id = null) : BusinessException("Volo.Abp.Domain:EntityNotFound",
+    id == null ? $"There is no such an entity given id. Entity type: {entityType.FullName}"
+               : $"There is no such an entity. Entity type: {entityType.FullName}, id: {id}");
 
 public static class EntityHelper
 {

@@ -87,15 +87,9 @@ public static class RepositoryAsyncExtensions
     private static async Task<TResult> Run<T, TResult>(IReadOnlyRepository<T> repository, Func<IAsyncQueryableExecuter, IQueryable<T>, Task<TResult>> run) where T : class, IEntity
         => await run(repository.AsyncExecuter, await repository.GetQueryableAsync());
 
-    public static Task<bool> AnyAsync<T>(this IReadOnlyRepository<T> r, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.AnyAsync(q, ct));
     public static Task<bool> AnyAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, bool>> p, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.AnyAsync(q, p, ct));
-    public static Task<int> CountAsync<T>(this IReadOnlyRepository<T> r, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.CountAsync(q, ct));
     public static Task<int> CountAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, bool>> p, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.CountAsync(q, p, ct));
     public static Task<long> LongCountAsync<T>(this IReadOnlyRepository<T> r, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.LongCountAsync(q, ct));
-    public static Task<long> LongCountAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, bool>> p, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.LongCountAsync(q, p, ct));
-    public static Task<T> FirstAsync<T>(this IReadOnlyRepository<T> r, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.FirstAsync(q, ct));
     public static Task<T> FirstAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, bool>> p, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.FirstAsync(q, p, ct));
-    public static Task<T?> FirstOrDefaultAsync<T>(this IReadOnlyRepository<T> r, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.FirstOrDefaultAsync(q, ct));
     public static Task<T?> FirstOrDefaultAsync<T>(this IReadOnlyRepository<T> r, Expression<Func<T, bool>> p, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.FirstOrDefaultAsync(q, p, ct));
-    public static Task<List<T>> ToListAsync<T>(this IReadOnlyRepository<T> r, CancellationToken ct = default) where T : class, IEntity => Run(r, (e, q) => e.ToListAsync(q, ct));
 }

@@ -3,7 +3,6 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions;
@@ -25,8 +24,6 @@ namespace Volo.Abp.EntityFrameworkCore
         DbSet<TEntity> Set<TEntity>() where TEntity : class;
         EntityEntry<TEntity> Entry<TEntity>(TEntity entity) where TEntity : class;
         Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
-        DatabaseFacade Database { get; }
-        ChangeTracker ChangeTracker { get; }
         IModel Model { get; }
     }
 
@@ -73,13 +70,6 @@ namespace Volo.Abp.EntityFrameworkCore
                 expression = expression == null ? tenantFilter : AbpModelFinalizingConvention.And(expression, tenantFilter);
             }
             return expression;
-        }
-
-        public override int SaveChanges(bool acceptAllChangesOnSuccess)
-        {
-            ApplyAbpConcepts();
-            try { return base.SaveChanges(acceptAllChangesOnSuccess); }
-            catch (DbUpdateConcurrencyException ex) { throw new AbpDbConcurrencyException(ex.Message, ex); }
         }
 
         public override async Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)

@@ -23,11 +23,9 @@ namespace Volo.Abp.EntityFrameworkCore
         }
     }
 
-    public class AbpDbContextConfigurationContext(DbContextOptionsBuilder dbContextOptions, IServiceProvider serviceProvider, Type dbContextType)
+    public class AbpDbContextConfigurationContext(DbContextOptionsBuilder dbContextOptions)
     {
         public DbContextOptionsBuilder DbContextOptions { get; } = dbContextOptions;
-        public IServiceProvider ServiceProvider { get; } = serviceProvider;
-        public Type DbContextType { get; } = dbContextType;
     }
 
     public class AbpDbContextOptions
@@ -121,7 +119,7 @@ namespace Volo.Abp.EntityFrameworkCore
         {
             var builder = new DbContextOptionsBuilder<TDbContext>();
             var options = serviceProvider.GetRequiredService<IOptions<AbpDbContextOptions>>().Value;
-            var context = new AbpDbContextConfigurationContext(builder, serviceProvider, typeof(TDbContext));
+            var context = new AbpDbContextConfigurationContext(builder);
             foreach (var action in options.ConfigureActions) action(context);
             return builder.Options;
         }

@@ -40,8 +40,6 @@ public class LocalizationResourceDictionary : Dictionary<Type, LocalizationResou
         this[typeof(TResource)] = resource;
         return resource;
     }
-
-    public LocalizationResource Get<TResource>() => this[typeof(TResource)];
 }
 
 public class AbpLocalizationOptions

@@ -1,4 +1,4 @@
-// Stand-in for Volo.Abp.MultiTenancy(.Abstractions) (not served): IMultiTenant and the current tenant read from the "CurrentTenant" configuration section {Id, Name}, changeable by Change().
+// Stand-in for Volo.Abp.MultiTenancy(.Abstractions) (not served): IMultiTenant and the current tenant read from the "CurrentTenant" configuration section {Id}.
 using Microsoft.Extensions.Configuration;
 using Volo.Abp.DependencyInjection;
 
@@ -8,10 +8,7 @@ public interface IMultiTenant { Guid? TenantId { get; } }
 
 public interface ICurrentTenant
 {
-    bool IsAvailable { get; }
     Guid? Id { get; }
-    string? Name { get; }
-    IDisposable Change(Guid? id, string? name = null);
 }
 
 public class CurrentTenant : ICurrentTenant, ISingletonDependency
@@ -27,18 +24,7 @@ public class CurrentTenant : ICurrentTenant, ISingletonDependency
     /// <summary>The application's current tenant, for static helpers (EntityHelper.TrySetTenantId).</summary>
     public static ICurrentTenant? Instance { get; private set; }
 
-    private static readonly AsyncLocal<(Guid? Id, string? Name)?> Changed = new();
-
-    public Guid? Id => Changed.Value.HasValue ? Changed.Value.Value.Id : Guid.TryParse(configuration["CurrentTenant:Id"], out var id) ? id : null;
-    public string? Name => Changed.Value.HasValue ? Changed.Value.Value.Name : configuration["CurrentTenant:Name"];
-    public bool IsAvailable => Id.HasValue;
-
-    public IDisposable Change(Guid? id, string? name = null)
-    {
-        var parent = Changed.Value;
-        Changed.Value = (id, name);
-        return new DisposeAction(() => Changed.Value = parent);
-    }
+    public Guid? Id => Guid.TryParse(configuration["CurrentTenant:Id"], out var id) ? id : null;
 }
 
 public static class CurrentTenantExtensions

@@ -24,10 +24,7 @@ public interface IUnitOfWorkDatabase
 
 public interface IUnitOfWork : IDisposable, IServiceProviderAccessor
 {
-    IUnitOfWork? Outer { get; }
     bool IsTransactional { get; }
-    bool IsCompleted { get; }
-    bool IsDisposed { get; }
     /// <summary>True when the databases of this unit of work must be new ones (requiresNew inside another unit of work).</summary>
     bool RequiresOwnDatabases { get; }
     IUnitOfWorkDatabase? FindDatabase(string key);
@@ -78,7 +75,6 @@ public class UnitOfWork(IServiceProvider serviceProvider, UnitOfWork? outer, boo
     private readonly List<Func<Task>> _eventsToPublish = new();
 
     internal UnitOfWork? OuterUnitOfWork => outer;
-    public IUnitOfWork? Outer => outer;
     public IServiceProvider ServiceProvider => serviceProvider;
     public bool IsTransactional => isTransactional;
     public bool IsCompleted { get; private set; }
@@ -133,11 +129,8 @@ public class UnitOfWork(IServiceProvider serviceProvider, UnitOfWork? outer, boo
 /// <summary>Joins the outer unit of work: completing it does nothing, the outer one saves.</summary>
 internal class ChildUnitOfWork(UnitOfWork parent) : IUnitOfWork
 {
-    public IUnitOfWork? Outer => parent.Outer;
     public IServiceProvider ServiceProvider => parent.ServiceProvider;
     public bool IsTransactional => parent.IsTransactional;
-    public bool IsCompleted => parent.IsCompleted;
-    public bool IsDisposed => parent.IsDisposed;
     public bool RequiresOwnDatabases => parent.RequiresOwnDatabases;
     public IUnitOfWorkDatabase? FindDatabase(string key) => parent.FindDatabase(key);
     public void AddDatabase(string key, IUnitOfWorkDatabase database) => parent.AddDatabase(key, database);
