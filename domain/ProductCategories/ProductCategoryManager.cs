@@ -16,7 +16,7 @@ public class ProductCategoryManager(IProductCategoryRepository productCategoryRe
             TenantId = CurrentTenant.Id
         };
         // The repository gives the new category the next code under its parent.
-        return await productCategoryRepository.InsertAsync(category).ConfigureAwait(false);
+        return await productCategoryRepository.InsertAsync(category, autoSave: true).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ public class ProductFactoryManager : DomainService
             TenantId = CurrentTenant.Id
         };
 
-        return await _productFactoryRepository.InsertAsync(productFactory);
+        return await _productFactoryRepository.InsertAsync(productFactory, autoSave: true);
     }
 
     public virtual async Task<ProductFactory> UpdateAsync(Guid id, string factoryName, string? factoryCode, string? address, string? contacts, string? tel)

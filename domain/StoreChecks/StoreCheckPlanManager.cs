@@ -22,7 +22,7 @@ public class StoreCheckPlanManager(
         var plan = new StoreCheckPlan(GuidGenerator.Create(), name, dateBegin, CurrentTenant.Id);
         Set(plan, name, dateBegin, dateEnd, planType, cron, scheduleDisplay, periodDay, periodHour, items,
             auditCheckFormIsNecessary, workflowKey, description);
-        return await storeCheckPlanRepository.InsertAsync(plan).ConfigureAwait(false);
+        return await storeCheckPlanRepository.InsertAsync(plan, autoSave: true).ConfigureAwait(false);
     }
 
     public virtual async Task<StoreCheckPlan> UpdateAsync(Guid id, string name, DateTime dateBegin,

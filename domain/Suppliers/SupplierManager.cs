@@ -18,7 +18,7 @@ public class SupplierManager : DomainService
             TenantId = CurrentTenant.Id
         };
 
-        return await _supplierRepository.InsertAsync(supplier);
+        return await _supplierRepository.InsertAsync(supplier, autoSave: true);
     }
 
     public virtual async Task<Supplier> UpdateAsync(Guid id, string supplierName, string? supplierCode, string? supplierAddress, string? contacts, string? tel)

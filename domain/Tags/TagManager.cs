@@ -18,7 +18,7 @@ public class TagManager : DomainService
             TenantId = CurrentTenant.Id
         };
 
-        return await _tagRepository.InsertAsync(tag);
+        return await _tagRepository.InsertAsync(tag, autoSave: true);
     }
 
     public virtual async Task<Tag> UpdateAsync(Guid id, int usageCount, string name)
