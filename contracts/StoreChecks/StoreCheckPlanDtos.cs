@@ -27,7 +27,7 @@ public class StoreCheckPlanDto : FullAuditedEntityDto<Guid>, IHasConcurrencyStam
     public string ConcurrencyStamp { get; set; }
 }
 
-public class StoreCheckPlanCreateDto
+public abstract class StoreCheckPlanEditDto
 {
     [Required]
     public string Name { get; set; }
@@ -42,27 +42,18 @@ public class StoreCheckPlanCreateDto
     public bool AuditCheckFormIsNecessary { get; set; }
     public string? WorkflowKey { get; set; }
     public string? Description { get; set; }
+}
+
+public class StoreCheckPlanCreateDto : StoreCheckPlanEditDto
+{
     /// <summary>
     /// Publish the plan at once.
     /// </summary>
     public bool StartNow { get; set; }
 }
 
-public class StoreCheckPlanUpdateDto : IHasConcurrencyStamp
+public class StoreCheckPlanUpdateDto : StoreCheckPlanEditDto, IHasConcurrencyStamp
 {
-    [Required]
-    public string Name { get; set; }
-    public DateTime DateBegin { get; set; }
-    public DateTime? DateEnd { get; set; }
-    public StoreCheckPlanType PlanType { get; set; }
-    public string? Cron { get; set; }
-    public string? ScheduleDisplay { get; set; }
-    public int? PeriodDay { get; set; }
-    public int? PeriodHour { get; set; }
-    public List<Guid> Items { get; set; } = new();
-    public bool AuditCheckFormIsNecessary { get; set; }
-    public string? WorkflowKey { get; set; }
-    public string? Description { get; set; }
     public string ConcurrencyStamp { get; set; }
 }
 
