@@ -1,6 +1,5 @@
 using System;
 using Jalrinix.SparePartManagement.Products;
-using Volo.Abp;
 using Volo.Abp.Domain.Entities;
 
 namespace Jalrinix.SparePartManagement.StoreForms;
@@ -8,9 +7,8 @@ namespace Jalrinix.SparePartManagement.StoreForms;
 /// <summary>
 /// 出入库单明细
 /// </summary>
-public class StoreFormItem : Entity<Guid>, ISoftDelete
+public class StoreFormItem : Entity<Guid>
 {
-    public bool IsDeleted { get; set; }
     public Guid FormId { get; set; }
     public Guid? ParentId { get; protected set; }
     public Guid ProductId { get; set; }

@@ -98,6 +98,10 @@ public class StoreFormManager(IStoreFormRepository storeFormRepository, IReposit
                 {
                     outForm.IsReturned = false;
                 }
+                if (form.FormType == StoreFormType.ReturnOutStoreMaterial)
+                {
+                    outForm.IsReturnedMaterial = false;
+                }
                 await storeFormRepository.UpdateAsync(outForm).ConfigureAwait(false);
             }
         }

@@ -134,9 +134,12 @@ namespace Jalrinix.SparePartManagement.Exports
                 // restrict which rooms feed the issued-stock rows.
                 unitIds.Add(factoryId, unitId);
 
-                // Only the first product for the unit is written; with no match, _product is null
-                // and the next line throws.
+                // Only the first product for the unit is written; a unit without product gets no row.
                 var _product = await _productRepository.FirstOrDefaultAsync(x => x.UnitId == unitId);
+                if (_product == null)
+                {
+                    continue;
+                }
                 var _productCategory = await _productCategoryRepository.GetAsync(s => s.Id == _product.ProductCategoryId);
 
                 // Template rows are reused when present so their formatting stays; missing rows
@@ -248,12 +251,8 @@ namespace Jalrinix.SparePartManagement.Exports
 
             foreach (var item in outStoreerRecord)
             {
-                // Same unit choice as the factory rows: lab rooms use Guid.Empty, so one issued
-                // record yields one row with that unit's first product.
-                var unitId = roomProps[item.storeRoom.FactoryId].IsChemistryJsr ? Guid.Empty :
-                            item.storeRoom.OrganizationUnitId.Value;
-
-                var _product = await _productRepository.FirstOrDefaultAsync(x => x.UnitId == unitId);
+                // Each issued record is written with the issued SKU's own product.
+                var _product = item.productSku.Product;
                 var _productCategory = await _productCategoryRepository.GetAsync(s => s.Id == _product.ProductCategoryId);
 
 
@@ -264,7 +263,7 @@ namespace Jalrinix.SparePartManagement.Exports
                     row.RowStyle = rowStyle;
                 }
 
-                var currentUnit = units.First(x => x.Id == _product.UnitId).Value;
+                var currentUnit = units.FirstOrDefault(x => x.Id == _product.UnitId)?.Value;
                 var curfactoryName = factories.First(x => x.Id == item.storeRoom.FactoryId).Name;
                 var cols = new[]
                 {
@@ -338,6 +337,10 @@ namespace Jalrinix.SparePartManagement.Exports
                             room.OrganizationUnitId.Value;
 
                 var _product = await _productRepository.FirstOrDefaultAsync(x => x.UnitId == unitId);
+                if (_product == null)
+                {
+                    continue;
+                }
                 var _productCategory = await _productCategoryRepository.GetAsync(s => s.Id == _product.ProductCategoryId);
 
 
@@ -443,11 +446,8 @@ namespace Jalrinix.SparePartManagement.Exports
             foreach (var item in outStoreerRecord)
             {
 
-                // Lab rooms again fall back to the Guid.Empty unit's first product.
-                var unitId = _roomProps[item.storeRoom.Id].type == "化验" ? Guid.Empty :
-                            item.storeRoom.OrganizationUnitId.Value;
-
-                var _product = await _productRepository.FirstOrDefaultAsync(x => x.UnitId == unitId);
+                // Each issued record is written with the issued SKU's own product.
+                var _product = item.productSku.Product;
                 var _productCategory = await _productCategoryRepository.GetAsync(s => s.Id == _product.ProductCategoryId);
 
 
@@ -458,7 +458,7 @@ namespace Jalrinix.SparePartManagement.Exports
                     row.RowStyle = rowStyle;
                 }
 
-                var currentUnit = units.First(x => x.Id == _product.UnitId).Value;
+                var currentUnit = units.FirstOrDefault(x => x.Id == _product.UnitId)?.Value;
                 var curfactoryName = _roomProps[item.storeRoom.Id].name;
                 var cols = new[]
                 {

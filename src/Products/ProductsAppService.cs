@@ -218,6 +218,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
 
                 var product = ObjectMapper.Map<ProductCreateBatchItemDto, Product>(productCreateDto);
                 TryToSetId(product);
+                await _productManager.SetQrCodeAsync(product);
 
                 if (!errorsToUser.Any(x => x.Key == i + 3))
                 {
@@ -250,6 +251,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
             if (parentToCreate == null)
             {
                 errorsToUser.TryAdd(i + 3, $"父级编码{child.ParentCode}未找到！");
+                productsToCreate.Remove(parent);
             }
             else if (parent != null)
             {
@@ -257,6 +259,10 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
             }
         }
         await _productRepository.InsertManyAsync(productsToCreate, autoSave: true);
+        foreach (var parentId in productsToCreate.Where(x => x.ParentId.HasValue).Select(x => x.ParentId.Value).Distinct())
+        {
+            await LazyServiceProvider.LazyGetRequiredService<ILocalEventBus>().PublishAsync(new ProductParentIdChangedEvent { ParentId = parentId });
+        }
 
         return new ProductCreateBatchResultDto(errorsToUser);
     }

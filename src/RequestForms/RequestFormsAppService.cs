@@ -465,7 +465,7 @@ namespace Jalrinix.SparePartManagement.RequestForms
                 input.FormType, input.Code, input.RequestOrganizationUnitId, input.RequestOrganizationUnitName,
                 input.UserPlace, input.CancelRemark, input.DockNo,
                 input.PlanUseTimeMin, input.PlanUseTimeMax,
-                input.Remark, ids?.ToArray(), CurrentUser.GetId()).ConfigureAwait(false);
+                input.Remark, ids?.ToArray(), CurrentUser.GetId(), input.BusinessType, input.BusinessKey).ConfigureAwait(false);
 
             var memoryStream = new MemoryStream();
             await memoryStream.SaveAsAsync(ObjectMapper.Map<List<RequestForm>, List<RequestFormExcelDto>>(items)).ConfigureAwait(false);

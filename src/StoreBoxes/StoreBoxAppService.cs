@@ -85,6 +85,7 @@ namespace Jalrinix.SparePartManagement.StoreBoxes
             entity.Length = input.Length;
             entity.Width = input.Width;
             entity.Height = input.Height;
+            await MapToEntityAsync(input, entity).ConfigureAwait(false);
             entity = await _repository.UpdateAsync(entity).ConfigureAwait(false);
             return await MapToGetOutputDtoAsync(entity).ConfigureAwait(false);
         }

@@ -1121,7 +1121,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
             worksheet.Cells[rowIndex, 1].Value = storeItem.Product.Name;
             worksheet.Cells[rowIndex, 2].Value = storeItem.Product.Specification;
             worksheet.Cells[rowIndex, 3].Value = item.FormType.GetDescription();
-            worksheet.Cells[rowIndex, 4].Value = $"{storeItem.Num.ToString("0.##")} ({unitName})";
+            worksheet.Cells[rowIndex, 4].Value = $"{item.Items.Where(x => x.ProductId == input.ProductId).Sum(x => x.Num).ToString("0.##")} ({unitName})";
             worksheet.Cells[rowIndex, 5].Value = $"{item.OperationTime.ToString("yyyy-MM-dd HH:mm:ss")}";
             worksheet.Cells[rowIndex, 6].Value = $"{item.OperatorName}";
         }

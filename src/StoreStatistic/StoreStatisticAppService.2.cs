@@ -50,10 +50,6 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
         {
             DateTime _start = input.StartTime;
 
-            // The SKUs are filtered by their own creation time as well as the movements. A SKU
-            // created before the start date drops out of both the per-model totals and the plant
-            // totals, even if it has movements inside the period.
-            skus = skus.Where(x => x.CreationTime >= _start);
             q = q.Where(x => x.CreationTime >= _start);
         }
 
@@ -64,7 +60,6 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
             // that midnight is also included, because the test is <=.
             DateTime _end = input.EndTime!.Value.AddDays(1);
 
-            skus = skus.Where(x => x.CreationTime <= _end);
             q = q.Where(x => x.CreationTime <= _end);
         }
 

@@ -320,12 +320,12 @@ public class ThreeDHouseAreaAppService : CrudAppService<ThreeDHouseArea, ThreeDH
                                 {
                                     foreach (var bin in group.Bins)
                                     {
-                                        // Bins here are matched by Code rather than No, and
-                                        // TrySetEntity is not called for them.
+                                        // Bins here are matched by Code rather than No.
                                         var binEntity = groupEntity.Bins.FirstOrDefault(x => x.Code == bin.Code);
                                         if (binEntity == null)
                                         {
                                             binEntity = ObjectMapper.Map<BinData, ThreeDHouseBin>(bin);
+                                            TrySetEntity(binEntity);
                                             groupEntity.Bins.Add(binEntity);
                                         }
                                     }

@@ -43,7 +43,8 @@ namespace Volo.Abp.EntityFrameworkCore
         protected virtual bool IsSoftDeleteFilterEnabled => DataFilter?.IsEnabled<ISoftDelete>() ?? true;
         protected virtual bool IsMultiTenantFilterEnabled => DataFilter?.IsEnabled<IMultiTenant>() ?? true;
 
-        protected AbpDbContext(DbContextOptions<TDbContext> options) : base(options) { }
+        // Cascades run at save, after a soft delete has turned the delete into an update, so children stay with a soft-deleted parent.
+        protected AbpDbContext(DbContextOptions<TDbContext> options) : base(options) { ChangeTracker.CascadeDeleteTiming = CascadeTiming.OnSaveChanges; }
 
         protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
         {
