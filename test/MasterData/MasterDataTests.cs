@@ -155,6 +155,10 @@ public class MasterDataTests(SparePartManagementTestFixture fixture) : SparePart
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(first.Id, new CreateUpdateStoreBoxDto { Code = "B" + key })));
         var updated = await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(first.Id, new CreateUpdateStoreBoxDto { Code = "U" + key, Description = "d", Length = 2 }));
         Assert.Equal(("U" + key, "d", (decimal?)2), (updated.Code, updated.Description, updated.Length));
+        var p3 = Guid.NewGuid();
+        var suggested = await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(box.Id, new CreateUpdateStoreBoxDto { Suggests = [productId, p3] }));
+        Assert.Equal(new[] { productId, p3 }.Order(), suggested.Suggests.Order());
+        Assert.Equal(new[] { productId, p3 }.Order(), (await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.GetAsync(box.Id))).Suggests.Order());
 
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<StoreBoxAppService>(s => s.LinkToStoreAreaAsync(new StoreBoxLinkToStoreAreaDto { StoreBoxId = box.Id, StoreAreaId = Guid.NewGuid() })));
         var shelfId = await WithUnitOfWorkAsync(async sp =>

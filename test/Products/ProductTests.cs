@@ -131,16 +131,19 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
             new() { ProductCode = "D" + code, Name = "Twice again " + code, Unit = unit },
             new() { ProductCode = taken.ProductCode, Name = "Taken " + code, Unit = unit },
             new() { ProductCode = "U" + code, Name = "No unit " + code, Unit = Guid.Empty },
+            new() { ProductCode = "O" + code, Name = "Orphan " + code, Unit = unit, ParentCode = "X" + code },
         };
 
         var result = await CallAsync<ProductsAppService, ProductCreateBatchResultDto>(s => s.CreateBatchAsync(new ProductCreateBatchDto { Products = rows }));
 
-        Assert.Equal(new[] { 5, 6, 7, 8, 9 }, result.Errors.Keys.OrderBy(x => x));
+        Assert.Equal(new[] { 5, 6, 7, 8, 9, 10 }, result.Errors.Keys.OrderBy(x => x));
         var saved = await CallAsync<ProductsAppService, PagedResultDto<ProductWithNavigationPropertiesDto>>(s =>
             s.GetListAsync(new GetProductsInput { FilterText = code }));
         Assert.Equal(2, saved.TotalCount);
         var parent = saved.Items.Single(x => x.Product.ProductCode == code).Product;
         Assert.Equal(code + "c", Assert.Single(await GetChildrenAsync(parent.Id)).ProductCode);
+        Assert.Equal(1, (await GetAsync(parent.Id)).ChildCount);
+        Assert.Equal(parent.Id, (await CallAsync<ProductsAppService, ProductDto>(s => s.GetByQrCodeAsync(code))).Id);
     }
 
     [Fact]

@@ -34,11 +34,11 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     });
 
     /// <summary>A product of a hazardous category in a new room of factory 1 (unit 生产部); 10 in, then 4 out to 生产部.</summary>
-    private async Task<Moved> MoveAsync(bool ofUnit1 = false)
+    private async Task<Moved> MoveAsync(bool ofUnit1 = false, string category = "甲醇", string typeCode = "UN1230")
     {
         var tag = Guid.NewGuid().ToString("N")[..8];
         var (categoryId, unitId) = await WithUnitOfWorkAsync(async sp => (
-            (await sp.GetRequiredService<IRepository<ProductCategory, Guid>>().InsertAsync(new ProductCategory(Guid.NewGuid(), "甲醇", null, "UN1230", null, null, null, null, default)
+            (await sp.GetRequiredService<IRepository<ProductCategory, Guid>>().InsertAsync(new ProductCategory(Guid.NewGuid(), category, null, typeCode, null, null, null, null, default)
                 { Code = "C" + tag, DangerousCharacter = "易燃", PackingMaterial = "桶" })).Id,
             (await sp.GetRequiredService<IRepository<Unit, Guid>>().InsertAsync(new Unit { UnitName = "瓶" })).Id));
         var product = await CallAsync<ProductsAppService, ProductDto>(s => s.CreateAsync(new ProductCreateDto
@@ -108,6 +108,12 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
 
     private static string[] Cells(ISheet sheet, int row) => Enumerable.Range(0, 7).Select(j => sheet.GetRow(row).GetCell(j).StringCellValue).ToArray();
 
+    private static List<string[]> DataRows(ISheet sheet) => Enumerable.Range(3, sheet.LastRowNum - 2).Select(r => Cells(sheet, r)).ToList();
+
+    /// <summary>A room of factory 2 whose unit is 化验室 (李四, 化验员): a lab, so its unit maps to the empty unit id, which no product has.</summary>
+    private Task LabRoomAsync() => WithUnitOfWorkAsync(sp => sp.GetRequiredService<IRepository<StoreRoom, Guid>>().InsertAsync(
+        new StoreRoom(Guid.NewGuid(), "L" + Guid.NewGuid().ToString("N")[..8], "lab", Guid.Parse("3a000000-0000-0000-0000-0000000000b2")) { FactoryId = Guid.Parse("3a000000-0000-0000-0000-0000000000c2") }));
+
     [Fact]
     public async Task GetEnums_lists_the_statistic_types_and_directions()
     {
@@ -150,6 +156,15 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
         Assert.Equal((10m, -4m, 6m), (data.statisticTotal.ReceivedTotal, data.statisticTotal.DepartTotal, data.statisticTotal.TotalClosing));
         var factory = Assert.Single(data.ModuleTops);
         Assert.Equal((Factory1, 10m, -4m, 6m), (factory.FactoryId, factory.ReceivedTotal, factory.DepartTotal, factory.TotalClosing));
+
+        // a period starting after the receipt still counts the later issue of the SKU received before it
+        var issuedAt = await WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<StoreFormProductSkuSnapshoot>>().GetListAsync(x => x.StoreFormId == m.OutId)).Single().CreationTime);
+        var later = await CallAsync<StoreStatisticAppService, FactoryData>(s => s.StatisticFactory(new StoreStatisticInputDto
+        {
+            spare1Id = m.ProductId.ToString(), StartTime = issuedAt, EndTime = DateTime.Today
+        }));
+        Assert.Equal((0m, -4m), (later.statisticTotal.ReceivedTotal, later.statisticTotal.DepartTotal));
+        Assert.Equal(-4m, Assert.Single(later.ModuleTops).DepartTotal);
     }
 
     [Fact]
@@ -194,29 +209,39 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     public async Task ExportDanger_writes_the_register_per_factory_with_issued_stock_beside_rooms_without_unit_and_two_rooms_of_a_factory()
     {
         await NoUnitRoomAsync();
+        await LabRoomAsync();
         var m = await MoveAsync(true);
+        var acid = await MoveAsync(category: "硫酸", typeCode: "UN1830");
         await AddRoomAsync(m.Tag + "2");
-        await LinkCheckFormAsync(m.OutId);
+        await LinkCheckFormAsync(m.OutId, acid.OutId);
 
-        var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportDanger(new DangerousProductExportADto { FactoryIds = [Factory1] }, null)));
+        // factory 2 (a lab without product) gets no row, factory 1 its row, then the issued stock with each SKU's own product
+        var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportDanger(new DangerousProductExportADto { FactoryIds = [Guid.Parse("3a000000-0000-0000-0000-0000000000c2"), Factory1] }, null)));
         string[] expected = ["一号工厂", "生产部", "UN1230", "甲醇", "生产部", "易燃", "桶"];
-        Assert.Equal(expected, Cells(sheet, 3));
-        Assert.Equal(expected, Cells(sheet, 4));
+        var rows = DataRows(sheet);
+        Assert.Equal(expected, rows[0]);
+        Assert.Contains(expected, rows.Skip(1));
+        Assert.Contains(["一号工厂", "生产部", "UN1830", "硫酸", "", "易燃", "桶"], rows);
     }
 
     [Fact]
     public async Task ExportChemistry_writes_the_register_per_store_room()
     {
         var m = await MoveAsync(true);
-        await LinkCheckFormAsync(m.InId, m.OutId);
+        var acid = await MoveAsync(category: "硫酸", typeCode: "UN1830");
+        await LinkCheckFormAsync(m.InId, m.OutId, acid.OutId);
         var noUnit = await NoUnitRoomAsync();
+        // a room whose unit has no product gets no row
+        var noProduct = await WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<StoreRoom, Guid>>()
+            .InsertAsync(new StoreRoom(Guid.NewGuid(), "E" + m.Tag, "empty", Guid.NewGuid()) { FactoryId = Factory1 })).Id);
 
         var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportChemistry(
-            new DangerousProductExportDto { Stores = [m.RoomId, noUnit], FactoryIds = [Factory1] }, null)));
+            new DangerousProductExportDto { Stores = [noProduct, m.RoomId, noUnit, acid.RoomId], FactoryIds = [Factory1] }, null)));
         string[] expected = ["Room" + m.Tag + "-R" + m.Tag, "生产部", "UN1230", "甲醇", "生产部", "易燃", "桶"];
         Assert.Equal(expected, Cells(sheet, 3));
-        Assert.Equal(expected, Cells(sheet, 4));
-        Assert.Equal(expected, Cells(sheet, 5));
-        Assert.Null(sheet.GetRow(6));
+        var rows = DataRows(sheet);
+        Assert.Equal(5, rows.Count);
+        Assert.Equal(3, rows.Count(x => x.SequenceEqual(expected)));
+        Assert.Contains(["Room" + acid.Tag + "-R" + acid.Tag, "生产部", "UN1830", "硫酸", "", "易燃", "桶"], rows);
     }
 }

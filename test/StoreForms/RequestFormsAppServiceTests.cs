@@ -2,6 +2,7 @@ using Jalrinix.SparePartManagement.RequestForms;
 using Jalrinix.SparePartManagement.Settings;
 using Jalrinix.SparePartManagement.Shared;
 using Microsoft.Extensions.DependencyInjection;
+using MiniExcelLibs;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Authorization;
@@ -81,10 +82,15 @@ public class RequestFormsAppServiceTests(SparePartManagementTestFixture fixture)
     {
         var a = await ArrangeAsync();
         await CreateRequestAsync(a);
+        await CallAsync<RequestFormsAppService, RequestFormDto>(s => s.CreateAsync(new RequestFormCreateDto
+        {
+            FormType = RequestFormType.WorkOrder, BusinessType = RequestFormBusinessType.DeviceMaintenance, BusinessKey = "WO-0001",
+            Items = [new RequestFormItemCreateDto { ProductId = a.ProductId, Num = 1 }]
+        }));
         var token = await CallAsync<RequestFormsAppService, DownloadTokenResultDto>(s => s.GetDownloadTokenAsync());
-        var file = await CallAsync<RequestFormsAppService, IRemoteStreamContent>(s => s.GetListAsExcelFileAsync(new RequestFormExcelDownloadDto { DownloadToken = token.Token }));
+        var file = await CallAsync<RequestFormsAppService, IRemoteStreamContent>(s => s.GetListAsExcelFileAsync(new RequestFormExcelDownloadDto { DownloadToken = token.Token, BusinessKey = "WO-0001" }));
         Assert.Equal("RequestForms.xlsx", file.FileName);
-        Assert.True(file.GetStream().Length > 0);
+        Assert.Single(file.GetStream().Query(useHeaderRow: true));
         await Assert.ThrowsAsync<AbpAuthorizationException>(() =>
             CallAsync<RequestFormsAppService, IRemoteStreamContent>(s => s.GetListAsExcelFileAsync(new RequestFormExcelDownloadDto { DownloadToken = "wrong" })));
     }

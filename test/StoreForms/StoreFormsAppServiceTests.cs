@@ -125,13 +125,27 @@ public class StoreFormsAppServiceTests(SparePartManagementTestFixture fixture) :
         Assert.Single(await GetRowsAsync<BusinessLink>(x => x.SourceId == ret1.Id.ToString() && x.TargetId == out1.Id.ToString()));
         Assert.Equal(out1.Id, Assert.Single((await GetListAsync(new GetStoreFormsInput { ReturnState = 2, RoomId = a.RoomId })).Items).Id);
         Assert.Empty((await GetListAsync(new GetStoreFormsInput { ReturnState = 1, RoomId = a.RoomId })).Items);
+
+        // a voided material return takes back the out-form's material-return flag
+        var material = OutForm(a, sku, 2, StoreFormType.OutStoreMaterial);
+        material.Items[0].IsMustReturned = true;
+        var out2 = await CreateAsync(material);
+        var ret2 = OutForm(a, sku, 2, StoreFormType.ReturnOutStoreMaterial);
+        (ret2.StoreFormId, ret2.ReturnIsCompleted, ret2.Items[0].StoreFormItemId) = (out2.Id, true, out2.Items[0].Id);
+        var back = await CreateAsync(ret2);
+        Assert.True((await GetAsync(out2.Id)).IsReturnedMaterial);
+        await CallAsync<StoreFormsAppService>(s => s.CancelAsync(back.Id));
+        Assert.False((await GetAsync(out2.Id)).IsReturnedMaterial);
+        Assert.Equal(8, Assert.Single(await GetSkusAsync(a.ProductId)).Num);
     }
 
     [Fact]
     public async Task Draft_is_updated_then_posted_and_forms_are_deleted()
     {
         var a = await ArrangeAsync();
-        var draft = await CreateAsync(InForm(a, 2, isDraft: true));
+        var draftInput = InForm(a, 2, isDraft: true);
+        draftInput.Items.Add(InForm(a, 1, a.Shelf2Id).Items[0]);
+        var draft = await CreateAsync(draftInput);
         Assert.Empty(await GetSkusAsync(a.ProductId));
 
         var update = new StoreFormUpdateDto { FormType = StoreFormType.ReceiveInStore, Title = "改", Items = InForm(a, 7).Items };
@@ -139,6 +153,7 @@ public class StoreFormsAppServiceTests(SparePartManagementTestFixture fixture) :
         var posted = await CallAsync<StoreFormsAppService, StoreFormDto>(s => s.UpdateAsync(draft.Id, update));
         Assert.Equal(7, Assert.Single(await GetSkusAsync(a.ProductId)).Num);
         Assert.Equal(draft.Items[0].Id, Assert.Single(posted.Items).Id);
+        Assert.Equal(draft.Items[0].Id, Assert.Single((await GetAsync(draft.Id)).Items).Id);
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<StoreFormsAppService, StoreFormDto>(s => s.UpdateAsync(draft.Id, update)));
 
         await CallAsync<StoreFormsAppService>(s => s.DeleteAsync(draft.Id));
@@ -203,13 +218,16 @@ public class StoreFormsAppServiceTests(SparePartManagementTestFixture fixture) :
     public async Task Form_history_of_a_product_is_written_to_its_template()
     {
         var a = await ArrangeAsync();
-        var sku = (await CreateAsync(InForm(a, 4))).Items[0].ProductSkuId!.Value;
+        var twoShelves = InForm(a, 4);
+        twoShelves.Items.Add(InForm(a, 10, a.Shelf2Id).Items[0]);
+        var sku = (await CreateAsync(twoShelves)).Items[0].ProductSkuId!.Value;
         await CreateAsync(OutForm(a, sku, 1));
         var file = await CallAsync<StoreFormsAppService, FileDto>(s =>
             s.GetFormHistoryAsExcelFileAsync(new StoreFormByProductExcelDownloadInput { ProductId = a.ProductId }));
         using var package = new ExcelPackage(new FileInfo(file.FilePath));
         var sheet = package.Workbook.Worksheets[0];
         Assert.Equal((a.ProductName, "出库", "入库"), (sheet.Cells[2, 1].Text, sheet.Cells[2, 3].Text, sheet.Cells[3, 3].Text));
+        Assert.StartsWith("14 ", sheet.Cells[3, 4].Text);
     }
 
     [Fact]

@@ -98,6 +98,9 @@ public class ThreeDHouseTests(SparePartManagementTestFixture fixture) : SparePar
         var json = await CallAsync<ThreeDHouseAreaAppService, ThreeDHouseAreaDesignDto>(s =>
             s.GetInitJsonAsync(new ThreeDHouseInitialStoreDto { No = "P" + no }));
         Assert.Contains("\"No\":\"P" + no + "\"", json.Json);
+        var bins = System.Text.Json.JsonDocument.Parse(json.Json).RootElement.GetProperty("Stores")[0].GetProperty("Groups")[0].GetProperty("Bins").EnumerateArray().ToList();
+        Assert.NotEmpty(bins);
+        Assert.All(bins, b => Assert.NotEqual(Guid.Empty, b.GetProperty("Id").GetGuid()));
     }
 
     [Fact]
