@@ -18,6 +18,6 @@ public interface IProductSkuRepository : IRepository<ProductSku, Guid>
     /// <summary>
     /// SKUs of the given (child) products at the same room, shelf and production date.
     /// </summary>
-    Task<List<ProductSku>> GetChildrenAsync(List<Guid> productIds, Guid roomId, Guid shelfId, DateTime? productionDate,
+    Task<List<ProductSku>> GetChildrenAsync(List<Guid> productIds, Guid roomId, Guid? shelfId, DateTime? productionDate,
         CancellationToken cancellationToken = default);
 }

@@ -38,7 +38,7 @@ public class EfCoreProductSkuRepository : EfCoreRepository<SparePartManagementDb
         return await query.PageBy(skipCount, maxResultCount).ToListAsync(cancellationToken);
     }
 
-    public virtual async Task<List<ProductSku>> GetChildrenAsync(List<Guid> productIds, Guid roomId, Guid shelfId, DateTime? productionDate,
+    public virtual async Task<List<ProductSku>> GetChildrenAsync(List<Guid> productIds, Guid roomId, Guid? shelfId, DateTime? productionDate,
         CancellationToken cancellationToken = default)
     {
         return await (await WithDetailsAsync())

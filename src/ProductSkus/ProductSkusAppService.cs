@@ -206,7 +206,7 @@ public class ProductSkusAppService : SparePartManagementAppService, IProductSkus
             return new ListResultDto<ProductSkuDto>();
         }
         var ids = (await _productRepository.GetChildrenAsync(parent.ProductId).ConfigureAwait(false)).Select(x => x.Id).ToList();
-        var items = await _productSkuRepository.GetChildrenAsync(ids, parent.RoomId, parent.ShelfId.Value, parent.ProductionDate).ConfigureAwait(false);
+        var items = await _productSkuRepository.GetChildrenAsync(ids, parent.RoomId, parent.ShelfId, parent.ProductionDate).ConfigureAwait(false);
         return new ListResultDto<ProductSkuDto>(items.Select(sku => ObjectMapper.Map<ProductSku, ProductSkuDto>(sku)).ToList());
     }
 }

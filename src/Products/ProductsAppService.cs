@@ -178,6 +178,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
         return false;
     }
 
+    [Authorize("SparePartManagement.Products.Create")]
     [UnitOfWork]
     public async Task<ProductCreateBatchResultDto> CreateBatchAsync(ProductCreateBatchDto input)
     {
@@ -475,7 +476,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
         //保存文件            
         var tempFolder = Path.Combine(LazyServiceProvider.LazyGetRequiredService<IHostEnvironment>().ContentRootPath, "tmp");
         DirectoryHelper.CreateIfNotExists(tempFolder);
-        var fileName = Path.Combine(tempFolder, Clock.Now.ToString("yyyy-MM-dd HH:mm:ss").Replace("-", "").Replace(":", "").Replace(" ", ""));
+        var fileName = Path.Combine(tempFolder, GuidGenerator.Create().ToString());
         FileHelper.DeleteIfExists(fileName);
         using (ExcelPackage package = new ExcelPackage())
         {
@@ -684,6 +685,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
         {
             FileHelper.DeleteIfExists(tempPath);
             Logger.LogException(ex);
+            throw;
         }
 
         var content = await File.ReadAllBytesAsync(tempPath).ConfigureAwait(false);
@@ -846,7 +848,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
         var _dtos = await _productCategoriesAppService.GetListAllAsync(query);
         var _supplier = (await _supplierRepository.GetQueryableAsync()).Select(x => x.SupplierName).Distinct().ToList();
         var _factory = (await _productFactoryRepository.GetQueryableAsync()).Select(x => x.FactoryName).Distinct().ToList();
-        using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.ReadWrite))
+        using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read))
         using (var workbook = new XSSFWorkbook(file, false))
         {
             int index = 1;

@@ -95,7 +95,7 @@ namespace Jalrinix.SparePartManagement.StoreBoxes
             await base.MapToEntityAsync(updateInput, entity).ConfigureAwait(false);
             if (!updateInput.Suggests.IsNullOrEmpty())
             {
-                entity.Suggests.RemoveAll(x => updateInput.Suggests.Contains(x.ProductId));
+                entity.Suggests.RemoveAll(x => !updateInput.Suggests.Contains(x.ProductId));
             }
             else
             {
@@ -136,6 +136,7 @@ namespace Jalrinix.SparePartManagement.StoreBoxes
             return await base.CreateAsync(input).ConfigureAwait(false);
         }
 
+        [Authorize("SparePartManagement.StoreBox.Update")]
         public async Task LinkToStoreAreaAsync(StoreBoxLinkToStoreAreaDto input)
         {
             var entity = await _repository.GetAsync(input.StoreBoxId).ConfigureAwait(false);
@@ -151,6 +152,7 @@ namespace Jalrinix.SparePartManagement.StoreBoxes
         [UnitOfWork]
         public async Task DeleteBatchAsync(DeleteBatchDto input)
         {
+            await CheckPolicyAsync(DeletePolicyName).ConfigureAwait(false);
             foreach (var id in input.Ids)
             {
                 await DeleteByIdAsync(id).ConfigureAwait(false);

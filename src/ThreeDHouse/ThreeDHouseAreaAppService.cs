@@ -393,6 +393,10 @@ public class ThreeDHouseAreaAppService : CrudAppService<ThreeDHouseArea, ThreeDH
     /// <returns></returns>
     public async Task<ThreeDHouseAreaDesignDto> GetInitJsonAsync(ThreeDHouseInitialStoreDto input)
     {
+        if (InitialOptions.Data == null)
+        {
+            throw new UserFriendlyException("没有找到初始数据！");
+        }
         // The template area is built and mapped without being saved, so each call can produce
         // fresh Guids and a time-based number when input.No is blank.
         return (await MapToGetListOutputDtoAsync(CreateInitialData(input.No))).ToJsonDto(JsonSerializer);

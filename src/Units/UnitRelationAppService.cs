@@ -142,7 +142,7 @@ public class UnitRelationAppService : SparePartManagementAppService, IUnitRelati
         }
         else
         {
-            if (await _unitRepository.FirstOrDefaultAsync(x => x.ParentUnitId == dto.ParentUnitId && x.UnitName == dto.UnitName && x.Id != dto.Id && x.Rate == (float?)dto.Rate) != null)
+            if (await _unitRepository.FirstOrDefaultAsync(x => x.ParentUnitId == _unit.ParentUnitId && x.UnitName == dto.UnitName && x.Id != dto.Id && x.Rate == (float?)dto.Rate) != null)
             {
                 throw new UserFriendlyException("存在其他相同名字相同转换率的单位,修改失败");
             }

@@ -159,6 +159,9 @@ public class MasterDataTests(SparePartManagementTestFixture fixture) : SparePart
         var suggested = await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(box.Id, new CreateUpdateStoreBoxDto { Suggests = [productId, p3] }));
         Assert.Equal(new[] { productId, p3 }.Order(), suggested.Suggests.Order());
         Assert.Equal(new[] { productId, p3 }.Order(), (await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.GetAsync(box.Id))).Suggests.Order());
+        // The list given replaces the suggestions: a product left out is dropped.
+        await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(box.Id, new CreateUpdateStoreBoxDto { Suggests = [p3] }));
+        Assert.Equal([p3], (await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.GetAsync(box.Id))).Suggests);
 
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<StoreBoxAppService>(s => s.LinkToStoreAreaAsync(new StoreBoxLinkToStoreAreaDto { StoreBoxId = box.Id, StoreAreaId = Guid.NewGuid() })));
         var shelfId = await WithUnitOfWorkAsync(async sp =>

@@ -285,6 +285,17 @@ public class ProductTests(SparePartManagementTestFixture fixture) : SparePartMan
             Ids = [parent.Id], IncludeStocks = true, IncludeStoreFromCount = true, RoomId = room.RoomId
         }));
         Assert.Equal(7, Assert.Single(details.Items).Stock!.TotalQuantity);
+
+        // A SKU without a shelf has the shelf-less SKUs of the child products as children.
+        var shelfless = await WithUnitOfWorkAsync(async sp =>
+        {
+            var repository = sp.GetRequiredService<IRepository<ProductSku, Guid>>();
+            var childSku = new ProductSku(Guid.NewGuid(), child.Id, room.RoomId, null, null, null);
+            childSku.ChangeNum(4);
+            await repository.InsertAsync(childSku);
+            return (await repository.InsertAsync(new ProductSku(Guid.NewGuid(), parent.Id, room.RoomId, null, null, null))).Id;
+        });
+        Assert.Equal(4, Assert.Single((await CallAsync<ProductSkusAppService, ListResultDto<ProductSkuDto>>(s => s.GetChildrenAsync(shelfless))).Items).Num);
     }
 
     [Fact]
