@@ -9,4 +9,9 @@ namespace Jalrinix.SparePartManagement.RequestForms;
 public class RequestFormExcelDownloadTokenCacheItem
 {
     public string Token { get; set; }
+
+    /// <summary>
+    /// The user who asked for the token; the anonymous export lists this user's forms.
+    /// </summary>
+    public Guid UserId { get; set; }
 }

@@ -455,7 +455,7 @@ namespace Jalrinix.SparePartManagement.RequestForms
                 {
                     throw new UserFriendlyException(L["FormTypeNotBeNull"]);
                 }
-                ids = await GetAuditingIdsAsync(input.FormType.Value).ConfigureAwait(false);
+                ids = await GetAuditingIdsAsync(input.FormType.Value, downloadToken.UserId).ConfigureAwait(false);
             }
             var items = await _requestFormRepository.GetListAsync(
                 input.FilterText, input.Title,
@@ -465,7 +465,7 @@ namespace Jalrinix.SparePartManagement.RequestForms
                 input.FormType, input.Code, input.RequestOrganizationUnitId, input.RequestOrganizationUnitName,
                 input.UserPlace, input.CancelRemark, input.DockNo,
                 input.PlanUseTimeMin, input.PlanUseTimeMax,
-                input.Remark, ids?.ToArray(), CurrentUser.GetId(), input.BusinessType, input.BusinessKey).ConfigureAwait(false);
+                input.Remark, ids?.ToArray(), downloadToken.UserId, input.BusinessType, input.BusinessKey).ConfigureAwait(false);
 
             var memoryStream = new MemoryStream();
             await memoryStream.SaveAsAsync(ObjectMapper.Map<List<RequestForm>, List<RequestFormExcelDto>>(items)).ConfigureAwait(false);
@@ -474,13 +474,13 @@ namespace Jalrinix.SparePartManagement.RequestForms
                 "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
         }
 
-        private async Task<List<Guid>> GetAuditingIdsAsync(RequestFormType formType)
+        private async Task<List<Guid>> GetAuditingIdsAsync(RequestFormType formType, Guid? userId = null)
         {
             var businessType = formType.GetWorkflowBusinessType();
             var auditingInput = new GetAuditingProcessInstanceListDto
             {
                 BusinessType = businessType,
-                UserId = CurrentUser.GetId()
+                UserId = userId ?? CurrentUser.GetId()
             };
             Logger.LogInformation("===============查询待审核数据==================");
             Logger.LogInformation(JsonSerializer.Serialize(auditingInput));
@@ -493,7 +493,7 @@ namespace Jalrinix.SparePartManagement.RequestForms
 
             await _excelDownloadTokenCache.SetAsync(
                     token,
-                    new RequestFormExcelDownloadTokenCacheItem { Token = token },
+                    new RequestFormExcelDownloadTokenCacheItem { Token = token, UserId = CurrentUser.GetId() },
                     new DistributedCacheEntryOptions
                     {
                         AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(30)
@@ -518,6 +518,12 @@ namespace Jalrinix.SparePartManagement.RequestForms
             if (requestForm.State != RequestFormState.Draft)
             {
                 throw new UserFriendlyException(L["RequestFormStateIsNotDraft"]);
+            }
+
+            //申请人或管理员可以取消
+            if (requestForm.CreatorId != CurrentUser.GetId())
+            {
+                await CheckPolicyByActionAsync(requestForm.FormType).ConfigureAwait(false);
             }
 
             requestForm.Cancel(input.Remark);

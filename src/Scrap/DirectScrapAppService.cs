@@ -166,7 +166,8 @@ namespace Jalrinix.SparePartManagement.Scrap
                             join room in await _storeRoomRepository.GetQueryableAsync() on thingsForm.RoomId equals room.Id
                             join roomArea in await _storeRoomAreaRepository.GetQueryableAsync() on thingsForm.ShelfId equals roomArea.Id
                             select new { thingsForm, product, room, roomArea };
-            var queryResult = await AsyncExecuter.ToListAsync(queryable);
+            var totalCount = await AsyncExecuter.CountAsync(queryable);
+            var queryResult = await AsyncExecuter.ToListAsync(queryable.OrderBy(x => x.thingsForm.Index).PageBy(req));
 
             #region 申领单位
 
@@ -187,13 +188,13 @@ namespace Jalrinix.SparePartManagement.Scrap
             #endregion
             var result = new PagedResultDto<DirectScrapsCreateItemEntityDto>
             {
-                TotalCount = queryResult.Count,
+                TotalCount = totalCount,
                 Items = ObjectMapper.Map<List<DirectScrapsCreateItemEntityDto>, List<DirectScrapsCreateItemEntityDto>>(queryResult.Select(x =>
                 {
-                    // The indexer throws if an item's return form id has no matching form, and
-                    // likewise below if the creator is not among the listed users.
-                    if (x.thingsForm.StoreFormId != null) x.thingsForm.ReturnInStoreFormTitle = _returnDic[x.thingsForm.StoreFormId.Value].Title;
-                    if (x.thingsForm.CreatorId != null) x.thingsForm.CreatorName = _unitDic[x.thingsForm.CreatorId.Value].Name;
+                    // A return form that no longer exists leaves the title empty, and a creator who is
+                    // not among the listed users shows as "--".
+                    if (x.thingsForm.StoreFormId != null) x.thingsForm.ReturnInStoreFormTitle = _returnDic.GetValueOrDefault(x.thingsForm.StoreFormId.Value)?.Title;
+                    if (x.thingsForm.CreatorId != null) x.thingsForm.CreatorName = _unitDic.GetValueOrDefault(x.thingsForm.CreatorId.Value)?.Name;
                     return new DirectScrapsCreateItemEntityDto
                     {
                         ReturnInStoreFormId = x.thingsForm.StoreFormId,
@@ -213,7 +214,7 @@ namespace Jalrinix.SparePartManagement.Scrap
                         RoomName = x.room.Name,
                         ShelfName = x.roomArea.Name,
                         CreatorId = x.thingsForm.CreatorId,
-                        CreatorName = x.thingsForm.CreatorId != null ? _unitDic[x.thingsForm.CreatorId.Value].Name : "--",
+                        CreatorName = x.thingsForm.CreatorId != null ? _unitDic.GetValueOrDefault(x.thingsForm.CreatorId.Value)?.Name ?? "--" : "--",
                         CreationTime = x.thingsForm.CreationTime,
                         RoomId = x.thingsForm.RoomId,
                         ShelfId = x.thingsForm.ShelfId,

@@ -105,9 +105,9 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
 
         public virtual async Task<long> GetCountAsync(GetStoreCheckFormsInput input)
         {
-            // The whole filter input is serialized as the cache key. Any field that differs,
-            // including paging or sorting, gives a separate entry.
-            var json = _jsonSerializer.Serialize(input);
+            // The whole filter input is serialized and the current user's id appended as the cache
+            // key. Any field that differs, including paging or sorting, gives a separate entry.
+            var json = _jsonSerializer.Serialize(input) + CurrentUser.Id;
             // Counts are cached for 10 seconds only. A new or cancelled form can be missing from
             // the count for up to that long.
             var count = await CheckFormCountCache.GetOrAddAsync(json,

@@ -388,6 +388,10 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
                 {
                     products.AddIfNotContains(x => product.Id == x.Id, () => product);
                 }
+                else
+                {
+                    throw new UserFriendlyException(L["ProductNotFound"]);
+                }
 
                 //包含产品类别，才验证库位
                 if (product.ProductCategoryId.HasValue)
@@ -411,7 +415,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
         return await MapToGetOutPutDtoAsync(entity).ConfigureAwait(false);
     }
 
-    [AllowAnonymous]
+    [Authorize("SparePartManagement.StoreForms")]
     public virtual async Task<StoreFormDto> CreateWithoutAuthAsync(StoreFormCreateDto input)
     {
         if (input.FormType.IsCheckType())
@@ -531,6 +535,10 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
                 {
                     products.AddIfNotContains(x => product.Id == x.Id, () => product);
                 }
+                else
+                {
+                    throw new UserFriendlyException(L["ProductNotFound"]);
+                }
 
                 //包含产品类别，才验证库位
                 if (product.ProductCategoryId.HasValue)
@@ -636,6 +644,10 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
                 {
                     products.AddIfNotContains(x => product.Id == x.Id, () => product);
                 }
+                else
+                {
+                    throw new UserFriendlyException(L["ProductNotFound"]);
+                }
 
                 //包含产品类别，才验证库位
                 if (product.ProductCategoryId.HasValue)
@@ -723,7 +735,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
             }
             else
             {
-                var entity = await _storeFormRepository.FirstOrDefaultAsync(x => x.Id == id).ConfigureAwait(false);
+                var entity = await _storeFormRepository.GetAsync(x => x.Id == id, false).ConfigureAwait(false);
 
                 return await MapToGetOutPutDtoAsync(entity, true).ConfigureAwait(false);
             }
@@ -836,6 +848,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
             //删除临时文件
             FileHelper.DeleteIfExists(tempPath);
             Logger.LogException(ex);
+            throw;
         }
 
         return new FileDto
@@ -1060,7 +1073,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
     /// <param name="input"></param>
     /// <returns></returns>
     /// <exception cref="UserFriendlyException"></exception>
-    [AllowAnonymous]
+    [Authorize("SparePartManagement.StoreForms")]
     public async Task<FileDto> GetFormHistoryAsExcelFileAsync(StoreFormByProductExcelDownloadInput input)
     {
         string currentDirectory = Environment.CurrentDirectory;
@@ -1090,6 +1103,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
             //删除临时文件
             FileHelper.DeleteIfExists(tempPath);
             Logger.LogException(ex);
+            throw;
         }
 
         return new FileDto

@@ -79,6 +79,35 @@ public class DirectScrapTests(SparePartManagementTestFixture fixture) : SparePar
     }
 
     [Fact]
+    public async Task Item_page_is_paged_and_shows_a_gone_return_form_and_creator_as_blank()
+    {
+        var stock = await CreateStockAsync();
+        var stranger = Guid.NewGuid(); // a user no longer in the user list
+        App.Configuration["CurrentUser:Id"] = stranger.ToString();
+        try
+        {
+            await CallAsync<DirectScrapAppService>(s => s.Create(new DirectScrapsCreateOrUpdateDto
+            {
+                Title = "Scrap" + stock.Name, ReturnInStoreFormId = stock.FormId,
+                Items = [new() { ProductSkuId = stock.SkuId, Num = 1 }, new() { ProductSkuId = stock.SkuId, Num = 2 }, new() { ProductSkuId = stock.SkuId, Num = 3 }]
+            }));
+        }
+        finally
+        {
+            App.Configuration["CurrentUser:Id"] = CurrentUserId.ToString();
+        }
+        var scrap = Assert.Single((await CallAsync<DirectScrapAppService, PagedResultDto<DirectScrapsDto>>(s =>
+            s.GetPage(new DirectScrapPageRequest { CreateUserId = stranger }))).Items);
+        await WithUnitOfWorkAsync(sp => sp.GetRequiredService<IRepository<StoreForm, Guid>>().DeleteAsync(stock.FormId));
+
+        var page = await CallAsync<DirectScrapAppService, PagedResultDto<DirectScrapsCreateItemEntityDto>>(s =>
+            s.GetItemPage(new DirectScrapPageRequest { Id = scrap.Id, SkipCount = 1, MaxResultCount = 1 }));
+        Assert.Equal(3, page.TotalCount);
+        var item = Assert.Single(page.Items);
+        Assert.Equal((2m, null, "--"), (item.Num, item.ReturnInStoreFormTitle, item.CreatorName));
+    }
+
+    [Fact]
     public async Task Can_scrap_the_returned_number_less_approved_scraps_capped_by_stock()
     {
         var stock = await CreateStockAsync();

@@ -91,6 +91,18 @@ public class RequestFormsAppServiceTests(SparePartManagementTestFixture fixture)
         var file = await CallAsync<RequestFormsAppService, IRemoteStreamContent>(s => s.GetListAsExcelFileAsync(new RequestFormExcelDownloadDto { DownloadToken = token.Token, BusinessKey = "WO-0001" }));
         Assert.Equal("RequestForms.xlsx", file.FileName);
         Assert.Single(file.GetStream().Query(useHeaderRow: true));
+        // the token alone opens the export: nobody signed in, still the requester's forms
+        var userId = App.Configuration["CurrentUser:Id"];
+        App.Configuration["CurrentUser:Id"] = "";
+        try
+        {
+            file = await CallAsync<RequestFormsAppService, IRemoteStreamContent>(s => s.GetListAsExcelFileAsync(new RequestFormExcelDownloadDto { DownloadToken = token.Token, BusinessKey = "WO-0001" }));
+            Assert.Single(file.GetStream().Query(useHeaderRow: true));
+        }
+        finally
+        {
+            App.Configuration["CurrentUser:Id"] = userId;
+        }
         await Assert.ThrowsAsync<AbpAuthorizationException>(() =>
             CallAsync<RequestFormsAppService, IRemoteStreamContent>(s => s.GetListAsExcelFileAsync(new RequestFormExcelDownloadDto { DownloadToken = "wrong" })));
     }
