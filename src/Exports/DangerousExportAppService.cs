@@ -110,8 +110,8 @@ namespace Jalrinix.SparePartManagement.Exports
             var Organizations = await _hdOrganizationUnitLookupAppService.GetListAsync();
             // Relative path resolves against the process working directory; the template must
             // exist there or opening fails.
-            FileStream fileStream = new FileStream("DangerTemplate.xlsx", FileMode.Open);
-            XSSFWorkbook xssHssfWorkbook = new XSSFWorkbook(fileStream);
+            using FileStream fileStream = new FileStream("DangerTemplate.xlsx", FileMode.Open);
+            using XSSFWorkbook xssHssfWorkbook = new XSSFWorkbook(fileStream);
             var sheet = xssHssfWorkbook.GetSheetAt(0);
 
             // Rows created past the template's prepared rows copy row 2's style, or a blank style
@@ -122,10 +122,13 @@ namespace Jalrinix.SparePartManagement.Exports
             // Data rows start at index 3, below the template header; row 2 supplies the style for
             // created rows.
             int i = 3;
-            // Every requested factory must have a room, or the roomProps lookup throws
-            // KeyNotFoundException.
+            // A requested factory without a room of a unit gets no row.
             foreach (var factoryId in dto.FactoryIds)
             {
+                if (!roomProps.ContainsKey(factoryId))
+                {
+                    continue;
+                }
                 // Lab rooms map to Guid.Empty, so they share the products whose UnitId is empty;
                 // other factories use the unit of their first room.
                 var unitId = roomProps[factoryId].IsChemistryJsr ? Guid.Empty :
@@ -320,8 +323,8 @@ namespace Jalrinix.SparePartManagement.Exports
             // below.
             var _chemistrys = _rooms.Where(x => _roomProps[x.Id].type == "化验");
             var _factorys = _rooms.Where(x => _roomProps[x.Id].type == "");
-            FileStream fileStream = new FileStream("DangerTemplate.xlsx", FileMode.Open);
-            XSSFWorkbook xssHssfWorkbook = new XSSFWorkbook(fileStream);
+            using FileStream fileStream = new FileStream("DangerTemplate.xlsx", FileMode.Open);
+            using XSSFWorkbook xssHssfWorkbook = new XSSFWorkbook(fileStream);
             var sheet = xssHssfWorkbook.GetSheetAt(0);
 
             var rowStyle = sheet.GetRow(2)?.RowStyle ?? xssHssfWorkbook.CreateCellStyle();

@@ -45,6 +45,8 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
 
         var q = (await _productSkuSnapshootRepository.GetQueryableAsync())
                     .Where(x => x.DiffValue != 0);
+        // Every movement before the start filter: the opening stock is their sum before the start.
+        var all = q;
 
         if (input.StartTime != null)
         {
@@ -56,11 +58,11 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
         if (input.EndTime != null)
         {
             // One day is added so the whole end date counts when the caller passes a date with no
-            // time. For example, an end of 2 March becomes 3 March 00:00. A row stamped exactly at
-            // that midnight is also included, because the test is <=.
+            // time. For example, an end of 2 March becomes 3 March 00:00; a row stamped exactly at
+            // that midnight belongs to the next day and is left out.
             DateTime _end = input.EndTime!.Value.AddDays(1);
 
-            q = q.Where(x => x.CreationTime <= _end);
+            q = q.Where(x => x.CreationTime < _end);
         }
 
 
@@ -75,6 +77,8 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
             if (input.StartTime != null)
             {
                 DateTime _start = input.StartTime;
+                model.statisticTotal.TotalOpening += all.Where(x => x.ProductSkuId == itemsku.Id && x.CreationTime < _start)
+                                                    .Sum(x => (decimal?)x.DiffValue) ?? 0;
                 model.statisticTotal.DepartTotal += query.Where(x => x.DiffValue < 0 && x.CreationTime >= _start)
                                                     .Sum(x => x.DiffValue);
                 model.statisticTotal.ReceivedTotal += query.Where(x => x.DiffValue > 0 && x.CreationTime >= _start)
@@ -84,13 +88,12 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
             if (input.EndTime != null)
             {
                 DateTime _end = input.EndTime!.Value.AddDays(1);
-                // When only an end date is given, the closing balance sums every movement up to
-                // that date, so it includes stock from before any period. With a start date it is
-                // bounded by the earlier start filter on q.
+                // The closing balance sums every movement up to that date, so it includes the
+                // opening stock from before the start.
                 model.statisticTotal.TotalClosing += input.StartTime == null
                                                             ? query.Where(x => x.CreationTime <= _end)
                                                                    .Sum(x => x.DiffValue)
-                                                            : query.Where(x => x.CreationTime <= _end)
+                                                            : all.Where(x => x.ProductSkuId == itemsku.Id && x.CreationTime < _end)
                                                                    .Sum(x => (decimal?)x.DiffValue) ?? 0;
             }
 
@@ -122,7 +125,10 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
         {
             FactoryStaticData _data = new FactoryStaticData();
             _data.FactoryId = item;
-            _data.TotalOpening = 0;
+            _data.TotalOpening = (from sku in skus
+                                  from skusnap in all
+                                  where skusnap.ProductSkuId == sku.Id && skusnap.FactoryId == item && skusnap.CreationTime < input.StartTime
+                                  select (decimal?)skusnap.DiffValue).Sum() ?? 0;
             var datas = skudata.Values
                                .SelectMany(x => x)
                                .Where(x => x.skusnap.FactoryId == item)
@@ -134,9 +140,8 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
             // Zero movements are already excluded by q, so the >= 0 test only ever sees receipts.
             _data.ReceivedTotal = datas.Where(x => x.skusnap.DiffValue >= 0)
                                                 .Sum(x => x.skusnap.DiffValue);
-            // The closing figure for a plant is only the net of movements in the window, because
-            // the opening balance is always 0.
-            _data.TotalClosing = datas.Sum(x => x.skusnap.DiffValue);
+            // The closing figure for a plant is its opening stock plus the net of movements in the window.
+            _data.TotalClosing = _data.TotalOpening + datas.Sum(x => x.skusnap.DiffValue);
 
             model.ModuleTops.Add(_data);
         }

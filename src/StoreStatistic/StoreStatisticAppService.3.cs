@@ -53,7 +53,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 sf.StartTime = _start;
 
                                 var g = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end)
                                     .GroupBy(x => x.sku.Id).ToDictionary(x => x.Key, x => x.ToList());
 
                                 decimal num = 0;
@@ -76,7 +76,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 }
                                 sf.Num = num;
                                 room.FactoryDatas.Add(sf);
-                                time = time.AddDays(1);
+                                time = _end;
                             }
                             break;
                         case DirectionEnum.Increase:
@@ -86,7 +86,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = start;
                                 var _end = new DateTime(_start.AddDays(1).Year, _start.AddDays(1).Month, _start.AddDays(1).Day);
                                 var num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue >= 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue >= 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -94,7 +94,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                start = start.AddDays(1);
+                                start = _end;
                             }
                             break;
                         case DirectionEnum.Decrease:
@@ -104,7 +104,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = sa;
                                 var _end = new DateTime(_start.AddDays(1).Year, _start.AddDays(1).Month, _start.AddDays(1).Day);
                                 decimal num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue < 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue < 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -112,7 +112,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                sa = sa.AddDays(1);
+                                sa = _end;
                             }
                             break;
                         default:
@@ -133,7 +133,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 sf.StartTime = _start;
                                 var g = join
                                     .Where(x => x.skusnap.CreationTime >= _start)
-                                    .Where(x => x.skusnap.CreationTime <= _end)
+                                    .Where(x => x.skusnap.CreationTime < _end)
                                     .GroupBy(x => x.sku.Id).ToDictionary(x => x.Key, x => x.ToList());
 
                                 decimal num = 0;
@@ -156,7 +156,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 }
                                 sf.Num = num;
                                 room.FactoryDatas.Add(sf);
-                                time = time.AddMonths(1);
+                                time = _end;
                             }
                             break;
                         case DirectionEnum.Increase:
@@ -166,7 +166,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = start;
                                 var _end = new DateTime(_start.AddMonths(1).Year, _start.AddMonths(1).Month, _start.AddMonths(1).Day);
                                 var num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue >= 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue >= 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -174,7 +174,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                start = start.AddMonths(1);
+                                start = _end;
                             }
                             break;
                         case DirectionEnum.Decrease:
@@ -184,7 +184,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = sa;
                                 var _end = new DateTime(_start.AddMonths(1).Year, _start.AddMonths(1).Month, _start.AddMonths(1).Day);
                                 decimal num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue < 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue < 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -192,7 +192,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                sa = sa.AddMonths(1);
+                                sa = _end;
                             }
                             break;
                         default:
@@ -213,7 +213,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 sf.StartTime = _start;
                                 var g = join
                                     .Where(x => x.skusnap.CreationTime >= _start)
-                                    .Where(x => x.skusnap.CreationTime <= _end)
+                                    .Where(x => x.skusnap.CreationTime < _end)
                                     .GroupBy(x => x.sku.Id).ToDictionary(x => x.Key, x => x.ToList());
 
                                 decimal num = 0;
@@ -236,7 +236,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 }
                                 sf.Num = num;
                                 room.FactoryDatas.Add(sf);
-                                time = time.AddYears(1);
+                                time = _end;
                             }
                             break;
                         case DirectionEnum.Increase:
@@ -246,7 +246,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = start;
                                 var _end = new DateTime(_start.AddYears(1).Year, _start.AddYears(1).Month, _start.AddYears(1).Day);
                                 var num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue >= 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue >= 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -254,7 +254,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                start = start.AddYears(1);
+                                start = _end;
                             }
                             break;
                         case DirectionEnum.Decrease:
@@ -264,7 +264,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = sa;
                                 var _end = new DateTime(_start.AddYears(1).Year, _start.AddYears(1).Month, _start.AddYears(1).Day);
                                 decimal num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue < 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue < 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -272,7 +272,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                sa = sa.AddYears(1);
+                                sa = _end;
                             }
                             break;
                         default:
@@ -319,7 +319,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 sf.StartTime = _start;
 
                                 var g = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end)
                                     .GroupBy(x => x.sku.Id).ToDictionary(x => x.Key, x => x.ToList());
 
                                 decimal num = 0;
@@ -342,7 +342,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 }
                                 sf.Num = num;
                                 room.FactoryDatas.Add(sf);
-                                time = time.AddDays(1);
+                                time = _end;
                             }
                             break;
                         case DirectionEnum.Increase:
@@ -352,7 +352,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = start;
                                 var _end = new DateTime(_start.AddDays(1).Year, _start.AddDays(1).Month, _start.AddDays(1).Day);
                                 var num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue >= 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue >= 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -360,7 +360,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                start = start.AddDays(1);
+                                start = _end;
                             }
                             break;
                         case DirectionEnum.Decrease:
@@ -370,7 +370,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = sa;
                                 var _end = new DateTime(_start.AddDays(1).Year, _start.AddDays(1).Month, _start.AddDays(1).Day);
                                 decimal num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue < 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue < 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -378,7 +378,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                sa = sa.AddDays(1);
+                                sa = _end;
                             }
                             break;
                         default:
@@ -399,7 +399,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 sf.StartTime = _start;
                                 var g = join
                                     .Where(x => x.skusnap.CreationTime >= _start)
-                                    .Where(x => x.skusnap.CreationTime <= _end)
+                                    .Where(x => x.skusnap.CreationTime < _end)
                                     .GroupBy(x => x.sku.Id).ToDictionary(x => x.Key, x => x.ToList());
 
                                 decimal num = 0;
@@ -422,7 +422,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 }
                                 sf.Num = num;
                                 room.FactoryDatas.Add(sf);
-                                time = time.AddMonths(1);
+                                time = _end;
                             }
                             break;
                         case DirectionEnum.Increase:
@@ -432,7 +432,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = start;
                                 var _end = new DateTime(_start.AddMonths(1).Year, _start.AddMonths(1).Month, _start.AddMonths(1).Day);
                                 var num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue >= 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue >= 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -440,7 +440,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                start = start.AddMonths(1);
+                                start = _end;
                             }
                             break;
                         case DirectionEnum.Decrease:
@@ -450,7 +450,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = sa;
                                 var _end = new DateTime(_start.AddMonths(1).Year, _start.AddMonths(1).Month, _start.AddMonths(1).Day);
                                 decimal num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue < 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue < 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -458,7 +458,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                sa = sa.AddMonths(1);
+                                sa = _end;
                             }
                             break;
                         default:
@@ -479,7 +479,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 sf.StartTime = _start;
                                 var g = join
                                     .Where(x => x.skusnap.CreationTime >= _start)
-                                    .Where(x => x.skusnap.CreationTime <= _end)
+                                    .Where(x => x.skusnap.CreationTime < _end)
                                     .GroupBy(x => x.sku.Id).ToDictionary(x => x.Key, x => x.ToList());
 
                                 decimal num = 0;
@@ -502,7 +502,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 }
                                 sf.Num = num;
                                 room.FactoryDatas.Add(sf);
-                                time = time.AddYears(1);
+                                time = _end;
                             }
                             break;
                         case DirectionEnum.Increase:
@@ -512,7 +512,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = start;
                                 var _end = new DateTime(_start.AddYears(1).Year, _start.AddYears(1).Month, _start.AddYears(1).Day);
                                 var num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue >= 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue >= 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -520,7 +520,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                start = start.AddYears(1);
+                                start = _end;
                             }
                             break;
                         case DirectionEnum.Decrease:
@@ -530,7 +530,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                 var _start = sa;
                                 var _end = new DateTime(_start.AddYears(1).Year, _start.AddYears(1).Month, _start.AddYears(1).Day);
                                 decimal num = join.ToList()
-                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end && x.skusnap.DiffValue < 0)
+                                    .Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime < _end && x.skusnap.DiffValue < 0)
                                     .Sum(x => x.skusnap.DiffValue);
                                 room.FactoryDatas.Add(new StatisticFactoryData()
                                 {
@@ -538,7 +538,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     EndTime = _end,
                                     StartTime = _start,
                                 });
-                                sa = sa.AddYears(1);
+                                sa = _end;
                             }
                             break;
                         default:

@@ -67,8 +67,8 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     });
 
     /// <summary>A room of factory 1 without organization unit: it gets no row of the register.</summary>
-    private Task<Guid> NoUnitRoomAsync() => WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<StoreRoom, Guid>>()
-        .InsertAsync(new StoreRoom(Guid.NewGuid(), "N" + Guid.NewGuid().ToString("N")[..8], "no unit") { FactoryId = Factory1 })).Id);
+    private Task<Guid> NoUnitRoomAsync(Guid? factoryId = null) => WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<StoreRoom, Guid>>()
+        .InsertAsync(new StoreRoom(Guid.NewGuid(), "N" + Guid.NewGuid().ToString("N")[..8], "no unit") { FactoryId = factoryId ?? Factory1 })).Id);
 
     private Task SetCreationTimeAsync(Guid formId, DateTime time) => WithUnitOfWorkAsync(async sp =>
     {
@@ -165,6 +165,9 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
         }));
         Assert.Equal((0m, -4m), (later.statisticTotal.ReceivedTotal, later.statisticTotal.DepartTotal));
         Assert.Equal(-4m, Assert.Single(later.ModuleTops).DepartTotal);
+        // the stock received before the start is the opening, and the closing counts it
+        Assert.Equal((10m, 6m), (later.statisticTotal.TotalOpening, later.statisticTotal.TotalClosing));
+        Assert.Equal((10m, 6m), (later.ModuleTops[0].TotalOpening, later.ModuleTops[0].TotalClosing));
     }
 
     [Fact]
@@ -198,6 +201,8 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
         Assert.Equal([10m, 3m, 5m, 0m], Nums(increase.MergeDatas[0].FactoryDatas));
         var decrease = await HistoryAsync(Input(StatisticTypeEnum.TimeIncrement, DirectionEnum.Decrease, d10, d13));
         Assert.Equal([0m, 0m, -4m, 0m], Nums(decrease.RoomDatas[0].FactoryDatas));
+        // a start at noon: the later days still run from midnight, so the issue at 9:00 counts
+        Assert.Equal([0m, 0m, -4m, 0m], Nums((await HistoryAsync(Input(StatisticTypeEnum.TimeIncrement, DirectionEnum.Decrease, d10.AddHours(12), d13))).RoomDatas[0].FactoryDatas));
 
         Assert.Equal([11m, 11m], Nums((await HistoryAsync(Input(StatisticTypeEnum.MonthIncrement, DirectionEnum.All, jan, jan.AddMonths(1)))).RoomDatas[0].FactoryDatas));
         Assert.Equal([15m, 0m], Nums((await HistoryAsync(Input(StatisticTypeEnum.MonthIncrement, DirectionEnum.Increase, jan, jan.AddMonths(1)))).RoomDatas[0].FactoryDatas));
@@ -209,6 +214,9 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     public async Task ExportDanger_writes_the_register_per_factory_with_issued_stock_beside_rooms_without_unit_and_two_rooms_of_a_factory()
     {
         await NoUnitRoomAsync();
+        // factory 2 with only a room without unit gets no row
+        await NoUnitRoomAsync(Guid.Parse("3a000000-0000-0000-0000-0000000000c2"));
+        Assert.Empty(DataRows(Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportDanger(new DangerousProductExportADto { FactoryIds = [Guid.Parse("3a000000-0000-0000-0000-0000000000c2")] }, null)))));
         await LabRoomAsync();
         var m = await MoveAsync(true);
         var acid = await MoveAsync(category: "硫酸", typeCode: "UN1830");
@@ -243,5 +251,16 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
         Assert.Equal(5, rows.Count);
         Assert.Equal(3, rows.Count(x => x.SequenceEqual(expected)));
         Assert.Contains(["Room" + acid.Tag + "-R" + acid.Tag, "生产部", "UN1830", "硫酸", "", "易燃", "桶"], rows);
+
+        // no job type names the lab: no room is a lab, and the export still runs
+        App.Configuration["MakerData:JsrTypes:0:Value"] = "质检";
+        try
+        {
+            Assert.Equal(expected, Cells(Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportChemistry(new DangerousProductExportDto { Stores = [m.RoomId], FactoryIds = [Factory1] }, null))), 3));
+        }
+        finally
+        {
+            App.Configuration["MakerData:JsrTypes:0:Value"] = "化验";
+        }
     }
 }
