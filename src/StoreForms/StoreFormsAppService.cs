@@ -905,7 +905,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
                 AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(1)
             }).ConfigureAwait(false);
 
-        return (string)(item as dynamic).obj;
+        return item.obj;
     }
 
     private async Task<string> GetExcelDataForPositionAsync(Guid id)
@@ -922,7 +922,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
                 SlidingExpiration = TimeSpan.FromSeconds(30)
             }).ConfigureAwait(false);
 
-        return (string)(item as dynamic).obj;
+        return item.obj;
     }
 
     private async Task<string> GetExcelDataForStoreRoomAsync(Guid id)
@@ -942,7 +942,7 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
                 SlidingExpiration = TimeSpan.FromSeconds(30)
             }).ConfigureAwait(false);
 
-        return (string)(item as dynamic).obj;
+        return item.obj;
     }
 
     public virtual async Task<ImportStoreFromItemResultDto> ImportAsync(List<ImportStoreFromItemInput> items)
@@ -1123,9 +1123,9 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
         var unitsDic = (await _unitRepository.GetQueryableAsync().ConfigureAwait(false)).ToDictionary(x => x.Id, x => x);
         for (int i = 0; i < items.Count; i++)
         {
-            var item = items[i].Form;
-            var storeItem = item.Items.First(x => x.ProductId == input.ProductId);
-            string unitName = storeItem.Product.Unit?.ToString();
+            var form = items[i].Form;
+            var storeItem = form.Items.First(x => x.ProductId == input.ProductId);
+            string unitName = storeItem.Product.Unit;
             Guid.TryParse(storeItem.Product.Unit, out Guid unitId);
             if (unitsDic.ContainsKey(unitId))
             {
@@ -1134,10 +1134,10 @@ public class StoreFormsAppService : SparePartManagementAppService, IStoreFormsAp
             var rowIndex = 2 + i;
             worksheet.Cells[rowIndex, 1].Value = storeItem.Product.Name;
             worksheet.Cells[rowIndex, 2].Value = storeItem.Product.Specification;
-            worksheet.Cells[rowIndex, 3].Value = item.FormType.GetDescription();
-            worksheet.Cells[rowIndex, 4].Value = $"{item.Items.Where(x => x.ProductId == input.ProductId).Sum(x => x.Num).ToString("0.##")} ({unitName})";
-            worksheet.Cells[rowIndex, 5].Value = $"{item.OperationTime.ToString("yyyy-MM-dd HH:mm:ss")}";
-            worksheet.Cells[rowIndex, 6].Value = $"{item.OperatorName}";
+            worksheet.Cells[rowIndex, 3].Value = form.FormType.GetDescription();
+            worksheet.Cells[rowIndex, 4].Value = $"{form.Items.Where(x => x.ProductId == input.ProductId).Sum(x => x.Num).ToString("0.##")} ({unitName})";
+            worksheet.Cells[rowIndex, 5].Value = $"{form.OperationTime.ToString("yyyy-MM-dd HH:mm:ss")}";
+            worksheet.Cells[rowIndex, 6].Value = $"{form.OperatorName}";
         }
     }
 
