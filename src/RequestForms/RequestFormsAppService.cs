@@ -90,7 +90,7 @@ namespace Jalrinix.SparePartManagement.RequestForms
                 }
                 ids = await GetAuditingIdsAsync(input.FormType.Value).ConfigureAwait(false);
             }
-            var totalCount = await _requestFormRepository.GetCountAsync(
+            return await _requestFormRepository.GetCountAsync(
                 input.FilterText, input.Title,
                 input.RoomId, input.RequestUserId, input.RequestDateMin,
                 input.RequestDateMax, input.RequestUserName,
@@ -100,7 +100,6 @@ namespace Jalrinix.SparePartManagement.RequestForms
                 input.UserPlace, input.CancelRemark, input.DockNo,
                 input.PlanUseTimeMin, input.PlanUseTimeMax,
                 input.Remark, ids?.ToArray(), CurrentUser.GetId(), input.BusinessType, input.BusinessKey).ConfigureAwait(false);
-            return totalCount;
         }
 
         /// <summary>
@@ -152,12 +151,11 @@ namespace Jalrinix.SparePartManagement.RequestForms
                 item.ProcessTaskDtos=res.Data;
             }
 
-            var result = new PagedResultDto<RequestFormDto>
+            return new PagedResultDto<RequestFormDto>
             {
                 TotalCount = totalCount,
                 Items = dtos
             };
-            return result;
         }
 
         public virtual async Task<RequestFormDto> GetAsync(Guid id)
