@@ -92,13 +92,13 @@ namespace Jalrinix.SparePartManagement.Scrap
             var _scrap = await _directScrapRepository.FirstAsync(x => x.Id == id, true);
 
             var ProductQuery = await _productRepistory.GetQueryableAsync();
-            var productQueryable = from scrap in await _directScrapRepository.GetQueryableAsync()
+            var itemQueryable = from scrap in await _directScrapRepository.GetQueryableAsync()
                                    join item in await _directScrapItemRepository.GetQueryableAsync() on scrap.Id equals item.DirectScrapId
                                    where scrap.Id == id
                                    select item;
             // Inner joins: an item whose product, room or shelf no longer exists is dropped from
             // the result rather than shown with blanks.
-            var queryable = from thingsForm in productQueryable
+            var queryable = from thingsForm in itemQueryable
                             join product in ProductQuery on thingsForm.ProductId equals product.Id
                             join room in await _storeRoomRepository.GetQueryableAsync() on thingsForm.RoomId equals room.Id
                             join roomArea in await _storeRoomAreaRepository.GetQueryableAsync() on thingsForm.ShelfId equals roomArea.Id
@@ -110,7 +110,7 @@ namespace Jalrinix.SparePartManagement.Scrap
             var department = unitQueryable.Where(x => x.Id == _scrap.RequestOrganizationUnitId).FirstOrDefault();
             // Loads every unit into memory.
             var unitDic = unitQueryable.ToDictionary(x => x.Id, x => x);
-            var dto = new DirectScrapsDto
+            return new DirectScrapsDto
             {
                 Id = _scrap.Id,
                 CreationTime = _scrap.CreationTime,
@@ -147,7 +147,6 @@ namespace Jalrinix.SparePartManagement.Scrap
                         };
                     }).ToList())
             };
-            return dto;
         }
 
 
@@ -157,11 +156,11 @@ namespace Jalrinix.SparePartManagement.Scrap
             var _scrap = await _directScrapRepository.FirstAsync(x => x.Id == req.Id, true);
 
             var ProductQuery = await _productRepistory.GetQueryableAsync();
-            var productQueryable = from scrap in await _directScrapRepository.GetQueryableAsync()
+            var itemQueryable = from scrap in await _directScrapRepository.GetQueryableAsync()
                                    join item in await _directScrapItemRepository.GetQueryableAsync() on scrap.Id equals item.DirectScrapId
                                    where scrap.Id == req.Id
                                    select item;
-            var queryable = from thingsForm in productQueryable
+            var queryable = from thingsForm in itemQueryable
                             join product in ProductQuery on thingsForm.ProductId equals product.Id
                             join room in await _storeRoomRepository.GetQueryableAsync() on thingsForm.RoomId equals room.Id
                             join roomArea in await _storeRoomAreaRepository.GetQueryableAsync() on thingsForm.ShelfId equals roomArea.Id
@@ -173,9 +172,9 @@ namespace Jalrinix.SparePartManagement.Scrap
 
             // Users are fetched from the user service and keyed by id to resolve creator names
             // without a per-row call. ToDictionary throws if two entries share an id.
-            var _unitqueryable = await _hdUserAppService.GetAllList();
+            var users = await _hdUserAppService.GetAllList();
 
-            var _unitDic = _unitqueryable.ToDictionary(x => x.Id, x => x);
+            var userDic = users.ToDictionary(x => x.Id, x => x);
             #endregion
 
             #region 归还单
@@ -183,10 +182,10 @@ namespace Jalrinix.SparePartManagement.Scrap
             // and looked up by id.
             var _returnFormIds = queryResult.Select(x => x.thingsForm.StoreFormId).ToList();
             var _returnq = await _storeFormRepository.GetQueryableAsync();
-            var _returnQueryable = _returnq.Where(x => _returnFormIds.Contains(x.Id)).ToList();
-            var _returnDic = _returnQueryable.ToDictionary(x => x.Id, x => x);
+            var _returnForms = _returnq.Where(x => _returnFormIds.Contains(x.Id)).ToList();
+            var _returnDic = _returnForms.ToDictionary(x => x.Id, x => x);
             #endregion
-            var result = new PagedResultDto<DirectScrapsCreateItemEntityDto>
+            return new PagedResultDto<DirectScrapsCreateItemEntityDto>
             {
                 TotalCount = totalCount,
                 Items = ObjectMapper.Map<List<DirectScrapsCreateItemEntityDto>, List<DirectScrapsCreateItemEntityDto>>(queryResult.Select(x =>
@@ -194,7 +193,7 @@ namespace Jalrinix.SparePartManagement.Scrap
                     // A return form that no longer exists leaves the title empty, and a creator who is
                     // not among the listed users shows as "--".
                     if (x.thingsForm.StoreFormId != null) x.thingsForm.ReturnInStoreFormTitle = _returnDic.GetValueOrDefault(x.thingsForm.StoreFormId.Value)?.Title;
-                    if (x.thingsForm.CreatorId != null) x.thingsForm.CreatorName = _unitDic.GetValueOrDefault(x.thingsForm.CreatorId.Value)?.Name;
+                    if (x.thingsForm.CreatorId != null) x.thingsForm.CreatorName = userDic.GetValueOrDefault(x.thingsForm.CreatorId.Value)?.Name;
                     return new DirectScrapsCreateItemEntityDto
                     {
                         ReturnInStoreFormId = x.thingsForm.StoreFormId,
@@ -214,15 +213,13 @@ namespace Jalrinix.SparePartManagement.Scrap
                         RoomName = x.room.Name,
                         ShelfName = x.roomArea.Name,
                         CreatorId = x.thingsForm.CreatorId,
-                        CreatorName = x.thingsForm.CreatorId != null ? _unitDic.GetValueOrDefault(x.thingsForm.CreatorId.Value)?.Name ?? "--" : "--",
+                        CreatorName = x.thingsForm.CreatorId != null ? userDic.GetValueOrDefault(x.thingsForm.CreatorId.Value)?.Name ?? "--" : "--",
                         CreationTime = x.thingsForm.CreationTime,
                         RoomId = x.thingsForm.RoomId,
                         ShelfId = x.thingsForm.ShelfId,
                     };
                 }).ToList())
             };
-
-            return result;
         }
 
         public async Task<PagedResultDto<ScrapStoreFormDto>> GetListAsync(ScrapGetStoreFormsInput input)
@@ -271,13 +268,11 @@ namespace Jalrinix.SparePartManagement.Scrap
                 input.SkipCount,
                 loadDetails: true);
 
-            var result = new PagedResultDto<ScrapStoreFormDto>()
+            return new PagedResultDto<ScrapStoreFormDto>()
             {
                 TotalCount = totalCount,
                 Items = await MapToGetListDtoAsync(items)
             };
-
-            return result;
         }
 
         /// <summary>
@@ -333,7 +328,7 @@ namespace Jalrinix.SparePartManagement.Scrap
                 }).ToList();
                 // Runs one stock lookup per form line, so the cost grows with the number of lines
                 // on the form.
-                var query = (await _productSkuRepository.GetQueryableAsync()).FirstOrDefault(x => x.Id == item.ProductSkuId);
+                var sku = (await _productSkuRepository.GetQueryableAsync()).FirstOrDefault(x => x.Id == item.ProductSkuId);
                 // Starts from the full returned quantity on the form line; if no approved scrap
                 // exists for this SKU, the remaining quantity is the whole line.
                 var _diff = item.Num;
@@ -346,19 +341,19 @@ namespace Jalrinix.SparePartManagement.Scrap
                     // negative if more was scrapped than returned.
                     _diff = item.Num - item.ScrapItems.Select(x => x.Num).Sum();
                 }
-                if (query == null) await Console.Out.WriteLineAsync();
+                if (sku == null) await Console.Out.WriteLineAsync();
                 // Caps the remaining quantity at current stock, so CanScrapNum is the smaller of
                 // (returned minus already scrapped) and stock on hand. Example: Num 10, approved
                 // scraps 3 and 2, stock 4 gives 5, capped to 4. A missing SKU counts as zero
                 // stock, so nothing can be scrapped.
-                if (_diff > (query?.Num ?? 0))
+                if (_diff > (sku?.Num ?? 0))
                 {
-                    _diff = query?.Num ?? 0;
+                    _diff = sku?.Num ?? 0;
                 }
 
                 var _product = await _productRepistory.FirstOrDefaultAsync(x => x.Id == item.ProductId);
-                item.ProductSku = ObjectMapper.Map<ProductSku, ProductSkuDto>(query);
-                item.CurrentStock = query?.Num ?? 0;
+                item.ProductSku = ObjectMapper.Map<ProductSku, ProductSkuDto>(sku);
+                item.CurrentStock = sku?.Num ?? 0;
                 item.CanScrapNum = _diff;
             }
 
@@ -423,13 +418,11 @@ namespace Jalrinix.SparePartManagement.Scrap
         public async Task<ScrapStoreFormDto> GetByReturnId(Guid ReturnOrderId)
         {
 
-            var _scrap = await _storeFormARepository.GetAsync(ReturnOrderId);
+            var returnForm = await _storeFormARepository.GetAsync(ReturnOrderId);
 
             // Details are loaded here, so the returned form includes the creator's full name and
             // per-item scrap figures.
-            var form = await MapToGetOutPutDtoAsync(_scrap, true);
-
-            return form;
+            return await MapToGetOutPutDtoAsync(returnForm, true);
         }
 
         public async Task<string> GetItemPageExport(DirectScrapPageRequest req)
