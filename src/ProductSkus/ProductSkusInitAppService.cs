@@ -35,15 +35,15 @@ namespace Jalrinix.SparePartManagement.ProductSkus
             using (_dataFilter.Disable<IMultiTenant>())
             {
                 var ids = (await _storeFormProductSkuSnapShootRepository.GetQueryableAsync()).Select(x => x.ProductSkuId).Distinct().ToDictionary(x => x, x => x).Select(x => x.Key).ToList();
-                var skip = 1000;
+                var pageSize = 1000;
                 var total = await _productSkuRRepository.LongCountAsync();
                 var page = 1;
-                while ((page - 1) * skip < total)
+                while ((page - 1) * pageSize < total)
                 {
-                    var result2 = (await _productSkuRRepository.GetQueryableAsync()).Where(x => !ids.Contains(x.Id)).OrderByDescending(x => x.CreationTime).Skip((page - 1) * skip).Take(skip).ToList();
-                    if (result2.Any())
+                    var skus = (await _productSkuRRepository.GetQueryableAsync()).Where(x => !ids.Contains(x.Id)).OrderByDescending(x => x.CreationTime).Skip((page - 1) * pageSize).Take(pageSize).ToList();
+                    if (skus.Any())
                     {
-                        foreach (var item in result2)
+                        foreach (var item in skus)
                         {
                             if (item.Id == Guid.Parse("66F0D8AD-6AF3-CF87-EB9D-3A10E721040C"))
                             {

@@ -131,12 +131,12 @@ namespace Jalrinix.SparePartManagement.Products
                 id.ToString(),
                 async () =>
                 {
-                    var supplier = await _productFactoryRepository.FindAsync(id).ConfigureAwait(false);
+                    var factory = await _productFactoryRepository.FindAsync(id).ConfigureAwait(false);
 
                     return new NameValueCacheItem()
                     {
                         Name = id.ToString(),
-                        Value = supplier?.FactoryName ?? string.Empty
+                        Value = factory?.FactoryName ?? string.Empty
                     };
                 }).ConfigureAwait(false); ;
 

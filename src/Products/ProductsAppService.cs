@@ -723,7 +723,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
                 worksheet.Cells[row, 3].Value = _parentproducts[sparepart.ParentId.Value].ProductCode;
             };
             worksheet.Cells[row, 4].Value = sparepart.Specification;
-            string? factory = null;
+            string? categoryPath = null;
             if (sparepart.ProductCategoryId.HasValue)
             {
                 var entity = categories.FirstOrDefault(x => x.Name == sparepart.ProductCategoryId.ToString());
@@ -733,9 +733,9 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
                     entity = new NameValue(sparepart.ProductCategoryId.ToString(), values);
                     categories.Add(entity);
                 }
-                factory = entity.Value;
+                categoryPath = entity.Value;
             }
-            worksheet.Cells[row, 5].Value = factory;
+            worksheet.Cells[row, 5].Value = categoryPath;
             var supplier = suppliers.FirstOrDefault(c => c.Id == sparepart.SupplierId) ?? await _supplierRepository.FindAsync(x => x.Id == sparepart.SupplierId);
             if (supplier != null)
             {
@@ -855,20 +855,19 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
             var _units = await _unitRepository.GetQueryableAsync();
             var units = _units.ToDictionary(x => x.Id, x => x);
             var _parentIds = (await _unitRepository.GetQueryableAsync()).Where(x => x.ParentUnitId.HasValue).Select(x => x.ParentUnitId.Value).Distinct().ToDictionary(x => x, x => x);
-            var parentunits = new List<string>();
+            var unitOptions = new List<string>();
             foreach (var item in units)
             {
                 if (item.Value.ParentUnitId.HasValue && units.ContainsKey(item.Value.ParentUnitId.Value))
                 {
-                    var _u = units[item.Value.ParentUnitId.Value];
-                    var p = $"1{_u.UnitName}={item.Value.Rate.ToString()}{item.Value.UnitName}";
-                    parentunits.Add(p);
+                    var parentUnit = units[item.Value.ParentUnitId.Value];
+                    unitOptions.Add($"1{parentUnit.UnitName}={item.Value.Rate.ToString()}{item.Value.UnitName}");
                 }
                 else
                 {
                     if (!_parentIds.ContainsKey(item.Key))
                     {
-                        parentunits.Add(item.Value.UnitName);
+                        unitOptions.Add(item.Value.UnitName);
                     }
                 };
             }
@@ -886,7 +885,7 @@ public class ProductsAppService : SparePartManagementAppService, IProductsAppSer
                 }
             }
             var sheet = (XSSFSheet)workbook.GetSheetAt(0);
-            SetCellDropdownList(sheet, parentunits.ToArray(), 7, 7);
+            SetCellDropdownList(sheet, unitOptions.ToArray(), 7, 7);
             SetCellDropdownList(sheet, values.ToArray(), 4, 4); //备件类别
             SetCellDropdownList(sheet, _supplier.ToArray(), 5, 5); //供应商
             SetCellDropdownList(sheet, _factory.ToArray(), 6, 6); //厂家

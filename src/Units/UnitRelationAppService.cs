@@ -33,8 +33,7 @@ public class UnitRelationAppService : SparePartManagementAppService, IUnitRelati
             // Roots with no children keep whatever Children the projection gave them.
             if(units.ContainsKey(item.Id))
             {
-                var notNullUnits = units[item.Id];
-                item.Children = notNullUnits;
+                item.Children = units[item.Id];
             }
         }
         return noParentUnits;
@@ -162,7 +161,7 @@ public class UnitRelationAppService : SparePartManagementAppService, IUnitRelati
         var _units = (await _unitRepository.GetQueryableAsync()).ToDictionary(x=>x.Id,x=>x);
         // Set of ids that are some unit's parent; used to drop units that have children from the
         // plain-name entries.
-        var allNotParentUnit = (await _unitRepository.GetQueryableAsync()).Where(x=>x.ParentUnitId.HasValue).Select(x=>x.ParentUnitId.Value).Distinct().ToDictionary(x=>x, x => x);
+        var parentUnitIds = (await _unitRepository.GetQueryableAsync()).Where(x=>x.ParentUnitId.HasValue).Select(x=>x.ParentUnitId.Value).Distinct().ToDictionary(x=>x, x => x);
         var rateStrs = new List<string>();
         foreach (var item in _units)
         {
@@ -183,7 +182,7 @@ public class UnitRelationAppService : SparePartManagementAppService, IUnitRelati
             }
             // Childless units, and children whose parent no longer exists, are listed under their
             // bare name.
-            if (!allNotParentUnit.ContainsKey(item.Key))
+            if (!parentUnitIds.ContainsKey(item.Key))
             {
                 rateStrs.Add(item.Value.UnitName);
                 _datas.Add(item.Value.UnitName, item.Value.Id);

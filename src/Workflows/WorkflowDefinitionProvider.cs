@@ -20,26 +20,26 @@ public class WorkflowDefinitionProvider : IWorkflowDefinitionProvider, ITransien
         // Each Define is called on the definition returned by the previous one, so the processes
         // form a chain rather than siblings under the group; reordering these calls changes the
         // nesting.
-        var request = group.Define(new WorkflowDefinition
+        var check = group.Define(new WorkflowDefinition
         {
             BusinessKey = "SparePartManagement.Check",
             BusinessName = "盘点单",
             IsEnabled = false
         });
-        var sparePartManagement = request.Define(new WorkflowDefinition
+        var request = check.Define(new WorkflowDefinition
         {
             BusinessKey = "SparePartManagement.Request",
             BusinessName = "申领单",
             IsEnabled = false
         });
-        var requestPlan = sparePartManagement.Define(new WorkflowDefinition
+        var plan = request.Define(new WorkflowDefinition
         {
             BusinessKey = "SparePartManagement.Plan",
             BusinessName = "使用计划",
             IsEnabled = false
         });
 
-        var purchase = requestPlan.Define(new WorkflowDefinition
+        var purchase = plan.Define(new WorkflowDefinition
         {
             BusinessKey = "SparePartManagement.Purchase",
             BusinessName = "采购申请",
