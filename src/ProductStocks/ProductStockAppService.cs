@@ -26,8 +26,8 @@ public class ProductStockAppService : SparePartManagementAppService, IProductSto
 
     public async Task<ListResultDto<ProductStockDto>> GetListAsync(ProductStockRequestInput input)
     {
-        var queryable = await ((IReadOnlyRepository<ProductStock>)_productStockRepository).GetListAsync(x => input.ProductIds.Contains(x.ProductId)).ConfigureAwait(false);
+        var stocks = await _productStockRepository.GetListAsync(x => input.ProductIds.Contains(x.ProductId)).ConfigureAwait(false);
 
-        return new ListResultDto<ProductStockDto>(ObjectMapper.Map<List<ProductStock>, List<ProductStockDto>>(queryable));
+        return new ListResultDto<ProductStockDto>(ObjectMapper.Map<List<ProductStock>, List<ProductStockDto>>(stocks));
     }
 }
