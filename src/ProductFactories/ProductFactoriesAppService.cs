@@ -52,12 +52,11 @@ public class ProductFactoriesAppService : SparePartManagementAppService, IProduc
     {
         var totalCount = await _productFactoryRepository.GetCountAsync(input.FilterText, input.FactoryName, input.FactoryCode, input.Address, input.Contacts, input.Tel).ConfigureAwait(false);
         var items = await _productFactoryRepository.GetListAsync(input.FilterText, input.FactoryName, input.FactoryCode, input.Address, input.Contacts, input.Tel, sorting: input.Sorting, maxResultCount: input.MaxResultCount, skipCount: input.SkipCount).ConfigureAwait(false);
-        var dto = new PagedResultDto<ProductFactoryDto>
+        return new PagedResultDto<ProductFactoryDto>
         {
             TotalCount = totalCount,
             Items = ObjectMapper.Map<List<ProductFactory>, List<ProductFactoryDto>>(items),
         };
-        return dto;
     }
 
     public virtual async Task<ProductFactoryDto> GetAsync(Guid id)

@@ -73,13 +73,11 @@ public class ProductSkusAppService : SparePartManagementAppService, IProductSkus
             true
         ).ConfigureAwait(false);
 
-        var dto = new PagedResultDto<ProductSkuDto>
+        return new PagedResultDto<ProductSkuDto>
         {
             TotalCount = totalCount,
             Items = ObjectMapper.Map<List<ProductSku>, List<ProductSkuDto>>(list)
         };
-
-        return dto;
     }
 
     public virtual async Task<ProductSkuDto> GetAsync(Guid id)

@@ -24,7 +24,7 @@ public class SparePartSettingsAppService : SparePartManagementAppService, ISpare
     /// </summary>
     public async Task<SparePartSettingsDto> GetAsync()
     {
-        var output = new SparePartSettingsDto
+        return new SparePartSettingsDto
         {
             InStoreDirectIsEnabled = Convert.ToBoolean(await _settingManager.GetOrNullForCurrentTenantAsync("SparePartManagement.InStoreDirectIsEnabled")),
             OutStoreDirectIsEnabled = Convert.ToBoolean(await _settingManager.GetOrNullForCurrentTenantAsync("SparePartManagement.OutStoreDirectIsEnabled")),
@@ -34,7 +34,6 @@ public class SparePartSettingsAppService : SparePartManagementAppService, ISpare
             StoreBoxCodeSeparator = await _settingManager.GetOrNullForCurrentTenantAsync("SparePartManagement.StoreBoxCodeSeparator")
                      
         };
-        return output;
     }
 
     /// <summary>
@@ -42,13 +41,12 @@ public class SparePartSettingsAppService : SparePartManagementAppService, ISpare
     /// </summary>
     public async Task<CheckFormSettings> GetCheckFormSettingsAsync()
     {
-        var output = new CheckFormSettings
+        return new CheckFormSettings
         {
             AutoGenerateForms = Convert.ToBoolean(await _settingManager.GetOrNullForCurrentTenantAsync("SparePartManagement.CheckForms.AutoGenerateForms") ?? "False"),
             AutoSplitCheckForms = Convert.ToBoolean(await _settingManager.GetOrNullForCurrentTenantAsync("SparePartManagement.CheckForms.AutoSplitCheckForms") ?? "False"),
             AutoSplitBaseCount = Convert.ToInt32(await _settingManager.GetOrNullForCurrentTenantAsync("SparePartManagement.CheckForms.AutoSplitCheckFormsBaseCount") ?? "100"),
         };
-        return output;
     }
 
     /// <summary>
