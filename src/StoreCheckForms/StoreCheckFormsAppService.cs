@@ -91,7 +91,7 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
             LazyServiceProvider.LazyGetRequiredService<IIdentityUserHelper>();
 
         protected IHdOrganizationUnitLookupAppService
-            _customerUnitLookupAppService => LazyServiceProvider.LazyGetRequiredService<IHdOrganizationUnitLookupAppService>();
+            _organizationUnitLookupAppService => LazyServiceProvider.LazyGetRequiredService<IHdOrganizationUnitLookupAppService>();
 
         [UnitOfWork]
         public override async Task DeleteBatchAsync(DeleteBatchDto input)
@@ -107,10 +107,10 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
         {
             // The whole filter input is serialized and the current user's id appended as the cache
             // key. Any field that differs, including paging or sorting, gives a separate entry.
-            var json = _jsonSerializer.Serialize(input) + CurrentUser.Id;
+            var cacheKey = _jsonSerializer.Serialize(input) + CurrentUser.Id;
             // Counts are cached for 10 seconds only. A new or cancelled form can be missing from
             // the count for up to that long.
-            var count = await CheckFormCountCache.GetOrAddAsync(json,
+            var count = await CheckFormCountCache.GetOrAddAsync(cacheKey,
                     async () =>
                     {
                         List<Guid>? ids = null;
@@ -257,13 +257,13 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
             // The key is made from both the user and the room, as 32-digit hex Guids joined by a
             // dash. An answer for one room is never reused for another room or another user.
             var cacheKey = $"{userId:N}-{room.Id:N}";
-            var cache = await UserCheckableCache.GetOrAddAsync(cacheKey, async () =>
+            var cacheItem = await UserCheckableCache.GetOrAddAsync(cacheKey, async () =>
                 {
                     var checkabled = false;
                     // A room with no organization unit is never checkable by anyone. The result
                     // stays false, and that false is cached too.
                     if (room.OrganizationUnitId != null)
-                        if (await _customerUnitLookupAppService.CheckUserIsInOrganizationUnitsAsync(userId,
+                        if (await _organizationUnitLookupAppService.CheckUserIsInOrganizationUnitsAsync(userId,
                             new List<Guid> { room.OrganizationUnitId.Value }, true).ConfigureAwait(false)) checkabled = true;
                     return new UserCheckableForRoomCache
                     {
@@ -280,7 +280,7 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
             // keeps working sees a membership answer that may be older than 20 seconds, until they
             // pause for 20 seconds.
             await UserCheckableCache.RefreshAsync(cacheKey).ConfigureAwait(false);
-            return cache.Checkabled;
+            return cacheItem.Checkabled;
         }
 
         [UnitOfWork]
@@ -291,7 +291,7 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
             // marks the job InProgress before the form is built.
             await CheckCheckJobAsync(input).ConfigureAwait(false);
             await CheckCheckFormIsCanBeCheckAsync(input.RoomId).ConfigureAwait(false);
-            var filterForSystems = false;
+            var checkWholeRoom = false;
             //没有添加产品需要盘点的情况下
             if (input.Products.IsNullOrEmpty())
             {
@@ -304,11 +304,11 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
 
                 // Sort is the zero-based position in the room list, so the first product gets 0.
                 input.Products = results
-                    .Select((x, y) => new StoreCheckFormProductCreateDto
+                    .Select((x, index) => new StoreCheckFormProductCreateDto
                     {
-                        ProductId = x.Id, Sort = y
+                        ProductId = x.Id, Sort = index
                     }).ToList();
-                filterForSystems = true;
+                checkWholeRoom = true;
             }
 
             var storeCheckForm =
@@ -317,7 +317,7 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
             // The tenant id is set before any products are added or any forms are created from
             // this template.
             TryToSetTenantId(storeCheckForm);
-            if (!filterForSystems)
+            if (!checkWholeRoom)
             {
                 foreach (var product in input.Products) storeCheckForm.AddProduct(product.ProductId, product.Sort);
                 storeCheckForm = await _storeCheckFormManager.CreateAsync(storeCheckForm).ConfigureAwait(false);
@@ -535,8 +535,8 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
             // The token must exist in the cache and match exactly. Tokens expire 30 seconds after
             // they are issued. The endpoint allows anonymous callers, so the token is the only
             // gate.
-            var downloadCache = await _excelDownloadTokenCache.GetAsync(input.DownloadToken).ConfigureAwait(false);
-            if (downloadCache == null || input.DownloadToken != downloadCache.Token)
+            var cacheItem = await _excelDownloadTokenCache.GetAsync(input.DownloadToken).ConfigureAwait(false);
+            if (cacheItem == null || input.DownloadToken != cacheItem.Token)
                 throw new AbpAuthorizationException("Invalid download token: " + input.DownloadToken);
 
             // Export ignores status and paging, so every matching form is exported with its
@@ -581,8 +581,8 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
 
         public async Task<IRemoteStreamContent> GetDetailsAsExcelFileAsync(Guid id, GetDetailsAsExcelFileInput input)
         {
-            var downloadCache = await _excelDownloadTokenCache.GetAsync(input.DownloadToken).ConfigureAwait(false);
-            if (downloadCache == null || input.DownloadToken != downloadCache.Token)
+            var cacheItem = await _excelDownloadTokenCache.GetAsync(input.DownloadToken).ConfigureAwait(false);
+            if (cacheItem == null || input.DownloadToken != cacheItem.Token)
                 throw new AbpAuthorizationException("Invalid download token: " + input.DownloadToken);
 
             // FindAsync may return null for an unknown id. The exporter receives it as it is.
@@ -658,12 +658,12 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
                 var count =
                     await _storeCheckFormRepository.GetProductsCountAsync(input.FormId, true).ConfigureAwait(false);
                 result = await _storeCheckFormRepository.GetProductsAsync(input.FormId, true, count).ConfigureAwait(false);
-                var success = await GetFinishProductsAsync(input).ConfigureAwait(false);
+                var finishedProductIds = await GetFinishProductsAsync(input).ConfigureAwait(false);
                 // For the Checked filter, every checked product on the form is loaded first,
                 // without paging, so that finished products can be subtracted. productIds then
                 // narrows the paged query and the total count below to products that are checked
                 // but not finished. For example, 10 checked products with 4 finished gives 6 ids.
-                productIds = result.Select(x => x.ProductId).Except(success).ToList();
+                productIds = result.Select(x => x.ProductId).Except(finishedProductIds).ToList();
             }
 
             // The same productIds and search text are passed here and to the count call below.
@@ -701,9 +701,9 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
                     // are counted once in the loop below and are never pushed, so no item is
                     // counted twice.
                     var stack = new Stack<StoreCheckFormItemDto>(dto.Items.Where(x => x is { IsEndNode: true, ParentId: null } && childrenByParent.ContainsKey(x.Id)));
-                    foreach (var t in dto.Items.Where(x => x is { IsEndNode: true, ParentId: null }))
+                    foreach (var root in dto.Items.Where(x => x is { IsEndNode: true, ParentId: null }))
                     {
-                        if (t.NewNum.HasValue) dto.CheckNum += 1;
+                        if (root.NewNum.HasValue) dto.CheckNum += 1;
                     }
                     // Depth-first walk over the child lists. An item is pushed only if it has
                     // children of its own, so each item is visited once. Counting stays linear in
@@ -713,10 +713,10 @@ namespace Jalrinix.SparePartManagement.StoreCheckForms
                     {
                         if (childrenByParent.TryGetValue(item.Id, out var children))
                         {
-                            foreach (var t in children)
+                            foreach (var child in children)
                             {
-                                if (t.NewNum.HasValue) dto.CheckNum += 1;
-                                if (childrenByParent.ContainsKey(t.Id)) stack.Push(t);
+                                if (child.NewNum.HasValue) dto.CheckNum += 1;
+                                if (childrenByParent.ContainsKey(child.Id)) stack.Push(child);
                             }
                         }
                     }
