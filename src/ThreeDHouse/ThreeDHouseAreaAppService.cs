@@ -344,10 +344,10 @@ public class ThreeDHouseAreaAppService : CrudAppService<ThreeDHouseArea, ThreeDH
     /// This sets the Id to a new Guid and sets the tenant of the current context. TrySet suggests
     /// values that are already set are left alone.
     /// </summary>
-    private void TrySetEntity<TEntity>(TEntity storeEntity) where TEntity : IEntity<Guid>
+    private void TrySetEntity<TEntity>(TEntity entity) where TEntity : IEntity<Guid>
     {
-        EntityHelper.TrySetId(storeEntity, () => GuidGenerator.Create());
-        EntityHelper.TrySetTenantId(storeEntity);
+        EntityHelper.TrySetId(entity, () => GuidGenerator.Create());
+        EntityHelper.TrySetTenantId(entity);
     }
 
     /// <summary>
