@@ -35,8 +35,8 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                       skusnap => skusnap.ProductSkuId,
                       (sku, skusnap) => new { sku, skusnap })
                 .ToList();
-            var product = await _productSkuRepository.GetQueryableAsync();
-            var productsku = product.Where(x => x.ProductId == input.ProductId).Where(x => x.RoomId == item).ToList();
+            var skuQuery = await _productSkuRepository.GetQueryableAsync();
+            var productsku = skuQuery.Where(x => x.ProductId == input.ProductId).Where(x => x.RoomId == item).ToList();
             switch (input.StatisticType)
             {
                 case StatisticTypeEnum.TimeIncrement:
@@ -65,9 +65,9 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     }
                                     else
                                     {
-                                        var prod = await _productSkuSnapshootRepository.GetQueryableAsync();
+                                        var snapshotQuery = await _productSkuSnapshootRepository.GetQueryableAsync();
 
-                                        num += prod
+                                        num += snapshotQuery
                                      .Where(x => x.ProductSkuId == itemsku.Id)
                                         .Where(x => x.CreationTime <= _start)
                                         .OrderBy(x => x.CreationTime)
@@ -145,9 +145,9 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     }
                                     else
                                     {
-                                        var prod = await _productSkuSnapshootRepository.GetQueryableAsync();
+                                        var snapshotQuery = await _productSkuSnapshootRepository.GetQueryableAsync();
 
-                                        num += prod
+                                        num += snapshotQuery
                                       .Where(x => x.ProductSkuId == itemsku.Id)
                                       .Where(x => x.CreationTime <= _start)
                                       .OrderBy(x => x.CreationTime)
@@ -225,9 +225,9 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     }
                                     else
                                     {
-                                        var prod = await _productSkuSnapshootRepository.GetQueryableAsync();
+                                        var snapshotQuery = await _productSkuSnapshootRepository.GetQueryableAsync();
 
-                                        num += prod
+                                        num += snapshotQuery
                                       .Where(x => x.ProductSkuId == itemsku.Id)
                                       .Where(x => x.CreationTime <= _start)
                                       .OrderBy(x => x.CreationTime)
@@ -301,8 +301,8 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                       skusnap => skusnap.ProductSkuId,
                       (sku, skusnap) => new { sku, skusnap })
                 .ToList();
-            var product = await _productSkuRepository.GetQueryableAsync();
-            var productsku = product.Where(x => x.ProductId == input.ProductId).Where(x => item.Contains(x.RoomId)).ToList();
+            var skuQuery = await _productSkuRepository.GetQueryableAsync();
+            var productsku = skuQuery.Where(x => x.ProductId == input.ProductId).Where(x => item.Contains(x.RoomId)).ToList();
             switch (input.StatisticType)
             {
                 case StatisticTypeEnum.TimeIncrement:
@@ -331,9 +331,9 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     }
                                     else
                                     {
-                                        var prod = await _productSkuSnapshootRepository.GetQueryableAsync();
+                                        var snapshotQuery = await _productSkuSnapshootRepository.GetQueryableAsync();
 
-                                        num += prod
+                                        num += snapshotQuery
                                      .Where(x => x.ProductSkuId == itemsku.Id)
                                         .Where(x => x.CreationTime <= _start)
                                         .OrderBy(x => x.CreationTime)
@@ -411,9 +411,9 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     }
                                     else
                                     {
-                                        var prod = await _productSkuSnapshootRepository.GetQueryableAsync();
+                                        var snapshotQuery = await _productSkuSnapshootRepository.GetQueryableAsync();
 
-                                        num += prod
+                                        num += snapshotQuery
                                       .Where(x => x.ProductSkuId == itemsku.Id)
                                       .Where(x => x.CreationTime <= _start)
                                       .OrderBy(x => x.CreationTime)
@@ -491,9 +491,9 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
                                     }
                                     else
                                     {
-                                        var prod = await _productSkuSnapshootRepository.GetQueryableAsync();
+                                        var snapshotQuery = await _productSkuSnapshootRepository.GetQueryableAsync();
                                         
-                                        num += prod
+                                        num += snapshotQuery
                                       .Where(x => x.ProductSkuId == itemsku.Id)
                                       .Where(x => x.CreationTime <= _start)
                                       .OrderBy(x => x.CreationTime)

@@ -101,7 +101,7 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
 
         // The join reuses the already filtered skus and q, so the date check after it repeats
         // filters that are already applied.
-        var qq = (from sku in skus
+        var skuSnapshots = (from sku in skus
                   from skusnap in q
                   where skusnap.ProductSkuId == sku.Id
                   select new { sku, skusnap }).ToList();
@@ -110,16 +110,16 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
         {
             DateTime _start = input.StartTime;
             DateTime _end = input.EndTime!.Value.AddDays(1);
-            qq = qq.Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end).ToList();
+            skuSnapshots = skuSnapshots.Where(x => x.skusnap.CreationTime >= _start && x.skusnap.CreationTime <= _end).ToList();
         }
 
-        qq = qq.OrderBy(x => x.skusnap.CreationTime).ToList();
+        skuSnapshots = skuSnapshots.OrderBy(x => x.skusnap.CreationTime).ToList();
 
-        var skudata = qq.GroupBy(x => x.sku.Id)
+        var skudata = skuSnapshots.GroupBy(x => x.sku.Id)
                     .ToDictionary(x => x.Key, x => x.ToList());
 
         // 汇总仓库数据
-        var factoryIds = qq.Select(x => x.skusnap.FactoryId).Distinct().ToArray();
+        var factoryIds = skuSnapshots.Select(x => x.skusnap.FactoryId).Distinct().ToArray();
 
         foreach (var item in factoryIds)
         {

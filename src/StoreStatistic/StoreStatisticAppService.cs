@@ -95,11 +95,11 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
             // Every storeroom area is loaded up front, with no filter, so that area names and
             // codes can be looked up in memory when the room groups are built. The area key on
             // each snapshot is a string, so that lookup compares against Id.ToString().
-            var roomList = await _storeRoomAreaRepository.GetListAsync(x => true); //库房区域列表
+            var roomAreaList = await _storeRoomAreaRepository.GetListAsync(x => true); //库房区域列表
             var usersList = await _hdUserAppService.GetUserLookUpAsync(); //人员库
             List<ProductCategory> productCategorys = await _productCategoryRepository.GetListAsync();
             var orgLookUp = await _hdOrganizationUnitLookupAppService.GetLookAsync();
-            var roomList2 = await _roomRepository.GetListAsync(x => true); // 库房列表
+            var roomList = await _roomRepository.GetListAsync(x => true); // 库房列表
 
             var skuQuery = await _productSkuRepository.WithDetailsAsync(x => x.Product);
             var skuSnapshotQuery = await _productSkuSnapshootRepository.GetQueryableAsync();
@@ -114,7 +114,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                                select new { sku, skusnap }).ToList();
 
             //库房
-            var useStoreGroupByRoomArea = skuSnapshot
+            var skuGroups = skuSnapshot
                 .GroupBy(x => x.sku.Id)
                 .ToDictionary(x => x.Key, x => x.ToList());
 
@@ -122,7 +122,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
             // Positive and negative movements are summed and counted separately. For example,
             // DiffValues of 5, -2, 3 and -1 give DiffValuleCount 8, GroupDiffValuleCount 2,
             // minusDiffValues -3, MinusGroupDiffValuleCount 2 and GroupCount 4.
-            var data1 = (from t in useStoreGroupByRoomArea
+            var roomRows = (from t in skuGroups
                          let first = t.Value.First()
                          select new RoomAreaUse()
                          {
@@ -140,7 +140,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                              ProductSkuTitle = first.sku.ProductSpSkuList,
                              StoreRoomAreaTitle = first.skusnap.ByAreaID,
                              minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
-                             StoreRoomTitle = roomList2.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
+                             StoreRoomTitle = roomList.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
                              maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
                              minNumber = t.Value.Min(x => x.skusnap.CreationTime),
                              MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
@@ -148,16 +148,16 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
             // Grouping is done on the resolved room title, not on StoreRoomID. Two rooms with the
             // same title, or several unknown rooms that all fall back to the default title, are
             // merged into one group.
-            var roomData = data1.GroupBy(x => new { x.StoreRoomTitle, x.StoreRoomAreaTitle });
+            var roomData = roomRows.GroupBy(x => new { x.StoreRoomTitle, x.StoreRoomAreaTitle });
 
             // This stays a lazy query until ToList() in the return, so the lookups against
-            // roomList run once per group at that point. An area id with no match leaves both
+            // roomAreaList run once per group at that point. An area id with no match leaves both
             // RoomAreaName and RoomAreaCode null.
             var dataRoom = roomData.Select(i => new RoomGroupUse()
             {
                 RoomName = i.Key.StoreRoomTitle,
-                RoomAreaName = roomList.FirstOrDefault(x => x.Id.ToString() == i.Key.StoreRoomAreaTitle)?.Name,
-                RoomAreaCode = roomList.FirstOrDefault(x => x.Id.ToString() == i.Key.StoreRoomAreaTitle)?.Code,
+                RoomAreaName = roomAreaList.FirstOrDefault(x => x.Id.ToString() == i.Key.StoreRoomAreaTitle)?.Name,
+                RoomAreaCode = roomAreaList.FirstOrDefault(x => x.Id.ToString() == i.Key.StoreRoomAreaTitle)?.Code,
                 Data = i.OrderBy(x => x.ProductCategiryTitle).ToList(),
             });
 
@@ -176,7 +176,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                 // is used both as the group's RoomName and as ByOrgName on each row.
                 var orgName = orgLookUp.FirstOrDefault(x => x.Id == orgGroup.Key)?.DisplayName;
 
-                var data11 = (from t in skuSnapshotGroup
+                var orgRows = (from t in skuSnapshotGroup
                               let first = t.Value.First()
                               select new RoomAreaUse()
                               {
@@ -192,7 +192,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                                   ProductSkuTitle = first.sku.ProductSpSkuList,
                                   StoreRoomAreaTitle = first.skusnap.ByAreaID,
                                   minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
-                                  StoreRoomTitle = roomList2.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
+                                  StoreRoomTitle = roomList.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
                                   maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
                                   minNumber = t.Value.Min(x => x.skusnap.CreationTime),
                                   MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
@@ -205,7 +205,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                 dataOrg.Add(new RoomGroupUse()
                 {
                     RoomName = orgName,
-                    Data = data11.OrderBy(x => x.ProductCategiryTitle).ToList()
+                    Data = orgRows.OrderBy(x => x.ProductCategiryTitle).ToList()
                 });
             }
 
@@ -220,7 +220,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                     .GroupBy(x => x.sku.Id)
                     .ToDictionary(x => x.Key, x => x.ToList());
 
-                var data12 = (from t in skuSnapshotGrouppeoplte
+                var userRows = (from t in skuSnapshotGrouppeoplte
                               let first = t.Value.First()
                               select new RoomAreaUse()
                               {
@@ -247,7 +247,7 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                 dataPeople.Add(new RooPeoplemGroupUse()
                 {
                     Name = usersList.FirstOrDefault(it => it.Id == userGroup.Key.ToString())?.Nickname,
-                    Data = data12
+                    Data = userRows
                 });
             }
 
