@@ -95,7 +95,7 @@ namespace Jalrinix.SparePartManagement.Exports
             var units = (await _baseDataAppService.GetUnits()).Items;
             // Name of the first job type whose Value contains "化验"; null if none, in which case no
             // room is flagged as lab.
-            var hyjsrs = ((await _baseDataAppService.GetJsrTypes()).Items)
+            var labJsrTypeName = ((await _baseDataAppService.GetJsrTypes()).Items)
                 .FirstOrDefault(x => x.Value.Contains("化验"))?.Name;
             var _rooms = await _roomRepository.GetListAsync(x => x.OrganizationUnitId != null); // a room without unit has no row
             // DistinctBy keeps one user per unit, and only that user's Position decides the room's
@@ -105,18 +105,18 @@ namespace Jalrinix.SparePartManagement.Exports
             // Keyed by FactoryId, the first room of a factory standing for it (as the unit choice
             // below); a room counts as lab only if the first distinct user of its unit has a
             // Position containing the "化验" type name.
-            var roomProps = _rooms.DistinctBy(x => x.FactoryId).ToDictionary(x => x.FactoryId, x => new { Name = x.Name + "-" + x.Code, IsChemistryJsr = x.OrganizationUnitId.HasValue && hyjsrs != null ? users.Where(a => a.OrganizationUnitId == x.OrganizationUnitId.Value).FirstOrDefault()?.Position?.Contains(hyjsrs) ?? false : false });
+            var roomProps = _rooms.DistinctBy(x => x.FactoryId).ToDictionary(x => x.FactoryId, x => new { Name = x.Name + "-" + x.Code, IsChemistryJsr = x.OrganizationUnitId.HasValue && labJsrTypeName != null ? users.Where(a => a.OrganizationUnitId == x.OrganizationUnitId.Value).FirstOrDefault()?.Position?.Contains(labJsrTypeName) ?? false : false });
 
             var Organizations = await _hdOrganizationUnitLookupAppService.GetListAsync();
             // Relative path resolves against the process working directory; the template must
             // exist there or opening fails.
             using FileStream fileStream = new FileStream("DangerTemplate.xlsx", FileMode.Open);
-            using XSSFWorkbook xssHssfWorkbook = new XSSFWorkbook(fileStream);
-            var sheet = xssHssfWorkbook.GetSheetAt(0);
+            using XSSFWorkbook workbook = new XSSFWorkbook(fileStream);
+            var sheet = workbook.GetSheetAt(0);
 
             // Rows created past the template's prepared rows copy row 2's style, or a blank style
             // if row 2 is absent.
-            var rowStyle = sheet.GetRow(2)?.RowStyle ?? xssHssfWorkbook.CreateCellStyle();
+            var rowStyle = sheet.GetRow(2)?.RowStyle ?? workbook.CreateCellStyle();
 
             Dictionary<Guid, Guid> unitIds = new Dictionary<Guid, Guid>();
             // Data rows start at index 3, below the template header; row 2 supplies the style for
@@ -281,7 +281,7 @@ namespace Jalrinix.SparePartManagement.Exports
                 i++;
             }
             var ms = new MemoryStream();
-            xssHssfWorkbook.Write(ms);
+            workbook.Write(ms);
             // The workbook bytes go back base64-encoded behind a data-URI prefix, as text.
             return "data:text/plain;base64," + Convert.ToBase64String(ms.ToArray());
         }
@@ -308,7 +308,7 @@ namespace Jalrinix.SparePartManagement.Exports
             var unitIds = _rooms.Where(x => x.OrganizationUnitId.HasValue).Select(x => x.OrganizationUnitId.Value);
             var users = (await _hdUserAppService.GetUsersByOrganizationUnitIdsAsync(unitIds.ToList()))
                 .DistinctBy(x => x.OrganizationUnitId).ToList();
-            var hyjsrs = (await _baseDataAppService.GetJsrTypes()).Items.FirstOrDefault(x => x.Value.Contains("化验"))?.Name;
+            var labJsrTypeName = (await _baseDataAppService.GetJsrTypes()).Items.FirstOrDefault(x => x.Value.Contains("化验"))?.Name;
 
 
             // Keyed by room id, so lookups below throw for any room id not in this filtered set.
@@ -316,25 +316,25 @@ namespace Jalrinix.SparePartManagement.Exports
             {
                 factoryId = x.FactoryId,
                 name = x.Name + "-" + x.Code,
-                type = x.OrganizationUnitId.HasValue && hyjsrs != null ?
-                (users.Where(a => a.OrganizationUnitId == x.OrganizationUnitId.Value).FirstOrDefault()?.Position?.Contains(hyjsrs) == true ? "化验" : "") : "",
+                type = x.OrganizationUnitId.HasValue && labJsrTypeName != null ?
+                (users.Where(a => a.OrganizationUnitId == x.OrganizationUnitId.Value).FirstOrDefault()?.Position?.Contains(labJsrTypeName) == true ? "化验" : "") : "",
             });
             // Lab rooms are split out here; only the non-lab rooms get their own rows in the loop
             // below.
-            var _chemistrys = _rooms.Where(x => _roomProps[x.Id].type == "化验");
-            var _factorys = _rooms.Where(x => _roomProps[x.Id].type == "");
+            var _labRooms = _rooms.Where(x => _roomProps[x.Id].type == "化验");
+            var _productionRooms = _rooms.Where(x => _roomProps[x.Id].type == "");
             using FileStream fileStream = new FileStream("DangerTemplate.xlsx", FileMode.Open);
-            using XSSFWorkbook xssHssfWorkbook = new XSSFWorkbook(fileStream);
-            var sheet = xssHssfWorkbook.GetSheetAt(0);
+            using XSSFWorkbook workbook = new XSSFWorkbook(fileStream);
+            var sheet = workbook.GetSheetAt(0);
 
-            var rowStyle = sheet.GetRow(2)?.RowStyle ?? xssHssfWorkbook.CreateCellStyle();
+            var rowStyle = sheet.GetRow(2)?.RowStyle ?? workbook.CreateCellStyle();
 
             //生产线
             int i = 3;
-            foreach (var room in _factorys)
+            foreach (var room in _productionRooms)
             {
 
-                // Always false for rooms from _factorys, so unitId is the room's own unit; .Value
+                // Always false for rooms from _productionRooms, so unitId is the room's own unit; .Value
                 // requires it to be set, which the type check already implies.
                 var unitId = _roomProps[room.Id].type == "化验" ? Guid.Empty :
                             room.OrganizationUnitId.Value;
@@ -474,7 +474,7 @@ namespace Jalrinix.SparePartManagement.Exports
                 i++;
             }
             var ms = new MemoryStream();
-            xssHssfWorkbook.Write(ms);
+            workbook.Write(ms);
             return "data:text/plain;base64," + Convert.ToBase64String(ms.ToArray());
 
 
