@@ -20,7 +20,7 @@ public class StoreBoxManager : DomainService, IStoreBoxManager
         var prefix = codePrefix.IsNullOrWhiteSpace()
             ? await _settingManager.GetOrNullForCurrentTenantAsync(SparePartManagementSettings.StoreBoxCodePrefix) ?? ""
             : codePrefix!;
-        var length = int.TryParse(await _settingManager.GetOrNullForCurrentTenantAsync(SparePartManagementSettings.StoreBoxCodeLength), out var l) ? l : 0;
+        var length = int.TryParse(await _settingManager.GetOrNullForCurrentTenantAsync(SparePartManagementSettings.StoreBoxCodeLength), out var parsedLength) ? parsedLength : 0;
         var suffix = await _settingManager.GetOrNullForCurrentTenantAsync(SparePartManagementSettings.StoreBoxCodeSuffix) ?? "";
         var separator = await _settingManager.GetOrNullForCurrentTenantAsync(SparePartManagementSettings.StoreBoxCodeSeparator) ?? "";
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Jalrinix.SparePartManagement.ProductSkus;
+using Jalrinix.SparePartManagement.Settings;
 using Jalrinix.SparePartManagement.StoreCheckJobs;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Services;
@@ -54,10 +55,10 @@ public class StoreCheckFormManager(
                 .ConfigureAwait(false))
             .Select(x => x.ProductId).Distinct().ToList();
         var split = bool.TryParse(await settingManager
-            .GetOrNullForCurrentTenantAsync("SparePartManagement.CheckForms.AutoSplitCheckForms")
+            .GetOrNullForCurrentTenantAsync(SparePartManagementSettings.CheckForms.AutoSplitCheckForms)
             .ConfigureAwait(false), out var autoSplit) && autoSplit;
         var baseCount = int.TryParse(await settingManager
-            .GetOrNullForCurrentTenantAsync("SparePartManagement.CheckForms.AutoSplitCheckFormsBaseCount")
+            .GetOrNullForCurrentTenantAsync(SparePartManagementSettings.CheckForms.AutoSplitCheckFormsBaseCount)
             .ConfigureAwait(false), out var count) && count > 0
             ? count
             : 100;
