@@ -2,6 +2,7 @@ using Jalrinix.SparePartManagement.Exports;
 using Jalrinix.SparePartManagement.ProductCategories;
 using Jalrinix.SparePartManagement.Products;
 using Jalrinix.SparePartManagement.Products.Dtos;
+using Jalrinix.SparePartManagement.Settings;
 using Jalrinix.SparePartManagement.StoreCheckForms;
 using Jalrinix.SparePartManagement.StoreForms;
 using Jalrinix.SparePartManagement.StoreRoomAreas;
@@ -61,8 +62,8 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
         var room = await sp.GetRequiredService<IRepository<StoreRoom, Guid>>().InsertAsync(new StoreRoom(Guid.NewGuid(), "R" + tag, "Room" + tag, Unit1) { FactoryId = Factory1 });
         var area = await sp.GetRequiredService<IRepository<StoreRoomArea, Guid>>().InsertAsync(new StoreRoomArea(Guid.NewGuid(), room.Id, "A" + tag, "Area" + tag));
         var settings = sp.GetRequiredService<ISettingManager>();
-        await settings.SetForCurrentTenantAsync("SparePartManagement.InStoreDirectIsEnabled", "True");
-        await settings.SetForCurrentTenantAsync("SparePartManagement.OutStoreDirectIsEnabled", "True");
+        await settings.SetForCurrentTenantAsync(SparePartManagementSettings.InStoreDirectIsEnabled, "True");
+        await settings.SetForCurrentTenantAsync(SparePartManagementSettings.OutStoreDirectIsEnabled, "True");
         return (room.Id, area.Id);
     });
 

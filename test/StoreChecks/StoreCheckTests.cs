@@ -1,6 +1,7 @@
 using Jalrinix.SparePartManagement.Inventories;
 using Jalrinix.SparePartManagement.Products;
 using Jalrinix.SparePartManagement.ProductSkus;
+using Jalrinix.SparePartManagement.Settings;
 using Jalrinix.SparePartManagement.Shared;
 using Jalrinix.SparePartManagement.StoreCheckForms;
 using Jalrinix.SparePartManagement.StoreCheckJobs;
@@ -217,8 +218,8 @@ public class StoreCheckTests(SparePartManagementTestFixture fixture) : SparePart
         Assert.Equal(new[] { 5m, 3m }, form.Items.OrderBy(x => x.Sort).Select(x => x.BeforeNum));
         Assert.True(form.CheckabledCurrentUser);
 
-        await CallAsync<ISettingManager>(m => m.SetForCurrentTenantAsync("SparePartManagement.CheckForms.AutoSplitCheckForms", "True"));
-        await CallAsync<ISettingManager>(m => m.SetForCurrentTenantAsync("SparePartManagement.CheckForms.AutoSplitCheckFormsBaseCount", "1"));
+        await CallAsync<ISettingManager>(m => m.SetForCurrentTenantAsync(SparePartManagementSettings.CheckForms.AutoSplitCheckForms, "True"));
+        await CallAsync<ISettingManager>(m => m.SetForCurrentTenantAsync(SparePartManagementSettings.CheckForms.AutoSplitCheckFormsBaseCount, "1"));
         try
         {
             var first = await CallAsync<StoreCheckFormsAppService, StoreCheckFormDto>(s =>
@@ -230,7 +231,7 @@ public class StoreCheckTests(SparePartManagementTestFixture fixture) : SparePart
         }
         finally
         {
-            await CallAsync<ISettingManager>(m => m.SetForCurrentTenantAsync("SparePartManagement.CheckForms.AutoSplitCheckForms", "False"));
+            await CallAsync<ISettingManager>(m => m.SetForCurrentTenantAsync(SparePartManagementSettings.CheckForms.AutoSplitCheckForms, "False"));
         }
     }
 
@@ -384,8 +385,8 @@ public class StoreCheckTests(SparePartManagementTestFixture fixture) : SparePart
         var sku = await WithUnitOfWorkAsync(async sp =>
         {
             var settings = sp.GetRequiredService<ISettingManager>();
-            await settings.SetForCurrentTenantAsync("SparePartManagement.InStoreDirectIsEnabled", "True");
-            await settings.SetForCurrentTenantAsync("SparePartManagement.OutStoreDirectIsEnabled", "True");
+            await settings.SetForCurrentTenantAsync(SparePartManagementSettings.InStoreDirectIsEnabled, "True");
+            await settings.SetForCurrentTenantAsync(SparePartManagementSettings.OutStoreDirectIsEnabled, "True");
             return await sp.GetRequiredService<IRepository<ProductSku, Guid>>().GetAsync(x => x.ProductId == room.ProductId);
         });
         var outForm = await CallAsync<StoreFormsAppService, StoreFormDto>(s => s.CreateAsync(new StoreFormCreateDto

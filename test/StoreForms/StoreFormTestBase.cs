@@ -1,6 +1,7 @@
 using Jalrinix.SparePartManagement.Products;
 using Jalrinix.SparePartManagement.Products.Dtos;
 using Jalrinix.SparePartManagement.ProductSkus;
+using Jalrinix.SparePartManagement.Settings;
 using Jalrinix.SparePartManagement.StoreRoomAreas;
 using Jalrinix.SparePartManagement.StoreRooms;
 using Jalrinix.SparePartManagement.Units;
@@ -38,8 +39,8 @@ public abstract class StoreFormTestBase(SparePartManagementTestFixture fixture) 
     protected static async Task SetDirectAsync(IServiceProvider sp, bool enabled)
     {
         var settings = sp.GetRequiredService<ISettingManager>();
-        await settings.SetForCurrentTenantAsync("SparePartManagement.InStoreDirectIsEnabled", enabled.ToString());
-        await settings.SetForCurrentTenantAsync("SparePartManagement.OutStoreDirectIsEnabled", enabled.ToString());
+        await settings.SetForCurrentTenantAsync(SparePartManagementSettings.InStoreDirectIsEnabled, enabled.ToString());
+        await settings.SetForCurrentTenantAsync(SparePartManagementSettings.OutStoreDirectIsEnabled, enabled.ToString());
     }
 
     protected static StoreFormCreateDto InForm(StoreFormArrange a, decimal num, Guid? shelfId = null, bool isDraft = false) => new()
