@@ -127,31 +127,31 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     [Fact]
     public async Task GetStatic_groups_usage_by_room_location_organization_and_person()
     {
-        var m = await MoveAsync();
+        var moved = await MoveAsync();
         var data = await CallAsync<StoreStatisticAppService, FactoryData>(s => s.GetStatic(new StoreStatisticInputDto
         {
             StartTime = DateTime.Now.AddHours(-1), EndTime = DateTime.Now.AddHours(1)
         }));
 
-        var room = Assert.Single(data.RoomGroupRefers, x => x.RoomName == "Room" + m.Tag);
-        Assert.Equal(("Area" + m.Tag, "A" + m.Tag), (room.RoomAreaName, room.RoomAreaCode));
+        var room = Assert.Single(data.RoomGroupRefers, x => x.RoomName == "Room" + moved.Tag);
+        Assert.Equal(("Area" + moved.Tag, "A" + moved.Tag), (room.RoomAreaName, room.RoomAreaCode));
         var row = Assert.Single(room.Data);
-        Assert.Equal((m.SkuId, 10m, -4m, 2, 1, 1), (row.ProductSkuID, row.DiffValuleCount, row.minusDiffValues, row.GroupCount, row.GroupDiffValuleCount, row.MinusGroupDiffValuleCount));
-        Assert.Equal(("甲醇", "S" + m.Tag, "P" + m.Tag, m.RoomId), (row.ProductCategiryTitle, row.ProductSkuTitle, row.ProductSkuName, row.Id));
+        Assert.Equal((moved.SkuId, 10m, -4m, 2, 1, 1), (row.ProductSkuID, row.DiffValuleCount, row.minusDiffValues, row.GroupCount, row.GroupDiffValuleCount, row.MinusGroupDiffValuleCount));
+        Assert.Equal(("甲醇", "S" + moved.Tag, "P" + moved.Tag, moved.RoomId), (row.ProductCategiryTitle, row.ProductSkuTitle, row.ProductSkuName, row.Id));
 
-        var org = Assert.Single(data.OrgGroupRefers, g => g.Data.Any(x => x.ProductSkuID == m.SkuId && x.ByOrgID == Unit1));
+        var org = Assert.Single(data.OrgGroupRefers, g => g.Data.Any(x => x.ProductSkuID == moved.SkuId && x.ByOrgID == Unit1));
         Assert.Equal("生产部", org.RoomName);
-        Assert.Equal(-4m, org.Data.Single(x => x.ProductSkuID == m.SkuId).minusDiffValues);
-        Assert.Equal("管理员", Assert.Single(data.PeopleUserGroupRefers, g => g.Data.Any(x => x.ProductSkuID == m.SkuId)).Name);
+        Assert.Equal(-4m, org.Data.Single(x => x.ProductSkuID == moved.SkuId).minusDiffValues);
+        Assert.Equal("管理员", Assert.Single(data.PeopleUserGroupRefers, g => g.Data.Any(x => x.ProductSkuID == moved.SkuId)).Name);
     }
 
     [Fact]
     public async Task StatisticFactory_totals_in_out_and_closing_overall_and_per_factory()
     {
-        var m = await MoveAsync();
+        var moved = await MoveAsync();
         var data = await CallAsync<StoreStatisticAppService, FactoryData>(s => s.StatisticFactory(new StoreStatisticInputDto
         {
-            spare1Id = m.ProductId.ToString(), StartTime = DateTime.Today.AddDays(-1), EndTime = DateTime.Today
+            spare1Id = moved.ProductId.ToString(), StartTime = DateTime.Today.AddDays(-1), EndTime = DateTime.Today
         }));
 
         Assert.Equal((10m, -4m, 6m), (data.statisticTotal.ReceivedTotal, data.statisticTotal.DepartTotal, data.statisticTotal.TotalClosing));
@@ -159,10 +159,10 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
         Assert.Equal((Factory1, 10m, -4m, 6m), (factory.FactoryId, factory.ReceivedTotal, factory.DepartTotal, factory.TotalClosing));
 
         // a period starting after the receipt still counts the later issue of the SKU received before it
-        var issuedAt = await WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<StoreFormProductSkuSnapshoot>>().GetListAsync(x => x.StoreFormId == m.OutId)).Single().CreationTime);
+        var issuedAt = await WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<StoreFormProductSkuSnapshoot>>().GetListAsync(x => x.StoreFormId == moved.OutId)).Single().CreationTime);
         var later = await CallAsync<StoreStatisticAppService, FactoryData>(s => s.StatisticFactory(new StoreStatisticInputDto
         {
-            spare1Id = m.ProductId.ToString(), StartTime = issuedAt, EndTime = DateTime.Today
+            spare1Id = moved.ProductId.ToString(), StartTime = issuedAt, EndTime = DateTime.Today
         }));
         Assert.Equal((0m, -4m), (later.statisticTotal.ReceivedTotal, later.statisticTotal.DepartTotal));
         Assert.Equal(-4m, Assert.Single(later.ModuleTops).DepartTotal);
@@ -174,25 +174,25 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     [Fact]
     public async Task GetHistoryInventoryStatistic_buckets_stock_by_day_month_and_year_per_room_and_merged_rooms()
     {
-        var m = await MoveAsync();
-        var in2 = await InAsync(m.ProductId, m.RoomId, m.ShelfId, 5);
-        var (room2, shelf2) = await AddRoomAsync(m.Tag + "2");
-        var inRoom2 = await InAsync(m.ProductId, room2, shelf2, 3);
-        await SetCreationTimeAsync(m.InId, new DateTime(2025, 1, 10, 10, 0, 0));   // room 1: +10 → 10
-        await SetCreationTimeAsync(inRoom2.Id, new DateTime(2025, 1, 11, 8, 0, 0)); // room 2: +3 → 3
-        await SetCreationTimeAsync(m.OutId, new DateTime(2025, 1, 12, 9, 0, 0));   // room 1: -4 → 6
-        await SetCreationTimeAsync(in2.Id, new DateTime(2025, 1, 12, 15, 0, 0));   // room 1: +5 → 11
+        var moved = await MoveAsync();
+        var in2 = await InAsync(moved.ProductId, moved.RoomId, moved.ShelfId, 5);
+        var (room2, shelf2) = await AddRoomAsync(moved.Tag + "2");
+        var inRoom2 = await InAsync(moved.ProductId, room2, shelf2, 3);
+        await SetCreationTimeAsync(moved.InId, new DateTime(2025, 1, 10, 10, 0, 0)); // room 1: +10 → 10
+        await SetCreationTimeAsync(inRoom2.Id, new DateTime(2025, 1, 11, 8, 0, 0));  // room 2: +3 → 3
+        await SetCreationTimeAsync(moved.OutId, new DateTime(2025, 1, 12, 9, 0, 0)); // room 1: -4 → 6
+        await SetCreationTimeAsync(in2.Id, new DateTime(2025, 1, 12, 15, 0, 0));     // room 1: +5 → 11
 
         StoreStatisticInputDto Input(StatisticTypeEnum type, DirectionEnum direction, DateTime start, DateTime end) => new()
         {
-            ProductId = m.ProductId, RoomIds = [m.RoomId], MergeRoomIds = [[m.RoomId, room2]],
+            ProductId = moved.ProductId, RoomIds = [moved.RoomId], MergeRoomIds = [[moved.RoomId, room2]],
             StatisticType = type, Direction = direction, StartTime = start, EndTime = end
         };
         DateTime d10 = new(2025, 1, 10), d13 = new(2025, 1, 13), jan = new(2025, 1, 1);
 
         var all = await HistoryAsync(Input(StatisticTypeEnum.TimeIncrement, DirectionEnum.All, d10, d13));
         var room = Assert.Single(all.RoomDatas);
-        Assert.Equal((m.RoomId, m.ProductId), (room.RoomId, room.ProductId));
+        Assert.Equal((moved.RoomId, moved.ProductId), (room.RoomId, room.ProductId));
         Assert.Equal([10m, 10m, 11m, 11m], Nums(room.FactoryDatas));
         Assert.Equal((d10, d10.AddDays(1)), (room.FactoryDatas[0].StartTime, room.FactoryDatas[0].EndTime));
         Assert.Equal([10m, 13m, 14m, 14m], Nums(Assert.Single(all.MergeDatas).FactoryDatas));
@@ -219,10 +219,10 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
         await NoUnitRoomAsync(Guid.Parse("3a000000-0000-0000-0000-0000000000c2"));
         Assert.Empty(DataRows(Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportDanger(new DangerousProductExportADto { FactoryIds = [Guid.Parse("3a000000-0000-0000-0000-0000000000c2")] }, null)))));
         await LabRoomAsync();
-        var m = await MoveAsync(true);
+        var methanol = await MoveAsync(true);
         var acid = await MoveAsync(category: "硫酸", typeCode: "UN1830");
-        await AddRoomAsync(m.Tag + "2");
-        await LinkCheckFormAsync(m.OutId, acid.OutId);
+        await AddRoomAsync(methanol.Tag + "2");
+        await LinkCheckFormAsync(methanol.OutId, acid.OutId);
 
         // factory 2 (a lab without product) gets no row, factory 1 its row, then the issued stock with each SKU's own product
         var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportDanger(new DangerousProductExportADto { FactoryIds = [Guid.Parse("3a000000-0000-0000-0000-0000000000c2"), Factory1] }, null)));
@@ -236,17 +236,17 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
     [Fact]
     public async Task ExportChemistry_writes_the_register_per_store_room()
     {
-        var m = await MoveAsync(true);
+        var methanol = await MoveAsync(true);
         var acid = await MoveAsync(category: "硫酸", typeCode: "UN1830");
-        await LinkCheckFormAsync(m.InId, m.OutId, acid.OutId);
+        await LinkCheckFormAsync(methanol.InId, methanol.OutId, acid.OutId);
         var noUnit = await NoUnitRoomAsync();
         // a room whose unit has no product gets no row
         var noProduct = await WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<IRepository<StoreRoom, Guid>>()
-            .InsertAsync(new StoreRoom(Guid.NewGuid(), "E" + m.Tag, "empty", Guid.NewGuid()) { FactoryId = Factory1 })).Id);
+            .InsertAsync(new StoreRoom(Guid.NewGuid(), "E" + methanol.Tag, "empty", Guid.NewGuid()) { FactoryId = Factory1 })).Id);
 
         var sheet = Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportChemistry(
-            new DangerousProductExportDto { Stores = [noProduct, m.RoomId, noUnit, acid.RoomId], FactoryIds = [Factory1] }, null)));
-        string[] expected = ["Room" + m.Tag + "-R" + m.Tag, "生产部", "UN1230", "甲醇", "生产部", "易燃", "桶"];
+            new DangerousProductExportDto { Stores = [noProduct, methanol.RoomId, noUnit, acid.RoomId], FactoryIds = [Factory1] }, null)));
+        string[] expected = ["Room" + methanol.Tag + "-R" + methanol.Tag, "生产部", "UN1230", "甲醇", "生产部", "易燃", "桶"];
         Assert.Equal(expected, Cells(sheet, 3));
         var rows = DataRows(sheet);
         Assert.Equal(5, rows.Count);
@@ -257,7 +257,7 @@ public class StatisticsTests(SparePartManagementTestFixture fixture) : SparePart
         App.Configuration["MakerData:JsrTypes:0:Value"] = "质检";
         try
         {
-            Assert.Equal(expected, Cells(Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportChemistry(new DangerousProductExportDto { Stores = [m.RoomId], FactoryIds = [Factory1] }, null))), 3));
+            Assert.Equal(expected, Cells(Decode(await CallAsync<DangerousExportAppService, string>(s => s.ExportChemistry(new DangerousProductExportDto { Stores = [methanol.RoomId], FactoryIds = [Factory1] }, null))), 3));
         }
         finally
         {
