@@ -43,17 +43,17 @@ public abstract class StoreFormTestBase(SparePartManagementTestFixture fixture) 
         await settings.SetForCurrentTenantAsync(SparePartManagementSettings.OutStoreDirectIsEnabled, enabled.ToString());
     }
 
-    protected static StoreFormCreateDto InForm(StoreFormArrange a, decimal num, Guid? shelfId = null, bool isDraft = false) => new()
+    protected static StoreFormCreateDto InForm(StoreFormArrange arranged, decimal num, Guid? shelfId = null, bool isDraft = false) => new()
     {
         FormType = StoreFormType.ReceiveInStore,
         IsDraft = isDraft,
-        Items = [new StoreFormItemCreateDto { ProductId = a.ProductId, RoomId = a.RoomId, ShelfId = shelfId ?? a.ShelfId, Num = num, ProductionDate = new DateTime(2024, 1, 1) }]
+        Items = [new StoreFormItemCreateDto { ProductId = arranged.ProductId, RoomId = arranged.RoomId, ShelfId = shelfId ?? arranged.ShelfId, Num = num, ProductionDate = new DateTime(2024, 1, 1) }]
     };
 
-    protected static StoreFormCreateDto OutForm(StoreFormArrange a, Guid skuId, decimal num, StoreFormType type = StoreFormType.SendOutStore) => new()
+    protected static StoreFormCreateDto OutForm(StoreFormArrange arranged, Guid skuId, decimal num, StoreFormType type = StoreFormType.SendOutStore) => new()
     {
         FormType = type,
-        Items = [new StoreFormItemCreateDto { ProductId = a.ProductId, ProductSkuId = skuId, Num = num }]
+        Items = [new StoreFormItemCreateDto { ProductId = arranged.ProductId, ProductSkuId = skuId, Num = num }]
     };
 
     protected Task<StoreFormDto> CreateAsync(StoreFormCreateDto input) => CallAsync<StoreFormsAppService, StoreFormDto>(s => s.CreateAsync(input));
