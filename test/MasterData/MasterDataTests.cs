@@ -155,13 +155,13 @@ public class MasterDataTests(SparePartManagementTestFixture fixture) : SparePart
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(first.Id, new CreateUpdateStoreBoxDto { Code = "B" + key })));
         var updated = await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(first.Id, new CreateUpdateStoreBoxDto { Code = "U" + key, Description = "d", Length = 2 }));
         Assert.Equal(("U" + key, "d", (decimal?)2), (updated.Code, updated.Description, updated.Length));
-        var p3 = Guid.NewGuid();
-        var suggested = await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(box.Id, new CreateUpdateStoreBoxDto { Suggests = [productId, p3] }));
-        Assert.Equal(new[] { productId, p3 }.Order(), suggested.Suggests.Order());
-        Assert.Equal(new[] { productId, p3 }.Order(), (await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.GetAsync(box.Id))).Suggests.Order());
+        var otherProductId = Guid.NewGuid();
+        var suggested = await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(box.Id, new CreateUpdateStoreBoxDto { Suggests = [productId, otherProductId] }));
+        Assert.Equal(new[] { productId, otherProductId }.Order(), suggested.Suggests.Order());
+        Assert.Equal(new[] { productId, otherProductId }.Order(), (await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.GetAsync(box.Id))).Suggests.Order());
         // The list given replaces the suggestions: a product left out is dropped.
-        await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(box.Id, new CreateUpdateStoreBoxDto { Suggests = [p3] }));
-        Assert.Equal([p3], (await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.GetAsync(box.Id))).Suggests);
+        await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.UpdateAsync(box.Id, new CreateUpdateStoreBoxDto { Suggests = [otherProductId] }));
+        Assert.Equal([otherProductId], (await CallAsync<StoreBoxAppService, StoreBoxDto>(s => s.GetAsync(box.Id))).Suggests);
 
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync<StoreBoxAppService>(s => s.LinkToStoreAreaAsync(new StoreBoxLinkToStoreAreaDto { StoreBoxId = box.Id, StoreAreaId = Guid.NewGuid() })));
         var shelfId = await WithUnitOfWorkAsync(async sp =>
