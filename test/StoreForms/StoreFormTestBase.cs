@@ -1,6 +1,7 @@
 using Jalrinix.SparePartManagement.Products;
 using Jalrinix.SparePartManagement.Products.Dtos;
 using Jalrinix.SparePartManagement.ProductSkus;
+using Jalrinix.SparePartManagement.Settings;
 using Jalrinix.SparePartManagement.StoreRoomAreas;
 using Jalrinix.SparePartManagement.StoreRooms;
 using Jalrinix.SparePartManagement.Units;
@@ -38,21 +39,21 @@ public abstract class StoreFormTestBase(SparePartManagementTestFixture fixture) 
     protected static async Task SetDirectAsync(IServiceProvider sp, bool enabled)
     {
         var settings = sp.GetRequiredService<ISettingManager>();
-        await settings.SetForCurrentTenantAsync("SparePartManagement.InStoreDirectIsEnabled", enabled.ToString());
-        await settings.SetForCurrentTenantAsync("SparePartManagement.OutStoreDirectIsEnabled", enabled.ToString());
+        await settings.SetForCurrentTenantAsync(SparePartManagementSettings.InStoreDirectIsEnabled, enabled.ToString());
+        await settings.SetForCurrentTenantAsync(SparePartManagementSettings.OutStoreDirectIsEnabled, enabled.ToString());
     }
 
-    protected static StoreFormCreateDto InForm(StoreFormArrange a, decimal num, Guid? shelfId = null, bool isDraft = false) => new()
+    protected static StoreFormCreateDto InForm(StoreFormArrange arranged, decimal num, Guid? shelfId = null, bool isDraft = false) => new()
     {
         FormType = StoreFormType.ReceiveInStore,
         IsDraft = isDraft,
-        Items = [new StoreFormItemCreateDto { ProductId = a.ProductId, RoomId = a.RoomId, ShelfId = shelfId ?? a.ShelfId, Num = num, ProductionDate = new DateTime(2024, 1, 1) }]
+        Items = [new StoreFormItemCreateDto { ProductId = arranged.ProductId, RoomId = arranged.RoomId, ShelfId = shelfId ?? arranged.ShelfId, Num = num, ProductionDate = new DateTime(2024, 1, 1) }]
     };
 
-    protected static StoreFormCreateDto OutForm(StoreFormArrange a, Guid skuId, decimal num, StoreFormType type = StoreFormType.SendOutStore) => new()
+    protected static StoreFormCreateDto OutForm(StoreFormArrange arranged, Guid skuId, decimal num, StoreFormType type = StoreFormType.SendOutStore) => new()
     {
         FormType = type,
-        Items = [new StoreFormItemCreateDto { ProductId = a.ProductId, ProductSkuId = skuId, Num = num }]
+        Items = [new StoreFormItemCreateDto { ProductId = arranged.ProductId, ProductSkuId = skuId, Num = num }]
     };
 
     protected Task<StoreFormDto> CreateAsync(StoreFormCreateDto input) => CallAsync<StoreFormsAppService, StoreFormDto>(s => s.CreateAsync(input));
