@@ -93,9 +93,9 @@ namespace Jalrinix.SparePartManagement.Scrap
 
             var ProductQuery = await _productRepistory.GetQueryableAsync();
             var itemQueryable = from scrap in await _directScrapRepository.GetQueryableAsync()
-                                   join item in await _directScrapItemRepository.GetQueryableAsync() on scrap.Id equals item.DirectScrapId
-                                   where scrap.Id == id
-                                   select item;
+                                join item in await _directScrapItemRepository.GetQueryableAsync() on scrap.Id equals item.DirectScrapId
+                                where scrap.Id == id
+                                select item;
             // Inner joins: an item whose product, room or shelf no longer exists is dropped from
             // the result rather than shown with blanks.
             var queryable = from thingsForm in itemQueryable
@@ -157,9 +157,9 @@ namespace Jalrinix.SparePartManagement.Scrap
 
             var ProductQuery = await _productRepistory.GetQueryableAsync();
             var itemQueryable = from scrap in await _directScrapRepository.GetQueryableAsync()
-                                   join item in await _directScrapItemRepository.GetQueryableAsync() on scrap.Id equals item.DirectScrapId
-                                   where scrap.Id == req.Id
-                                   select item;
+                                join item in await _directScrapItemRepository.GetQueryableAsync() on scrap.Id equals item.DirectScrapId
+                                where scrap.Id == req.Id
+                                select item;
             var queryable = from thingsForm in itemQueryable
                             join product in ProductQuery on thingsForm.ProductId equals product.Id
                             join room in await _storeRoomRepository.GetQueryableAsync() on thingsForm.RoomId equals room.Id

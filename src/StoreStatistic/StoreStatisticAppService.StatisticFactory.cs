@@ -102,9 +102,9 @@ public partial class StoreStatisticAppService : SparePartManagementAppService, I
         // The join reuses the already filtered skus and q, so the date check after it repeats
         // filters that are already applied.
         var skuSnapshots = (from sku in skus
-                  from skusnap in q
-                  where skusnap.ProductSkuId == sku.Id
-                  select new { sku, skusnap }).ToList();
+                            from skusnap in q
+                            where skusnap.ProductSkuId == sku.Id
+                            select new { sku, skusnap }).ToList();
 
         if (input.StartTime != null && input.EndTime != null)
         {

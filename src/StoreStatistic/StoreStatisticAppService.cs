@@ -123,28 +123,28 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
             // DiffValues of 5, -2, 3 and -1 give DiffValuleCount 8, GroupDiffValuleCount 2,
             // minusDiffValues -3, MinusGroupDiffValuleCount 2 and GroupCount 4.
             var roomRows = (from t in skuGroups
-                         let first = t.Value.First()
-                         select new RoomAreaUse()
-                         {
-                             // A DiffValue of zero counts as incoming. It adds to
-                             // GroupDiffValuleCount but leaves DiffValuleCount unchanged.
-                             DiffValuleCount = t.Value.Where(x => x.skusnap.DiffValue >= 0).Sum(x => x.skusnap.DiffValue),
-                             GroupCount = t.Value.Count,
-                             GroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue >= 0),
+                            let first = t.Value.First()
+                            select new RoomAreaUse()
+                            {
+                                // A DiffValue of zero counts as incoming. It adds to
+                                // GroupDiffValuleCount but leaves DiffValuleCount unchanged.
+                                DiffValuleCount = t.Value.Where(x => x.skusnap.DiffValue >= 0).Sum(x => x.skusnap.DiffValue),
+                                GroupCount = t.Value.Count,
+                                GroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue >= 0),
 
-                             Id = first.sku.RoomId,
-                             ProductCategiryTitle = productCategorys.FirstOrDefault(c => c.Id == first.sku.Product.ProductCategoryId)?.Name,
-                             ProductSkuID = t.Key,
-                             UnitTitle = first.skusnap.UnitTitle,
-                             ProductSkuName = first.skusnap.ProductSkuName,
-                             ProductSkuTitle = first.sku.ProductSpSkuList,
-                             StoreRoomAreaTitle = first.skusnap.ByAreaID,
-                             minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
-                             StoreRoomTitle = roomList.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
-                             maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
-                             minNumber = t.Value.Min(x => x.skusnap.CreationTime),
-                             MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
-                         }).ToList();
+                                Id = first.sku.RoomId,
+                                ProductCategiryTitle = productCategorys.FirstOrDefault(c => c.Id == first.sku.Product.ProductCategoryId)?.Name,
+                                ProductSkuID = t.Key,
+                                UnitTitle = first.skusnap.UnitTitle,
+                                ProductSkuName = first.skusnap.ProductSkuName,
+                                ProductSkuTitle = first.sku.ProductSpSkuList,
+                                StoreRoomAreaTitle = first.skusnap.ByAreaID,
+                                minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
+                                StoreRoomTitle = roomList.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
+                                maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
+                                minNumber = t.Value.Min(x => x.skusnap.CreationTime),
+                                MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
+                            }).ToList();
             // Grouping is done on the resolved room title, not on StoreRoomID. Two rooms with the
             // same title, or several unknown rooms that all fall back to the default title, are
             // merged into one group.
@@ -177,28 +177,28 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                 var orgName = orgLookUp.FirstOrDefault(x => x.Id == orgGroup.Key)?.DisplayName;
 
                 var orgRows = (from t in skuSnapshotGroup
-                              let first = t.Value.First()
-                              select new RoomAreaUse()
-                              {
-                                  DiffValuleCount = t.Value.Where(x => x.skusnap.DiffValue >= 0).Sum(x => x.skusnap.DiffValue),
-                                  GroupCount = t.Value.Count,
-                                  GroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue >= 0),
+                               let first = t.Value.First()
+                               select new RoomAreaUse()
+                               {
+                                   DiffValuleCount = t.Value.Where(x => x.skusnap.DiffValue >= 0).Sum(x => x.skusnap.DiffValue),
+                                   GroupCount = t.Value.Count,
+                                   GroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue >= 0),
 
-                                  Id = first.sku.RoomId,
-                                  ProductCategiryTitle = productCategorys.FirstOrDefault(c => c.Id == first.sku.Product.ProductCategoryId)?.Name,
-                                  ProductSkuID = t.Key,
-                                  UnitTitle = first.skusnap.UnitTitle,
-                                  ProductSkuName = first.skusnap.ProductSkuName,
-                                  ProductSkuTitle = first.sku.ProductSpSkuList,
-                                  StoreRoomAreaTitle = first.skusnap.ByAreaID,
-                                  minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
-                                  StoreRoomTitle = roomList.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
-                                  maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
-                                  minNumber = t.Value.Min(x => x.skusnap.CreationTime),
-                                  MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
-                                  ByOrgID = orgGroup.Key,
-                                  ByOrgName = orgName,
-                              }).ToList();
+                                   Id = first.sku.RoomId,
+                                   ProductCategiryTitle = productCategorys.FirstOrDefault(c => c.Id == first.sku.Product.ProductCategoryId)?.Name,
+                                   ProductSkuID = t.Key,
+                                   UnitTitle = first.skusnap.UnitTitle,
+                                   ProductSkuName = first.skusnap.ProductSkuName,
+                                   ProductSkuTitle = first.sku.ProductSpSkuList,
+                                   StoreRoomAreaTitle = first.skusnap.ByAreaID,
+                                   minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
+                                   StoreRoomTitle = roomList.FirstOrDefault(x => x.Id == first.sku.RoomId)?.Name ?? "库房",
+                                   maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
+                                   minNumber = t.Value.Min(x => x.skusnap.CreationTime),
+                                   MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
+                                   ByOrgID = orgGroup.Key,
+                                   ByOrgName = orgName,
+                               }).ToList();
 
                 // Rows are ordered by category title. Null titles sort first under the default
                 // comparer.
@@ -221,25 +221,25 @@ namespace Jalrinix.SparePartManagement.StoreStatistic
                     .ToDictionary(x => x.Key, x => x.ToList());
 
                 var userRows = (from t in skuSnapshotGrouppeoplte
-                              let first = t.Value.First()
-                              select new RoomAreaUse()
-                              {
-                                  DiffValuleCount = t.Value.Where(x => x.skusnap.DiffValue >= 0).Sum(x => x.skusnap.DiffValue),
-                                  GroupCount = t.Value.Count,
-                                  GroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue >= 0),
+                                let first = t.Value.First()
+                                select new RoomAreaUse()
+                                {
+                                    DiffValuleCount = t.Value.Where(x => x.skusnap.DiffValue >= 0).Sum(x => x.skusnap.DiffValue),
+                                    GroupCount = t.Value.Count,
+                                    GroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue >= 0),
 
-                                  Id = userGroup.Key,
-                                  ProductCategiryTitle = productCategorys.FirstOrDefault(x => x.Id == first.sku.Product.ProductCategoryId)?.Name,
-                                  ProductSkuID = t.Key,
-                                  UnitTitle = first.skusnap.UnitTitle,
-                                  ProductSkuName = first.skusnap.ProductSkuName,
-                                  ProductSkuTitle = first.sku.ProductSpSkuList,
-                                  StoreRoomAreaTitle = first.skusnap.ByAreaID,
-                                  minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
-                                  maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
-                                  minNumber = t.Value.Min(x => x.skusnap.CreationTime),
-                                  MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
-                              }).ToList();
+                                    Id = userGroup.Key,
+                                    ProductCategiryTitle = productCategorys.FirstOrDefault(x => x.Id == first.sku.Product.ProductCategoryId)?.Name,
+                                    ProductSkuID = t.Key,
+                                    UnitTitle = first.skusnap.UnitTitle,
+                                    ProductSkuName = first.skusnap.ProductSkuName,
+                                    ProductSkuTitle = first.sku.ProductSpSkuList,
+                                    StoreRoomAreaTitle = first.skusnap.ByAreaID,
+                                    minusDiffValues = t.Value.Where(x => x.skusnap.DiffValue < 0).Sum(x => x.skusnap.DiffValue),
+                                    maxNumber = t.Value.Max(x => x.skusnap.CreationTime),
+                                    minNumber = t.Value.Min(x => x.skusnap.CreationTime),
+                                    MinusGroupDiffValuleCount = t.Value.Count(x => x.skusnap.DiffValue < 0),
+                                }).ToList();
 
                 // The user directory keys users by string, so the group key is matched through
                 // ToString(). An unknown user yields a null Name. Rows in this grouping are left
