@@ -51,24 +51,23 @@ namespace Jalrinix.SparePartManagement.ProductSkus
                             }
 
                             var query = (await _storeFormItemRepository.GetQueryableAsync()).Where(x => x.ProductSkuId == item.Id).Join(await _storeFormRepository.GetQueryableAsync(), i => i.FormId, s => s.Id, (i, s) => new { i, s }).OrderBy(h => h.s.CreationTime).Select(h => new { h.i, h.s });
-                            var result = query.Any();
-                            if (result)
+                            if (query.Any())
                             {
                                 decimal beforeAfter = 0;
-                                foreach (var item2 in query)
+                                foreach (var formItem in query)
                                 {
                                     decimal after = 0;
-                                    if (item2.s.FormType == StoreFormType.入库 || item2.s.FormType == StoreFormType.入库红冲 || item2.s.FormType == StoreFormType.返库 || item2.s.FormType == StoreFormType.转入 || item2.s.FormType == StoreFormType.初始化入库 || item2.s.FormType == StoreFormType.救火车部件更换入库)
+                                    if (formItem.s.FormType == StoreFormType.入库 || formItem.s.FormType == StoreFormType.入库红冲 || formItem.s.FormType == StoreFormType.返库 || formItem.s.FormType == StoreFormType.转入 || formItem.s.FormType == StoreFormType.初始化入库 || formItem.s.FormType == StoreFormType.救火车部件更换入库)
                                     {
-                                        after = beforeAfter + item2.i.Num;
+                                        after = beforeAfter + formItem.i.Num;
                                     }
-                                    else if (item2.s.FormType == StoreFormType.出库 || item2.s.FormType == StoreFormType.出库红冲 || item2.s.FormType == StoreFormType.转出 || item2.s.FormType == StoreFormType.消耗类出库)
+                                    else if (formItem.s.FormType == StoreFormType.出库 || formItem.s.FormType == StoreFormType.出库红冲 || formItem.s.FormType == StoreFormType.转出 || formItem.s.FormType == StoreFormType.消耗类出库)
                                     {
-                                        after = beforeAfter - item2.i.Num;
+                                        after = beforeAfter - formItem.i.Num;
                                     }
-                                    else if (item2.s.FormType == StoreFormType.盘点)
+                                    else if (formItem.s.FormType == StoreFormType.盘点)
                                     {
-                                        after = item2.i.Num;
+                                        after = formItem.i.Num;
                                     }
 
                                     var storeFormProductSkuSnapshoot = new StoreFormProductSkuSnapshoot
@@ -77,17 +76,17 @@ namespace Jalrinix.SparePartManagement.ProductSkus
                                         BeforeNum = beforeAfter,
                                         ProductId = item.ProductId,
                                         ProductSkuId = item.Id,
-                                        StoreFormId = item2.i.FormId,
-                                        StoreFormItemId = item2.i.Id,
-                                        TenantId = item2.s.TenantId,
+                                        StoreFormId = formItem.i.FormId,
+                                        StoreFormItemId = formItem.i.Id,
+                                        TenantId = formItem.s.TenantId,
                                     };
 
-                                    if (Math.Abs(storeFormProductSkuSnapshoot.DiffValue) != item2.i.Num)
+                                    if (Math.Abs(storeFormProductSkuSnapshoot.DiffValue) != formItem.i.Num)
                                     {
                                         await Console.Out.WriteLineAsync();
                                     }
 
-                                    storeFormProductSkuSnapshoot.SetCreationTime(item2.s.CreationTime);
+                                    storeFormProductSkuSnapshoot.SetCreationTime(formItem.s.CreationTime);
                                     await _storeFormProductSkuSnapShootRepository.InsertAsync(storeFormProductSkuSnapshoot);
                                     beforeAfter = after;
                                 }
